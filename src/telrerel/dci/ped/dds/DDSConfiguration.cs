@@ -7,8 +7,6 @@ using System.Xml.XPath;
 using vs.com.dalbero.evdalor.telrerel.dci.ped.itf;
 using vs.com.dalbero.evdalor.telrerel.dci.ped.util;
 using vs.com.dalbero.quabenex.telrerel.dci.ped.helper;
-using vs.com.dalbero.quabenex.telrerel.dci.ped.itf;
-using vs.com.dalbero.quabenex.telrerel.dci.ped.lib;
 using vs.com.dalbero.quabenex.telrerel.dci.ped.util;
 using System.Reflection;
 using System.Runtime.CompilerServices;

@@ -61,7 +61,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds
             get {
                 // The cast assumes the configuration is a DDSConfiguration; otherwise ddsc is null
                 // and the next line throws.
-                EntryPoint.DDSConfiguration ddsc = EntryPoint.getConfiguration() as EntryPoint.DDSConfiguration;
+                DDSConfiguration ddsc = EntryPoint.getConfiguration() as DDSConfiguration;
                 Dictionary<string, string> codeProperties = ddsc.CodeProperties;
 
                 string sAppInfo = "";

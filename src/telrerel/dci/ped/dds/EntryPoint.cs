@@ -32,10 +32,7 @@ using vs.com.dalbero.evdalor.telrerel.dci.ped.view;
 using vs.com.dalbero.gdsbg.telrerel.dci.ped.helper;
 using vs.com.dalbero.gdsbg.telrerel.dci.ped.itf;
 using vs.com.dalbero.gdsbg.telrerel.dci.ped.reflection.wrapper;
-using vs.com.dalbero.gdsbg.telrerel.dci.ped.util;
 using vs.com.dalbero.gdsbg.telrerel.dci.post.net;
-using vs.com.galretro.pam.basic.upload.lib;
-using vs.com.galretro.pam.helper;
 using vs.com.galretro.pam.util;
 
 namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds
@@ -927,7 +924,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds
             Console.WriteLine($"EntryPoint.Main(): Platform Version: Spring_{Assembly.GetAssembly(typeof(ContextRegistry)).GetName().Version}, DDSCore_{Assembly.GetExecutingAssembly().GetName().Version}");
 
             Process CurrentProcess = Process.GetCurrentProcess();
-            Directory.SetCurrentDirectory(CurrentProcess.MainModule.FileName.Substring(0, CurrentProcess.MainModule.FileName.LastIndexOf("\\")));
+            Directory.SetCurrentDirectory(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
 
             IDCIApplication idciaParent;
             try {

@@ -1,7 +1,6 @@
 using System.Threading;
 using vs.com.dalbero.evdalor.telrerel.dci.ped.itf;
 using vs.com.dalbero.evdalor.telrerel.dci.ped.util;
-using vs.com.dalbero.quabenex.telrerel.dci.ped.itf;
 using System.Collections;
 using System.Collections.Generic;
 using System;

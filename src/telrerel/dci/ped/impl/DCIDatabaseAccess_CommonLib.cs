@@ -88,6 +88,17 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
         #endregion
 
         #region 执行
+        public DbCommand prepareExecution(string sSQL, params DbParameter[] adbp) {
+            if (!m_IsEnabled)
+                return null;
+            DbCommand dbc = m_cldb.GetFactory().CreateCommand();
+            dbc.Connection = m_cldb.Connection;
+            dbc.CommandText = sSQL;
+            dbc.CommandType = m_CommandType;
+            dbc.Parameters.AddRange(adbp == null ? m_ldbpKeep.ToArray() : adbp);
+            return dbc;
+        }
+
         public bool isExisted(string sSQL, params DbParameter[] adbp) {
             if (!m_IsEnabled)
                 return false;

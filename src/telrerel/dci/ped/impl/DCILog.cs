@@ -2,7 +2,6 @@ using System;
 using System.Runtime.CompilerServices;
 using System.Text;
 
-using vs.com.dalbero.quabenex.telrerel.dci.ped.itf;
 
 using Oracle.ManagedDataAccess.Client;
 

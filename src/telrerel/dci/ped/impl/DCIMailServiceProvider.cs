@@ -2,7 +2,6 @@ using System;
 
 using vs.com.dalbero.quabenex.telrerel.dci.mail.itf;
 using vs.com.dalbero.evdalor.telrerel.dci.ped.itf;
-using vs.com.dalbero.evdalor.telrerel.dci.core_services;
 
 namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
     /// <summary>
@@ -46,6 +45,8 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
                 close();
             return IsSucceed;
         }
+
+        public string[] getAttachments(string sMailID, string[] sMIMEMatch) { throw new NotSupportedException("send-only DCIMail provider"); }
 
         public string[] receive(bool IsClosedAfter, params object[] aoFilterParam) {
             throw new Exception("The method or operation is not implemented.");

@@ -100,6 +100,8 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl
 
 		}
 
+		public string[] getAttachments (string sMailID, string[] sMIMEMatch) { throw new NotSupportedException("send-only Notes provider"); }
+
 		public string[] receive (bool IsClosedAfter, params object[] aoFilterParam)
 		{
 			throw new Exception("The method or operation is not implemented.");

@@ -39,7 +39,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds.platform.python
         public EntryPoint( IDCIConfiguration idcic ,  IDCILog idcil ) : base( idcic, idcil )
         {
             // *) monitor children
-            List<vs.com.dalbero.evdalor.telrerel.dci.ped.dds.platform.EntryPoint.DDSConfiguration.DCIModule> listModules = idcic.DCIModuleList.FindAll( dcimEach => { return dcimEach.AssemblyName == "(read-by-app)"; } );
+            List<DDSConfiguration.DCIModule> listModules = idcic.DCIModuleList.FindAll( dcimEach => { return dcimEach.AssemblyName == "(read-by-app)"; } );
             if ( 0 < listModules.Count )
             {
                 // *) get the status change event
@@ -52,7 +52,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds.platform.python
             // *) get current platform directory
             string sCurShellDir = Directory.GetCurrentDirectory(); 
             // *) for each child
-            foreach ( vs.com.dalbero.evdalor.telrerel.dci.ped.dds.platform.EntryPoint.DDSConfiguration.DCIModule dcimModule in listModules )
+            foreach ( DDSConfiguration.DCIModule dcimModule in listModules )
             {
                 string[] asPartOfModule = dcimModule.Arguments.Split( ' ' );
 
