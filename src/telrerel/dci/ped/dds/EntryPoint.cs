@@ -1126,6 +1126,8 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds
         {
             get
             {
+                // Mono lists no services: there the DDS service is this very process, run by mono-service
+                if ( Type.GetType( "Mono.Runtime" ) != null ) return Environment.GetCommandLineArgs( ).Any( s => s.EndsWith( "mono-service.exe" ) ) ;
                 foreach ( ServiceController sc in ServiceController.GetServices( ) ) {
                     if ( sc.ServiceName == "DCI_DDS_V3" )
                         return sc.Status == ServiceControllerStatus.StartPending || sc.Status == ServiceControllerStatus.Running ;
