@@ -1,5 +1,8 @@
 using System;
 using System.Configuration;
+using System.Security.Cryptography;
+using System.Text;
+using System.Xml;
 
 namespace vs.com.dalbero.quabenex.telrerel.dci.ped.helper
 {
@@ -19,7 +22,7 @@ namespace vs.com.dalbero.quabenex.telrerel.dci.ped.helper
             }
         }
 
-        /// <summary>Encrypts the section with the RSA provider (the one Mono implements) (false), or turns it back into clear text (true); the caller saves.</summary>
+        /// <summary>Encrypts the section (false), or turns it back into clear text (true); the caller saves.</summary>
         public static void encryptConfigValue(Configuration cfg, string sSectionName, bool IsDecrypted)
         {
             SectionInformation si = cfg.GetSection(sSectionName).SectionInformation;
@@ -27,9 +30,32 @@ namespace vs.com.dalbero.quabenex.telrerel.dci.ped.helper
                 if (si.IsProtected) si.UnprotectSection();
             }
             else if (!si.IsProtected) {
-                si.ProtectSection("RsaProtectedConfigurationProvider");
+                si.ProtectSection("DCIProtectedConfigurationProvider");
                 si.ForceSave = true;
             }
+        }
+    }
+
+    /// <summary>
+    /// Protects a configuration section with the machine's data-protection key (Mono implements neither
+    /// the DPAPI provider nor a working RSA one); registered under configProtectedData in the exe.config.
+    /// </summary>
+    public class DCIProtectedConfigurationProvider : ProtectedConfigurationProvider
+    {
+        public override XmlNode Encrypt(XmlNode xn)
+        {
+            byte[] ab = ProtectedData.Protect(Encoding.UTF8.GetBytes(xn.OuterXml), null, DataProtectionScope.LocalMachine);
+            var xd = new XmlDocument();
+            xd.LoadXml($"<EncryptedData><CipherValue>{Convert.ToBase64String(ab)}</CipherValue></EncryptedData>");
+            return xd.DocumentElement;
+        }
+
+        public override XmlNode Decrypt(XmlNode xn)
+        {
+            byte[] ab = ProtectedData.Unprotect(Convert.FromBase64String(xn.SelectSingleNode("descendant-or-self::CipherValue").InnerText), null, DataProtectionScope.LocalMachine);
+            var xd = new XmlDocument();
+            xd.LoadXml(Encoding.UTF8.GetString(ab));
+            return xd.DocumentElement;
         }
     }
 }
