@@ -35,12 +35,13 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl
             m_thdRun = Thread.CurrentThread;
             m_idcic = idcic;
             m_idcil = idcil;
-            ParentApplication = idciaParent;
 
             if (idcic != null)
             {
                 TaskRegID = idcic.ApplicationName;
             }
+            else TaskRegID = this.ToString();
+            ParentApplication = idciaParent;
         }
 
         public bool IsTaskDisposing
