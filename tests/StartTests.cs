@@ -11,10 +11,10 @@ namespace DDSCore.Tests
     /// <summary>Runs DDSCore.exe from bin/ in a terminal (util-linux script) as a user does, and reads what it prints.</summary>
     public class StartTests
     {
-        /// <summary>Starts the program; once sUntil is printed (if given) Ctrl-C is typed.</summary>
-        internal static string run(string sArgs, string sUntil, int nTimeoutSec = 60)
+        /// <summary>Starts the program; once sUntil is printed (if given) it is stopped, by default with Ctrl-C.</summary>
+        internal static string run(string sArgs, string sUntil, int nTimeoutSec = 60, string sCommand = "mono", Action<Process> stop = null)
         {
-            var psi = new ProcessStartInfo("script", $"-qec \"mono DDSCore.exe {sArgs}\" /dev/null") {
+            var psi = new ProcessStartInfo("script", $"-qec \"{sCommand} DDSCore.exe {sArgs}\" /dev/null") {
                 WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
                 UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true,
             };
@@ -30,11 +30,24 @@ namespace DDSCore.Tests
                     lock (sb) if (sb.ToString().Contains(sUntil)) break;
                     Thread.Sleep(200);
                 }
-                if (sUntil != null && !p.HasExited) { p.StandardInput.Write('\x03'); p.StandardInput.Flush(); }
+                if (sUntil != null && !p.HasExited) {
+                    if (stop != null) stop(p);
+                    else { p.StandardInput.Write('\x03'); p.StandardInput.Flush(); }
+                }
                 if (!p.WaitForExit(nTimeoutSec * 1000)) p.Kill();
                 p.WaitForExit();
             }
             lock (sb) return sb.ToString();
+        }
+
+        /// <summary>Runs fnTest with an appSetting of bin/DDSCore.exe.config changed, then puts the file back.</summary>
+        internal static void withAppSetting(string sKey, string sValue, Action fnTest)
+        {
+            string sConfig = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DDSCore.exe.config");
+            string sOriginal = File.ReadAllText(sConfig);
+            File.WriteAllText(sConfig, System.Text.RegularExpressions.Regex.Replace(sOriginal, $"key=\"{sKey}\" value=\"[^\"]*\"", $"key=\"{sKey}\" value=\"{sValue}\""));
+            try { fnTest(); }
+            finally { File.WriteAllText(sConfig, sOriginal); }
         }
 
         [Fact]

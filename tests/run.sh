@@ -5,10 +5,11 @@ cd "$(dirname "$0")/.."
 dotnet build DDSCore.sln -c Release -nologo -v q || exit 1
 RUNNER=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 cd bin
-MONO_IOMAP=all mono "$RUNNER" DDSCore.Tests.dll -noshadow -parallel none "$@" | tee /tmp/ddscore-tests.log
+LOG=$(mktemp)
+MONO_IOMAP=all mono "$RUNNER" DDSCore.Tests.dll -noshadow -parallel none "$@" | tee "$LOG"
 RC=$?
-TOTAL=$(grep -oP 'Total: \K[0-9]+' /tmp/ddscore-tests.log | tail -1)
-FAILED=$(( $(grep -oP 'Failed: \K[0-9]+' /tmp/ddscore-tests.log | tail -1) + $(grep -oP 'Errors: \K[0-9]+' /tmp/ddscore-tests.log | tail -1) ))
-SKIPPED=$(grep -oP 'Skipped: \K[0-9]+' /tmp/ddscore-tests.log | tail -1)
+TOTAL=$(grep -oP 'Total: \K[0-9]+' "$LOG" | tail -1)
+FAILED=$(( $(grep -oP 'Failed: \K[0-9]+' "$LOG" | tail -1) + $(grep -oP 'Errors: \K[0-9]+' "$LOG" | tail -1) ))
+SKIPPED=$(grep -oP 'Skipped: \K[0-9]+' "$LOG" | tail -1)
 echo "$(( ${TOTAL:-0} - FAILED - ${SKIPPED:-0} )) passed, $FAILED failed"
 exit $RC

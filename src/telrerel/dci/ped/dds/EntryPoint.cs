@@ -63,7 +63,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds
                 else
                     sDictionary = Directory.GetCurrentDirectory() ;
 
-                string sCompletePathname = AppDomain.CurrentDomain.BaseDirectory + @"conf\dds_core" ;
+                string sCompletePathname = Path.Combine( AppDomain.CurrentDomain.BaseDirectory, @"conf\dds_core" ) ;
                 if ( !string.IsNullOrEmpty( this[ "AppName" ].ToString() ) )
                     sCompletePathname += "_" + this[ "AppName" ] + ".xml" ;
                 else

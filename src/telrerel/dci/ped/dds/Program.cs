@@ -56,6 +56,8 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds
                 EntryPoint.EP["MyCommonStartupArgs"] = m_mcsa;
                 EntryPoint.EP["StartMode"] = true;
                 EntryPoint.EP["RunMode"] = m_sRunMode;
+                EntryPoint.EP["AppName"] = m_mcsa.AppName;
+                EntryPoint.EP.init();
 
                 EntryPoint.EP.start();
             }
