@@ -1,9 +1,11 @@
 using System;
+using System.Configuration;
 using System.Data;
 using System.IO;
 using vs.com.dalbero.evdalor.telrerel.dci.ped;
 using vs.com.dalbero.evdalor.telrerel.dci.ped.dds;
 using vs.com.dalbero.evdalor.telrerel.dci.ped.util;
+using vs.com.dalbero.quabenex.telrerel.dci.ped.helper;
 using Xunit;
 
 namespace DDSCore.Tests
@@ -46,12 +48,26 @@ namespace DDSCore.Tests
   </global_params>
 </dds_core>";
 
+        static string writeDDSCore(string sXml, string sPath = null)
+        {
+            sPath = sPath ?? Path.Combine(Path.GetTempPath(), $"dds_core_test_{Guid.NewGuid():N}.xml");
+            File.WriteAllText(sPath, sXml);
+            return sPath;
+        }
+
+        static string consoleOf(Action a)
+        {
+            TextWriter twOld = Console.Out;
+            var sw = new StringWriter();
+            Console.SetOut(sw);
+            try { a(); } finally { Console.SetOut(twOld); }
+            return sw.ToString();
+        }
+
         [Fact]
         public void DDSConfiguration_reads_a_dds_core_file()
         {
-            string sPath = Path.Combine(Path.GetTempPath(), $"dds_core_test_{Guid.NewGuid():N}.xml");
-            File.WriteAllText(sPath, DDS_CORE);
-            var ddsc = new DDSConfiguration(new XMLReaderHelper(sPath, null));
+            var ddsc = new DDSConfiguration(new XMLReaderHelper(writeDDSCore(DDS_CORE), null));
 
             Assert.Equal("EQ_test", ddsc.ApplicationName);
             Assert.Equal(7, ddsc.Rank);
@@ -88,6 +104,31 @@ namespace DDSCore.Tests
             Assert.Equal(0, ddsc.compareGlobalParam("retry", 3, -9));
             Assert.Equal(1, ddsc.compareGlobalParam("retry", 2, -9));
             Assert.Equal(-9, ddsc.compareGlobalParam("missing", 2, -9));
+        }
+
+        [Fact]
+        public void DDSConfiguration_puts_database_items_encrypted_into_the_exe_config()
+        {
+            // the program reads its switches before the configuration, as EntryPoint does
+            DDSConfiguration.compareExeConfigParam("StartMode", 1, -1);
+            string sPath = writeDDSCore(DDS_CORE.Replace("<password></password>", "<password>s3cret</password>"));
+            new DDSConfiguration(new XMLReaderHelper(sPath, null));
+
+            string sExeConfig = File.ReadAllText(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile);
+            Assert.Contains("configProtectionProvider=\"DCIProtectedConfigurationProvider\"", sExeConfig);
+            Assert.DoesNotContain("s3cret", sExeConfig);
+            Assert.Contains("key=\"StartMode\"", sExeConfig);
+            Assert.Contains("Password=s3cret", ConfigurationManager.ConnectionStrings["PLAIN"].ConnectionString);
+            Assert.Equal("System.Data.Odbc", ConfigurationManager.ConnectionStrings["PLAIN"].ProviderName);
+            Assert.DoesNotContain("s3cret", File.ReadAllText(sPath));
+
+            // a second start finds the entry; a new password in the XML replaces it
+            Assert.Contains("dbci-entry is already existed", consoleOf(() => new DDSConfiguration(new XMLReaderHelper(sPath, null))));
+            var ddsc = new DDSConfiguration(new XMLReaderHelper(writeDDSCore(File.ReadAllText(sPath).Replace("<password></password>", "<password>n3w</password>"), sPath), null));
+            Assert.Contains("Password=n3w", ConfigurationManager.ConnectionStrings["PLAIN"].ConnectionString);
+
+            ddsc.reset();
+            Assert.Null(DCIConfigurationHelper.ProgramConfiguration.ConnectionStrings.ConnectionStrings["PLAIN"]);
         }
     }
 }

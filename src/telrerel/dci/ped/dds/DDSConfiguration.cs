@@ -62,7 +62,10 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds
             // re-encrypted at the next DSN insertion.
             Configuration cfgExeConfig = DCIConfigurationHelper.ProgramConfiguration;
             cfgExeConfig.ConnectionStrings.ConnectionStrings.Clear();
-            cfgExeConfig.Save();
+            // Mono writes an emptied section neither by a plain Save() nor encrypted: unprotected
+            // and forced, it is left out of the file.
+            DCIConfigurationHelper.encryptConfigValue(cfgExeConfig, "connectionStrings", true);
+            cfgExeConfig.Save(ConfigurationSaveMode.Modified, true);
         }   // end of reset
 
         /// <summary>inputAndsave</summary>
@@ -221,7 +224,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds
                 m_xmlrh.save();
                 // Without the refresh, ConfigurationManager would go on returning the connection
                 // strings cached before this save.
-                ConfigurationManager.RefreshSection("connectionStrings");
+                DCIConfigurationHelper.refreshSection("connectionStrings");
             }
         }   // end of doDSNIinsert
 

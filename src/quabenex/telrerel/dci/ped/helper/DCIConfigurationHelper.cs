@@ -1,5 +1,6 @@
 using System;
 using System.Configuration;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Xml;
@@ -9,17 +10,21 @@ namespace vs.com.dalbero.quabenex.telrerel.dci.ped.helper
     /// <summary>The program's exe.config (the configuration file of the current AppDomain) and its protected sections.</summary>
     public static class DCIConfigurationHelper
     {
-        private static Configuration m_cfg;
-
+        /// <summary>Opened anew on each call: Mono's Save() drops a section that was read but not changed (appSettings) from the file.</summary>
         public static Configuration ProgramConfiguration
         {
             get {
-                if (m_cfg == null) {
-                    var ecfm = new ExeConfigurationFileMap { ExeConfigFilename = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile };
-                    m_cfg = ConfigurationManager.OpenMappedExeConfiguration(ecfm, ConfigurationUserLevel.None);
-                }
-                return m_cfg;
+                var ecfm = new ExeConfigurationFileMap { ExeConfigFilename = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile };
+                return ConfigurationManager.OpenMappedExeConfiguration(ecfm, ConfigurationUserLevel.None);
             }
+        }
+
+        /// <summary>ConfigurationManager.RefreshSection, which is empty in Mono: there the configuration it keeps is dropped, to be read anew.</summary>
+        public static void refreshSection(string sSectionName)
+        {
+            ConfigurationManager.RefreshSection(sSectionName);
+            object oSystem = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static)?.GetValue(null);
+            oSystem?.GetType().GetField("cfg", BindingFlags.NonPublic | BindingFlags.Instance)?.SetValue(oSystem, null);
         }
 
         /// <summary>Encrypts the section (false), or turns it back into clear text (true); the caller saves.</summary>
