@@ -2,6 +2,7 @@ using System;
 using System.Configuration;
 using System.Data;
 using System.IO;
+using System.Text;
 using vs.com.dalbero.evdalor.telrerel.dci.ped;
 using vs.com.dalbero.evdalor.telrerel.dci.ped.dds;
 using vs.com.dalbero.evdalor.telrerel.dci.ped.util;
@@ -129,6 +130,33 @@ namespace DDSCore.Tests
 
             ddsc.reset();
             Assert.Null(DCIConfigurationHelper.ProgramConfiguration.ConnectionStrings.ConnectionStrings["PLAIN"]);
+        }
+
+        [Fact]
+        public void DDSConfiguration_save_writes_changed_global_params_back()
+        {
+            string sPath = writeDDSCore(DDS_CORE);
+            var ddsc = new DDSConfiguration(new XMLReaderHelper(sPath, null));
+            ddsc.GlobalParamMap["retry"] = "5";
+            ddsc.save();
+
+            var ddscNew = new DDSConfiguration(new XMLReaderHelper(sPath, null));
+            Assert.Equal("5", ddscNew.GlobalParamMap["retry"]);
+            Assert.Equal(2, ((DataTable)ddscNew.GlobalParamMap["table"]).Rows.Count);
+        }
+
+        [Fact]
+        public void DDSConfiguration_reload_keeps_the_old_values_when_the_content_is_corrupt()
+        {
+            var ddsc = new DDSConfiguration(new XMLReaderHelper(writeDDSCore(DDS_CORE), null));
+            Assert.Equal("3", ddsc.GlobalParamMap["retry"]);
+
+            Assert.Contains("content is corruptive", consoleOf(() => ddsc.reload(new MemoryStream(Encoding.UTF8.GetBytes("<dds_core><global_")))));
+            Assert.Equal("3", ddsc.GlobalParamMap["retry"]);
+            Assert.Equal("EQ_test", ddsc.ApplicationName);
+
+            ddsc.reload(new MemoryStream(Encoding.UTF8.GetBytes(DDS_CORE.Replace("value='3'", "value='4'"))));
+            Assert.Equal("4", ddsc.GlobalParamMap["retry"]);
         }
     }
 }

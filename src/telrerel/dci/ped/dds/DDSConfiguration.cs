@@ -86,9 +86,11 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds
                     if (!m_GlobalParamMap.ContainsKey(sFactory))
                         continue;
 
-                    // Non-string values (such as deserialized JSON objects) become null here,
-                    // which throws when assigned to InnerText.
+                    // Non-string values (such as deserialized JSON objects) keep their text in
+                    // the XML.
                     String sValue = m_GlobalParamMap[sFactory] as String;
+                    if (sValue == null)
+                        continue;
                     xnItem.Attributes["value"].InnerText = sValue;
                 }
             }
