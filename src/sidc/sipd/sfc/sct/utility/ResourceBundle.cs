@@ -43,7 +43,6 @@ namespace vs.com.dalbero.sidc.sipd.sfc.sct.utility
                         foreach (XmlElement xeItem in xeSection.SelectNodes("item"))
                             htMap[xeItem.GetAttribute("key")] = xeItem.GetAttribute("value");
             }
-            Parent = null;
             if (m_sCultureName != "")
             {
                 Parent = new ResourceBundle(m_sResourceID, CultureInfo.GetCultureInfo(m_sCultureName).Parent.Name, m_sSectionID);
