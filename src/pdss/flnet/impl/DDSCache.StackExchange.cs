@@ -69,6 +69,7 @@ namespace vs.com.dalbero.evdalor.pdss.flnet.impl
         public DDSCache_StackExchange(IDCIConfiguration idcic)
         {
             ServerAddress = idcic.GlobalParamMap["cache.ServerAddress"] as string;
+            CacheRoot = "DDS:";
 
             if (idcic.GlobalParamMap.ContainsKey("cache.CacheRoot")) CacheRoot = idcic.GlobalParamMap["cache.CacheRoot"] as string;
 
