@@ -174,6 +174,13 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
             return true;
         }
 
+        public override void stop() {
+            // Wakes the worker, which waits for a scan that finds files, so that it sees IsStopped.
+            IsStopped = true;
+            m_areSourceFileListUpdated.Set();
+            base.stop();
+        }
+
         //
         // NetSend implementation member methods.
         //
