@@ -120,6 +120,7 @@ namespace vs.com.dalbero.evdalor.pdss.impl
 
             List<string> asSavedAttachmentPath = new List<string>();
             string sBaseFolder = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory) + "/";
+            System.IO.Directory.CreateDirectory(sBaseFolder); // on Linux the desktop folder may be missing
             MIME_Entity[] ameAllAttachments = m_mhabLast.Mime.GetAttachments(true, true);
             // i numbers only saved attachments, so the name index stays consecutive across skipped
             // ones.

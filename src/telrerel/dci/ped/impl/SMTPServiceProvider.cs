@@ -96,7 +96,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl
                 message.Subject = Subject;
                 message.SubjectEncoding = Encoding.UTF8;
 
-                message.Body = Body;
+                message.Body = Body ?? ""; // Mono's SmtpClient fails on a null body with attachments
                 message.BodyEncoding = Encoding.UTF8;
 
                 // Attach a file...
@@ -200,7 +200,8 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl
             if (m_sc != null)
             {
                 //close pending request & all in connection pool
-                m_sc.SendAsyncCancel();
+                // Mono throws when no SendAsync is in progress, where .NET does nothing.
+                try { m_sc.SendAsyncCancel(); } catch (InvalidOperationException) { }
 
                 m_sc = null;
             }
