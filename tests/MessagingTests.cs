@@ -1,0 +1,232 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Security;
+using System.Reflection;
+using System.Security.Cryptography.X509Certificates;
+using System.Threading;
+using MailKit;
+using MailKit.Net.Imap;
+using MailKit.Search;
+using MimeKit;
+using Spring.Context;
+using Spring.Context.Support;
+using vs.com.dalbero.evdalor.telrerel.dci.ped.dds;
+using vs.com.dalbero.evdalor.telrerel.dci.ped.itf;
+using vs.com.dalbero.evdalor.telrerel.dci.ped.util;
+using Xunit;
+
+namespace DDSCore.Tests
+{
+    /// <summary>The IDCIMessage providers as a DDS app gets them from the container. SMTP and SuperNotes use the
+    /// postfix and dovecot that .ci/run starts on 127.0.0.1 with the test mailbox ddsmail.</summary>
+    public class MessagingTests
+    {
+        const string HOST = "127.0.0.1", ACCOUNT = "ddsmail@localhost", PASSWORD = "ddsmail-pw";
+        const string SERVER_CERT = "/etc/ssl/certs/ssl-cert-snakeoil.pem"; // the certificate of both servers
+
+        static readonly string DDS_CORE = $@"<?xml version='1.0' encoding='utf-8'?>
+<dds_core>
+  <application><name>EQ_msg</name><rank>1</rank><factory>FAB1</factory><log_level>5</log_level></application>
+  <global_params>
+    <item action='add' key='dds.message.smtp.server_endpoint' value='{HOST}:25'/>
+    <item action='add' key='dds.message.smtp.account' value='{ACCOUNT}'/>
+    <item action='add' key='dds.message.smtp.password' value='{PASSWORD}'/>
+    <item action='add' key='dds.message.supernotes.server_endpoint' value='{HOST}'/>
+    <item action='add' key='dds.message.supernotes.account' value='{ACCOUNT}'/>
+    <item action='add' key='dds.message.supernotes.password' value='{PASSWORD}'/>
+    <item action='add' key='dds.message.dcimail.account' value='dds'/>
+    <item action='add' key='dds.message.dcimail.password' value='dds-pw'/>
+    <item action='add' key='dds.message.sms.gncs.account' value='dds'/>
+    <item action='add' key='dds.message.sms.gncs.password' value='dds-pw'/>
+    <item action='add' key='dds.message.notes.id_password' value='notes-pw'/>
+  </global_params>
+</dds_core>";
+
+        /// <summary>The program's container, with the configuration above as the one EntryPoint has read.</summary>
+        static readonly Lazy<IApplicationContext> s_ctx = new Lazy<IApplicationContext>(() =>
+        {
+            string sPath = Path.Combine(Path.GetTempPath(), $"dds_core_msg_{Guid.NewGuid():N}.xml");
+            File.WriteAllText(sPath, DDS_CORE);
+            object ep = typeof(DDSConfiguration).Assembly.GetType("vs.com.dalbero.evdalor.telrerel.dci.ped.dds.EntryPoint").GetProperty("EP").GetValue(null);
+            ep.GetType().GetField("m_ddsc", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(ep, new DDSConfiguration(new XMLReaderHelper(sPath, null)));
+
+            string sCertHash = new X509Certificate2(SERVER_CERT).GetCertHashString();
+            ServicePointManager.ServerCertificateValidationCallback = (s, c, ch, e) => e == SslPolicyErrors.None || c.GetCertHashString() == sCertHash;
+            return ContextRegistry.GetContext();
+        });
+
+        static IDCIMessage GetMessage(string sName, params object[] aoArgs)
+        {
+            return (IDCIMessage)(aoArgs.Length == 0 ? s_ctx.Value.GetObject(sName) : s_ctx.Value.GetObject(sName, aoArgs));
+        }
+
+        static string NewFile(string sName, string sText)
+        {
+            string sPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), sName);
+            Directory.CreateDirectory(Path.GetDirectoryName(sPath));
+            File.WriteAllText(sPath, sText);
+            return sPath;
+        }
+
+        static ImapClient OpenTestMailbox()
+        {
+            s_ctx.Value.ToString();
+            ImapClient ic = new ImapClient();
+            ic.Connect(HOST, 993, MailKit.Security.SecureSocketOptions.SslOnConnect);
+            ic.Authenticate(ACCOUNT, PASSWORD);
+            ic.Inbox.Open(FolderAccess.ReadWrite);
+            return ic;
+        }
+
+        /// <summary>The mail with this subject once it has arrived in the test mailbox.</summary>
+        static MimeMessage WaitForMail(string sSubject)
+        {
+            using (ImapClient ic = OpenTestMailbox())
+            {
+                for (int i = 0; i < 100; i++, Thread.Sleep(100))
+                {
+                    ic.NoOp();
+                    var uids = ic.Inbox.Search(SearchQuery.SubjectContains(sSubject));
+                    if (uids.Count > 0) return ic.Inbox.GetMessage(uids[0]);
+                }
+            }
+            throw new TimeoutException("no mail arrived: " + sSubject);
+        }
+
+        /// <summary>The files that appear in a folder while the action runs.</summary>
+        static string[] NewFiles(string sFolder, Action a)
+        {
+            Directory.CreateDirectory(sFolder);
+            var before = Directory.GetFiles(sFolder, "*", SearchOption.AllDirectories);
+            a();
+            return Directory.GetFiles(sFolder, "*", SearchOption.AllDirectories).Except(before).ToArray();
+        }
+
+        [Fact]
+        public void SMTP_sends_a_mail_with_its_attachments_through_STARTTLS()
+        {
+            string sSubject = "smtp " + Guid.NewGuid();
+            IDCIMessage idcim = GetMessage("SMTPServiceProvider");
+            idcim.MailFrom = ACCOUNT + ",DDS Sender";
+            idcim.SentTo = new[] { " " + ACCOUNT + " " };
+            idcim.Subject = sSubject;
+            idcim.Body = "行 1";
+            idcim.Attachments = new[] { NewFile("報表.pdf", "%PDF-1.4 x"), null, "/nonexistent/skipped.txt" };
+            Assert.True(idcim.send(true));
+
+            MimeMessage mm = WaitForMail(sSubject);
+            Assert.Equal("DDS Sender", ((MailboxAddress)mm.From[0]).Name);
+            Assert.Equal(ACCOUNT, ((MailboxAddress)mm.To.Single()).Address);
+            Assert.Equal("行 1", mm.TextBody.Trim('\uFEFF', '\r', '\n')); // Mono writes a BOM before the body
+            MimePart mp = (MimePart)mm.Attachments.Single();
+            Assert.Equal("報表.pdf", mp.FileName);
+            Assert.Equal("application/pdf", mp.ContentType.MimeType);
+        }
+
+        [Fact]
+        public void SMTP_sends_asynchronously_when_made_so()
+        {
+            string sSubject = "smtp async " + Guid.NewGuid();
+            IDCIMessage idcim = GetMessage("SMTPServiceProvider", s_ctx.Value.GetObject("IDCIConfiguration"), "", "", "", true);
+            idcim.SentTo = new[] { ACCOUNT };
+            idcim.Subject = sSubject;
+            idcim.Attachments = new[] { NewFile("data.csv", "a,b\r\n1,2") };
+            Assert.True(idcim.send(false));
+
+            MimeMessage mm = WaitForMail(sSubject);
+            Assert.Equal(ACCOUNT, ((MailboxAddress)mm.From[0]).Address);
+            Assert.Equal("data.csv", mm.Attachments.Single().ContentDisposition.FileName);
+            idcim.close();
+        }
+
+        [Fact]
+        public void DCIMail_delivers_through_the_DCIMail_service()
+        {
+            IDCIMessage idcim = GetMessage("DCIMailServiceProvider");
+            idcim.SentTo = new[] { "op1@fab", "op2@fab" };
+            idcim.Subject = "dcimail";
+            idcim.Body = "body";
+            bool IsSent = false;
+            string[] asNew = NewFiles(vs.com.dalbero.quabenex.telrerel.dci.mail.DCIMailApp.MAILDROP, () => IsSent = idcim.send(true));
+
+            Assert.True(IsSent);
+            Assert.Equal("From: dds\r\nTo: op1@fab,op2@fab\r\nSubject: dcimail\r\n\r\nbody", File.ReadAllText(asNew.Single()));
+        }
+
+        [Fact]
+        public void SMS_sends_the_subject_to_each_number_and_stops_at_a_failed_one()
+        {
+            IDCIMessage idcim = GetMessage("DCISMSServiceProvider");
+            idcim.SentTo = new[] { "0912345678", "+886987654321" };
+            idcim.Subject = "line down";
+            string[] asNew = NewFiles(dotnetSMSInterface.SMSClass.OUTBOX, () => Assert.True(idcim.send(false)));
+            Assert.Equal(2, asNew.Length);
+            Assert.EndsWith("To: +886987654321\r\n\r\nline down", File.ReadAllText(asNew.Single(s => s.Contains("_+886987654321_"))));
+
+            idcim.SentTo = new[] { "09-12", "0912345678" };
+            Exception ex = null;
+            asNew = NewFiles(dotnetSMSInterface.SMSClass.OUTBOX, () => ex = Record.Exception(() => idcim.send(true)));
+            Assert.Contains("result = ERR_FORMAT", ex.Message);
+            Assert.Empty(asNew);
+        }
+
+        [Fact]
+        public void Notes_sends_a_document_with_its_recipients_and_attachments()
+        {
+            IDCIMessage idcim = GetMessage("DominoNotesServiceProvider");
+            idcim.MailFrom = "dds@fab,DDS";
+            idcim.SentTo = new[] { "a@fab", "b@fab" };
+            idcim.CCTo = new[] { "c@fab" };
+            idcim.BCCTo = new[] { "d@fab" };
+            idcim.Subject = "notes";
+            idcim.Body = "body";
+            idcim.Attachments = new[] { NewFile("log.txt", "log") };
+            string[] asNew = NewFiles(Domino.NotesDatabase.MAILDROP, () => Assert.True(idcim.send(true)));
+
+            Assert.Equal("From: dds@fab\r\nSendTo: a@fab, b@fab\r\nCopyTo: c@fab\r\nBlindCopyTo: d@fab\r\nsubject: notes\r\n\r\nbody",
+                File.ReadAllText(asNew.Single(s => s.EndsWith("mail.txt"))));
+            Assert.Equal("log", File.ReadAllText(asNew.Single(s => s.EndsWith("log.txt"))));
+        }
+
+        [Fact]
+        public void SuperNotes_finds_a_mail_and_saves_its_attachments_of_the_listed_types()
+        {
+            string sSubject = "supernotes " + Guid.NewGuid();
+            BodyBuilder bb = new BodyBuilder { TextBody = "see attached" };
+            bb.Attachments.Add("result.pdf", new byte[] { 1, 2, 3 }, new ContentType("application", "pdf"));
+            bb.Attachments.Add("note.txt", new byte[] { 4 }, new ContentType("text", "plain"));
+            bb.Attachments.Add("outside.pdf", new byte[] { 5 }, new ContentType("application", "pdf")).ContentDisposition.FileName = "../../../outside.pdf";
+            MimeMessage mm = new MimeMessage(new[] { new MailboxAddress("Line", "line@fab") }, new[] { new MailboxAddress("", ACCOUNT) }, sSubject, bb.ToMessageBody());
+            using (ImapClient ic = OpenTestMailbox()) ic.Inbox.Append(mm, MessageFlags.Seen);
+
+            IDCIMessage idcim = GetMessage("SuperNotesServiceProvider");
+            idcim.open(false);
+            DateTime dt = DateTime.Today;
+            Assert.Empty(idcim.receive(false, "INBOX", "subject", sSubject, "from", "nobody@fab", dt, dt, null, null, "I"));
+            string sID = idcim.receive(false, "INBOX", "subject", sSubject, "from", "line@fab", dt.AddDays(-1), dt, null, null, "I").Single();
+            Assert.DoesNotContain(sID, idcim.receive(false, "INBOX", "subject", sSubject, null, null, dt, dt, null, null, "D"));
+
+            string[] asSaved = idcim.getAttachments(sID, new[] { "application/pdf" });
+            Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(asSaved.Single()));
+            Assert.EndsWith("/" + sID + "_1_result.pdf", asSaved[0]);
+            File.Delete(asSaved[0]);
+            Assert.Equal(sSubject, idcim.Subject);
+            Assert.Equal("see attached", idcim.Body.TrimEnd());
+            idcim.close();
+        }
+
+        [Fact]
+        public void Send_without_SentTo_fails_as_each_provider_says()
+        {
+            Assert.Throws<NullReferenceException>(() => GetMessage("SMTPServiceProvider").send(true));
+            Assert.Throws<ArgumentNullException>(() => GetMessage("DCIMailServiceProvider").send(true));
+            Assert.Throws<NullReferenceException>(() => GetMessage("DCISMSServiceProvider").send(true));
+            IDCIMessage idcim = GetMessage("DominoNotesServiceProvider");
+            idcim.Subject = "s";
+            Assert.Contains("SentTo is null", Assert.Throws<ArgumentException>(() => idcim.send(true)).Message);
+            Assert.Throws<NotSupportedException>(() => GetMessage("SuperNotesServiceProvider").send(true));
+        }
+    }
+}
