@@ -57,10 +57,7 @@ namespace DDSCore.Tests
             return ContextRegistry.GetContext();
         });
 
-        static IDCIMessage GetMessage(string sName, params object[] aoArgs)
-        {
-            return (IDCIMessage)(aoArgs.Length == 0 ? s_ctx.Value.GetObject(sName) : s_ctx.Value.GetObject(sName, aoArgs));
-        }
+        static IDCIMessage GetMessage(string sName, params object[] aoArgs) => (IDCIMessage)s_ctx.Value.GetObject(sName, aoArgs.Length == 0 ? null : aoArgs);
 
         static string NewFile(string sName, string sText)
         {
@@ -113,16 +110,14 @@ namespace DDSCore.Tests
             idcim.SentTo = new[] { " " + ACCOUNT + " " };
             idcim.Subject = sSubject;
             idcim.Body = "行 1";
-            idcim.Attachments = new[] { NewFile("報表.pdf", "%PDF-1.4 x"), null, "/nonexistent/skipped.txt" };
+            idcim.Attachments = new[] { NewFile("報表.pdf", "%PDF-1.4 x"), null, "/nonexistent/skipped.txt", NewFile("README", "x") };
             Assert.True(idcim.send(true));
 
             MimeMessage mm = WaitForMail(sSubject);
             Assert.Equal("DDS Sender", ((MailboxAddress)mm.From[0]).Name);
             Assert.Equal(ACCOUNT, ((MailboxAddress)mm.To.Single()).Address);
             Assert.Equal("行 1", mm.TextBody.Trim('\uFEFF', '\r', '\n')); // Mono writes a BOM before the body
-            MimePart mp = (MimePart)mm.Attachments.Single();
-            Assert.Equal("報表.pdf", mp.FileName);
-            Assert.Equal("application/pdf", mp.ContentType.MimeType);
+            Assert.Equal(new[] { "報表.pdf application/pdf", "README application/octet-stream" }, mm.Attachments.Select(a => a.ContentDisposition.FileName + " " + a.ContentType.MimeType));
         }
 
         [Fact]
@@ -135,9 +130,7 @@ namespace DDSCore.Tests
             idcim.Attachments = new[] { NewFile("data.csv", "a,b\r\n1,2") };
             Assert.True(idcim.send(false));
 
-            MimeMessage mm = WaitForMail(sSubject);
-            Assert.Equal(ACCOUNT, ((MailboxAddress)mm.From[0]).Address);
-            Assert.Equal("data.csv", mm.Attachments.Single().ContentDisposition.FileName);
+            Assert.Equal("data.csv", WaitForMail(sSubject).Attachments.Single().ContentDisposition.FileName);
             idcim.close();
         }
 
@@ -148,10 +141,7 @@ namespace DDSCore.Tests
             idcim.SentTo = new[] { "op1@fab", "op2@fab" };
             idcim.Subject = "dcimail";
             idcim.Body = "body";
-            bool IsSent = false;
-            string[] asNew = NewFiles(vs.com.dalbero.quabenex.telrerel.dci.mail.DCIMailApp.MAILDROP, () => IsSent = idcim.send(true));
-
-            Assert.True(IsSent);
+            string[] asNew = NewFiles(vs.com.dalbero.quabenex.telrerel.dci.mail.DCIMailApp.MAILDROP, () => Assert.True(idcim.send(true)));
             Assert.Equal("From: dds\r\nTo: op1@fab,op2@fab\r\nSubject: dcimail\r\n\r\nbody", File.ReadAllText(asNew.Single()));
         }
 

@@ -126,8 +126,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl
                         attach.ContentDisposition.FileName = string.Format("=?utf-8?B?{0}?=", sTitle);
                         attach.NameEncoding = Encoding.UTF8;
 
-                        // A file with no extension makes Substring(1) throw.
-                        attach.ContentType = new ContentType(MIMEType.getMIMEType(fileInfo.Extension.Substring(1)));
+                        attach.ContentType = new ContentType(MIMEType.getMIMEType(fileInfo.Extension.TrimStart('.')));
 
                         message.Attachments.Add(attach);
                     }
