@@ -96,7 +96,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl
                 message.Subject = Subject;
                 message.SubjectEncoding = Encoding.UTF8;
 
-                message.Body = Body;
+                message.Body = Body ?? ""; // Mono's SmtpClient fails on a null body with attachments
                 message.BodyEncoding = Encoding.UTF8;
 
                 // Attach a file...
@@ -126,8 +126,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl
                         attach.ContentDisposition.FileName = string.Format("=?utf-8?B?{0}?=", sTitle);
                         attach.NameEncoding = Encoding.UTF8;
 
-                        // A file with no extension makes Substring(1) throw.
-                        attach.ContentType = new ContentType(MIMEType.getMIMEType(fileInfo.Extension.Substring(1)));
+                        attach.ContentType = new ContentType(MIMEType.getMIMEType(fileInfo.Extension.TrimStart('.')));
 
                         message.Attachments.Add(attach);
                     }
@@ -200,7 +199,8 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl
             if (m_sc != null)
             {
                 //close pending request & all in connection pool
-                m_sc.SendAsyncCancel();
+                // Mono throws when no SendAsync is in progress, where .NET does nothing.
+                try { m_sc.SendAsyncCancel(); } catch (InvalidOperationException) { }
 
                 m_sc = null;
             }
