@@ -30,14 +30,9 @@ namespace DDSCore.Tests
             return new DDSConfiguration(new XMLReaderHelper(sPath, null));
         }
 
-        /// <summary>The container of a running DDS app: EntryPoint.start() has read its dds_core file.</summary>
         static IDDSCache GetCache(params object[] aoArgs)
         {
-            Type tEP = typeof(DDSConfiguration).Assembly.GetType("vs.com.dalbero.evdalor.telrerel.dci.ped.dds.EntryPoint");
-            object ep = tEP.GetProperty("EP").GetValue(null);
-            FieldInfo fiConfig = tEP.GetField("m_ddsc", BindingFlags.Instance | BindingFlags.NonPublic);
-            if (fiConfig.GetValue(ep) == null) fiConfig.SetValue(ep, ReadConfiguration(""));
-            var ctx = ContextRegistry.GetContext();
+            var ctx = TestContainer.Context;
             return (IDDSCache)(aoArgs.Length == 0 ? ctx.GetObject("IDDSCache") : ctx.GetObject("IDDSCache", aoArgs));
         }
 

@@ -57,12 +57,7 @@ namespace DDSCore.Tests
   <drive><id>D2</id><folder><put>{d}put2/</put></folder></drive>
 </drives></file_access></dds_core>");
             var ddsc = new DDSConfiguration(new XMLReaderHelper(d + "dds_core.xml", null));
-            // the container's dds:// resources read the program's configuration, which only DDSCore.exe sets
-            Type tEP = typeof(DDSConfiguration).Assembly.GetType("vs.com.dalbero.evdalor.telrerel.dci.ped.dds.EntryPoint");
-            object ep = tEP.GetProperty("EP").GetValue(null);
-            FieldInfo fi = tEP.GetField("m_ddsc", BindingFlags.NonPublic | BindingFlags.Instance);
-            if (fi.GetValue(ep) == null) fi.SetValue(ep, ddsc);
-            var app = new FilesApp(ddsc, (IDCILog)ContextRegistry.GetContext().GetObject("IDCILog"));
+            var app = new FilesApp(ddsc, (IDCILog)TestContainer.Context.GetObject("IDCILog"));
             Assert.True(app.init());
             return app;
         }

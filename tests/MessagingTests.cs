@@ -26,35 +26,12 @@ namespace DDSCore.Tests
         const string HOST = "127.0.0.1", ACCOUNT = "ddsmail@localhost", PASSWORD = "ddsmail-pw";
         const string SERVER_CERT = "/etc/ssl/certs/ssl-cert-snakeoil.pem"; // the certificate of both servers
 
-        static readonly string DDS_CORE = $@"<?xml version='1.0' encoding='utf-8'?>
-<dds_core>
-  <application><name>EQ_msg</name><rank>1</rank><factory>FAB1</factory><log_level>5</log_level></application>
-  <global_params>
-    <item action='add' key='dds.message.smtp.server_endpoint' value='{HOST}:25'/>
-    <item action='add' key='dds.message.smtp.account' value='{ACCOUNT}'/>
-    <item action='add' key='dds.message.smtp.password' value='{PASSWORD}'/>
-    <item action='add' key='dds.message.supernotes.server_endpoint' value='{HOST}'/>
-    <item action='add' key='dds.message.supernotes.account' value='{ACCOUNT}'/>
-    <item action='add' key='dds.message.supernotes.password' value='{PASSWORD}'/>
-    <item action='add' key='dds.message.dcimail.account' value='dds'/>
-    <item action='add' key='dds.message.dcimail.password' value='dds-pw'/>
-    <item action='add' key='dds.message.sms.gncs.account' value='dds'/>
-    <item action='add' key='dds.message.sms.gncs.password' value='dds-pw'/>
-    <item action='add' key='dds.message.notes.id_password' value='notes-pw'/>
-  </global_params>
-</dds_core>";
-
-        /// <summary>The program's container, with the configuration above as the one EntryPoint has read.</summary>
+        /// <summary>The program's container (tests/dds_core_tests.xml holds the dds.message.* settings); the servers' own certificate is trusted.</summary>
         static readonly Lazy<IApplicationContext> s_ctx = new Lazy<IApplicationContext>(() =>
         {
-            string sPath = Path.Combine(Path.GetTempPath(), $"dds_core_msg_{Guid.NewGuid():N}.xml");
-            File.WriteAllText(sPath, DDS_CORE);
-            object ep = typeof(DDSConfiguration).Assembly.GetType("vs.com.dalbero.evdalor.telrerel.dci.ped.dds.EntryPoint").GetProperty("EP").GetValue(null);
-            ep.GetType().GetField("m_ddsc", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(ep, new DDSConfiguration(new XMLReaderHelper(sPath, null)));
-
             string sCertHash = new X509Certificate2(SERVER_CERT).GetCertHashString();
             ServicePointManager.ServerCertificateValidationCallback = (s, c, ch, e) => e == SslPolicyErrors.None || c.GetCertHashString() == sCertHash;
-            return ContextRegistry.GetContext();
+            return TestContainer.Context;
         });
 
         static IDCIMessage GetMessage(string sName, params object[] aoArgs) => (IDCIMessage)s_ctx.Value.GetObject(sName, aoArgs.Length == 0 ? null : aoArgs);

@@ -15,20 +15,9 @@ namespace DDSCore.Tests
 {
     public class ResourceBundleTests
     {
-        /// <summary>The container as a DDS app of conf/dds_core_demo.xml sees it.</summary>
-        static IApplicationContext Context()
-        {
-            Type tEP = typeof(DDSConfiguration).Assembly.GetType("vs.com.dalbero.evdalor.telrerel.dci.ped.dds.EntryPoint");
-            object ep = tEP.GetProperty("EP").GetValue(null);
-            FieldInfo fi = tEP.GetField("m_ddsc", BindingFlags.NonPublic | BindingFlags.Instance);
-            if (fi.GetValue(ep) == null)
-                fi.SetValue(ep, new DDSConfiguration(new XMLReaderHelper(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "conf", "dds_core_demo.xml"), null)));
-            return ContextRegistry.GetContext();
-        }
-
         static IDCIResourceBundle Bundle(string sResourceID, string sSectionID, string sCulture)
         {
-            var idcirb = (IDCIResourceBundle)Context().GetObject("IDCIResourceBundle", new object[] { sResourceID, sSectionID });
+            var idcirb = (IDCIResourceBundle)TestContainer.Context.GetObject("IDCIResourceBundle", new object[] { sResourceID, sSectionID });
             idcirb.setLocale(CultureInfo.GetCultureInfo(sCulture));
             return idcirb;
         }
@@ -73,7 +62,7 @@ namespace DDSCore.Tests
             Assert.Equal("The equipment does not answer.", idcirb.getObject("E001"));
             Assert.Null(idcirb.getObject("nothing"));
 
-            var e = Assert.Throws<ObjectCreationException>(() => Context().GetObject("IDCIResourceBundle", new object[] { "nosuch", "main" }));
+            var e = Assert.Throws<ObjectCreationException>(() => TestContainer.Context.GetObject("IDCIResourceBundle", new object[] { "nosuch", "main" }));
             Assert.IsType<FileNotFoundException>(e.InnerException);
         }
     }
