@@ -924,7 +924,8 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds
             Console.WriteLine($"EntryPoint.Main(): Platform Version: Spring_{Assembly.GetAssembly(typeof(ContextRegistry)).GetName().Version}, DDSCore_{Assembly.GetExecutingAssembly().GetName().Version}");
 
             Process CurrentProcess = Process.GetCurrentProcess();
-            Directory.SetCurrentDirectory(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
+            // loaded from a bundle (no file) in a platform's child domain, it keeps the host program's folder
+            if (Assembly.GetExecutingAssembly().Location != "") Directory.SetCurrentDirectory(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
 
             IDCIApplication idciaParent;
             try {
