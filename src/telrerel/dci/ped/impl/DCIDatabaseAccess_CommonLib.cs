@@ -102,7 +102,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
         public bool isExisted(string sSQL, params DbParameter[] adbp) {
             if (!m_IsEnabled)
                 return false;
-            object oRet = m_cldb.ExecuteScalarText(sSQL, adbp);
+            object oRet = m_cldb.ExecuteScalarText(sSQL, adbp == null ? m_ldbpKeep.ToArray() : adbp);
             // An empty first column counts as "not existed", the same as no row.
             return oRet != null && oRet.ToString() != string.Empty;
         }
@@ -305,7 +305,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
         /// <summary>
         /// Parameters are appended to the kept list and stay there until clearParameters(). Input
         /// and output parameters come from ComLib's builders. InputOutput and ReturnValue
-        /// parameters get the ParamPrefix and no value.
+        /// parameters get the ParamPrefix; a ReturnValue one gets no value.
         /// </summary>
         public void addParameter(string sPName, DbType dbt, ParameterDirection pd, object oValue) {
             DbParameter dbp = null;
@@ -321,6 +321,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
                     dbp.ParameterName = m_cldb.Settings.ParamPrefix + sPName;
                     dbp.DbType = dbt;
                     dbp.Direction = ParameterDirection.InputOutput;
+                    dbp.Value = oValue;
                     break;
                 case ParameterDirection.ReturnValue:
                     dbp = m_cldb.GetFactory().CreateParameter();
