@@ -251,12 +251,12 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
                 // for some unknown cause (may be caused by Remoting), 
                 // System.Runtime.Remoting.RemotingException: Request for the permanent (SingleCall or Singleton) object failed.
                 // sometimes try to eat exp here...
-                foreach (IDCIApplication idcic in aIndenpendedIdcit) {
+                foreach (IDCITask idcic in aIndenpendedIdcit) {
                     // Kept outside the try so the catch can report which child failed; it stays
                     // empty if reading ID itself threw.
                     String sChildrenID = "";
                     try {
-                        sChildrenID = idcic.ID;
+                        sChildrenID = idcic.TaskRegID;
                         idcic.stop();
                     }
                     catch (AppDomainUnloadedException oEAX) {

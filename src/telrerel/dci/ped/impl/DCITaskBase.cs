@@ -286,8 +286,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl
             if (Interlocked.Exchange(ref m_IsTaskDisposed, 1) != 0) return;
 
             IDCIApplication idcia = this as IDCIApplication;
-            if (idcia == null) idcia = this as IDCIApplication;
-            // stop() requires the task itself to implement IDCIApplication, and throws otherwise.
+            if (idcia == null) idcia = ParentApplication;
             if (idcia == null) throw new NullReferenceException("DCITaskBase.stop(): parent-task is NULL ??");
 
             // 0. parent-task is stopped to terminate while-loop in runTask
