@@ -125,7 +125,7 @@ namespace DDSCore.Tests
 
             // a second start finds the entry; a new password in the XML replaces it
             Assert.Contains("dbci-entry is already existed", consoleOf(() => new DDSConfiguration(new XMLReaderHelper(sPath, null))));
-            var ddsc = new DDSConfiguration(new XMLReaderHelper(writeDDSCore(File.ReadAllText(sPath).Replace("<password></password>", "<password>n3w</password>"), sPath), null));
+            var ddsc = new DDSConfiguration(new XMLReaderHelper(writeDDSCore(System.Text.RegularExpressions.Regex.Replace(File.ReadAllText(sPath), @"<password>\s*</password>", "<password>n3w</password>"), sPath), null));
             Assert.Contains("Password=n3w", ConfigurationManager.ConnectionStrings["PLAIN"].ConnectionString);
 
             ddsc.reset();

@@ -31,15 +31,17 @@ namespace DDSCore.Tests
     /// <summary>The MariaDB of connection string "StatusManager" (conf/App.config), which .ci/run starts.</summary>
     public class StatusManagerTests
     {
+        const string DSN = "Data Source=127.0.0.1:3306/dds;User Id=dds;Password=dds";
+
         /// <summary>A dds_core file with the StatusManager item (refreshed every second) and a factory-form item.</summary>
         static DDSConfiguration Config(string sFactory, int nRank)
         {
             string sPath = Path.Combine(Path.GetTempPath(), $"dds_core_sm_{Guid.NewGuid():N}.xml");
             File.WriteAllText(sPath, $@"<dds_core><application><name>EQ_sm</name><rank>{nRank}</rank><factory>{sFactory}</factory><log_level>5</log_level></application>
 <database>
-  <item><id>StatusManager</id><provider>Oracle.ManagedDataAccess.Client</provider><params><param action='add' key='RefreshSec' value='1'/></params></item>
+  <item><id>StatusManager</id><url>{DSN}</url><provider>Oracle.ManagedDataAccess.Client</provider><params><param action='add' key='RefreshSec' value='1'/></params></item>
   <item><id>FACT</id><factory type='DDSCore.Tests.StatusManagerTests, DDSCore.Tests' method='Connect'/>
-    <params><param action='add' key='DSN' value='{ConfigurationManager.ConnectionStrings["StatusManager"].ConnectionString}'/><param action='add' key='IsNewForced' value='1'/></params></item>
+    <params><param action='add' key='DSN' value='{DSN}'/><param action='add' key='IsNewForced' value='1'/></params></item>
 </database></dds_core>");
             return new DDSConfiguration(new XMLReaderHelper(sPath, null));
         }
@@ -52,15 +54,7 @@ namespace DDSCore.Tests
             return dbc;
         }
 
-        /// <summary>The container of a running DDS app: EntryPoint.start() has read its dds_core file.</summary>
-        static IApplicationContext Container()
-        {
-            Type tEP = typeof(DDSConfiguration).Assembly.GetType("vs.com.dalbero.evdalor.telrerel.dci.ped.dds.EntryPoint");
-            object ep = tEP.GetProperty("EP").GetValue(null);
-            FieldInfo fiConfig = tEP.GetField("m_ddsc", BindingFlags.Instance | BindingFlags.NonPublic);
-            if (fiConfig.GetValue(ep) == null) fiConfig.SetValue(ep, Config("FAB9", 1));
-            return ContextRegistry.GetContext();
-        }
+        static IApplicationContext Container() => TestContainer.Context;
 
         static IDCIDBAccess DBAccess(string sID = "StatusManager")
         {

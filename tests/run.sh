@@ -2,6 +2,7 @@
 # Builds the solution and runs the xunit tests under Mono; the last line is "N passed, N failed".
 set -o pipefail
 cd "$(dirname "$0")/.."
+rm -f bin/DDSCore.Tests.dll.config   # the tests change their copy of conf/App.config: start from the shipped one
 dotnet build DDSCore.sln -c Release -nologo -v q || exit 1
 RUNNER=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 cd bin

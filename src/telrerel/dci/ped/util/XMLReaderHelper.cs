@@ -24,7 +24,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.util
 
         private XmlDocument load(Stream stmIn)
         {
-            var xd = new XmlDocument { PreserveWhitespace = true };
+            var xd = new XmlDocument();
             if (stmIn == null) xd.Load(m_sPathname);
             else xd.Load(stmIn);
             return xd;
