@@ -28,7 +28,7 @@ namespace DDSCore.Tests
         {
             string sOut = null;
             StartTests.withAppSetting("PeriodOfMonitorInSec", "2", () =>
-                sOut = StartTests.run("-app:demo", "LiveMonitor.onHeartBeating(demo/", stop: p => { }, nTimeoutSec: 12));
+                sOut = StartTests.run("-app:demo", "LiveMonitor.onHeartBeating(demo/", stop: s => { }, nTimeoutSec: 12));
 
             Assert.Contains("LM-2.2, [OK] target APD is unloaded.", sOut);
             Assert.Contains("LM-3, IsStopped = False", sOut);
@@ -52,7 +52,7 @@ namespace DDSCore.Tests
             string sOut = null;
             StartTests.withAppSetting("StartMode", "1", () =>
                 sOut = StartTests.run("-app:demo -run-mode:bare", "NonMonitor.onHeartBeating(demo/", sCommand: $"mono-service --no-daemon -l:{sLock}",
-                    stop: p => Process.Start("kill", File.ReadAllText(sLock).Trim()).WaitForExit()));
+                    stop: s => Process.Start("kill", File.ReadAllText(sLock).Trim()).WaitForExit()));
 
             Assert.Contains("DCIServiceWrapper\\GetCurrentDirectory", sOut);
             Assert.Contains("_Platform: start() is called.", sOut);

@@ -8,36 +8,43 @@ using Xunit;
 
 namespace DDSCore.Tests
 {
-    /// <summary>Runs DDSCore.exe from bin/ in a terminal (util-linux script) as a user does, and reads what it prints.</summary>
+    /// <summary>Runs DDSCore.exe from bin/ in a terminal (a tmux window) as a user does, and reads what it prints.</summary>
     public class StartTests
     {
-        /// <summary>Starts the program; once sUntil is printed (if given) it is stopped, by default with Ctrl-C.</summary>
-        internal static string run(string sArgs, string sUntil, int nTimeoutSec = 60, string sCommand = "mono", Action<Process> stop = null)
+        /// <summary>Runs a tmux command on the test's own tmux server; false when it fails.</summary>
+        internal static bool tmux(string sServer, string sArgs)
         {
-            var psi = new ProcessStartInfo("script", $"-qec \"{sCommand} DDSCore.exe {sArgs}\" /dev/null") {
-                WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
-                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true,
-            };
-            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-            var sb = new StringBuilder();
-            using (var p = Process.Start(psi)) {
-                p.OutputDataReceived += (o, e) => { lock (sb) sb.AppendLine(e.Data); };
-                p.ErrorDataReceived += (o, e) => { lock (sb) sb.AppendLine(e.Data); };
-                p.BeginOutputReadLine();
-                p.BeginErrorReadLine();
-                var swatch = Stopwatch.StartNew();
-                while (sUntil != null && !p.HasExited && swatch.Elapsed.TotalSeconds < nTimeoutSec) {
-                    lock (sb) if (sb.ToString().Contains(sUntil)) break;
-                    Thread.Sleep(200);
-                }
-                if (sUntil != null && !p.HasExited) {
-                    if (stop != null) stop(p);
-                    else { p.StandardInput.Write('\x03'); p.StandardInput.Flush(); }
-                }
-                if (!p.WaitForExit(nTimeoutSec * 1000)) p.Kill();
+            using (var p = Process.Start(new ProcessStartInfo("tmux", $"-L {sServer} {sArgs}") { UseShellExecute = false, RedirectStandardError = true })) {
                 p.WaitForExit();
+                return p.ExitCode == 0;
             }
-            lock (sb) return sb.ToString();
+        }
+
+        /// <summary>Types text into the program's window; "C-c" and the like are keys.</summary>
+        internal static void keys(string sServer, string sText, bool IsLiteral = true)
+        {
+            tmux(sServer, $"send-keys -t t {(IsLiteral ? "-l " : "")}\"{sText}\"");
+        }
+
+        /// <summary>Starts the program; once sUntil is printed (if given) it is stopped, by default with Ctrl-C.</summary>
+        internal static string run(string sArgs, string sUntil, int nTimeoutSec = 60, string sCommand = "mono", Action<string> stop = null)
+        {
+            string sServer = "ddstest" + Guid.NewGuid().ToString("N"), sOut = Path.GetTempFileName();
+            tmux(sServer, $"new-session -d -s t -x 200 -y 50 -c {AppDomain.CurrentDomain.BaseDirectory} \"sleep 1; MONO_IOMAP=all {sCommand} DDSCore.exe {sArgs}\"");
+            tmux(sServer, $"pipe-pane -t t -o 'cat >> {sOut}'");
+            Func<string> fnOut = () => File.ReadAllText(sOut);
+            var swatch = Stopwatch.StartNew();
+            while (sUntil != null && tmux(sServer, "has-session -t t") && !fnOut().Contains(sUntil) && swatch.Elapsed.TotalSeconds < nTimeoutSec)
+                Thread.Sleep(200);
+            if (sUntil != null && tmux(sServer, "has-session -t t")) {
+                if (stop != null) stop(sServer);
+                else keys(sServer, "C-c", false);
+            }
+            swatch.Restart();
+            while (tmux(sServer, "has-session -t t") && swatch.Elapsed.TotalSeconds < nTimeoutSec)
+                Thread.Sleep(200);
+            tmux(sServer, "kill-server");
+            return fnOut();
         }
 
         /// <summary>Runs fnTest with an appSetting of bin/DDSCore.exe.config changed, then puts the file back.</summary>

@@ -52,7 +52,7 @@ namespace vs.com.galretro.pam.util
                     IsSuccess = pamcc.execute(asArg);
                 }
                 catch (Exception ex) {
-                    Console.WriteLine("command {0} failed: {1}", pamcc.Name, ex.Message);
+                    Console.WriteLine("command {0} failed: {1}", pamcc.Name, ex.GetBaseException().Message);
                 }
                 if (!IsSuccess) Console.WriteLine("usage: {0}\t{1}", pamcc.Usage, pamcc.Description);
                 onAfterCommand?.Invoke(asArg, IsSuccess);

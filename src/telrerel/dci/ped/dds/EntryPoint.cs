@@ -240,7 +240,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds
 
                 var pcDisconnectParent = new PAMConsoleCommand( "disconnect-parent", "模組斷離與父模組關係", "disconnect-parent" ) ;
                 pcDisconnectParent.onExecute += ( string[] asArg ) => {
-                    if ( asArg.Length != 2 ) return false ;
+                    if ( asArg.Length != 1 ) return false ;
 
                     ( m_idcitMain as IDCIApplication ).notifyChildenStatusChanged( m_idcitMain, DDSAppStatus.DETACHED ) ;
                     m_idcitMain.ParentApplication = null ;
@@ -255,7 +255,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds
 
                 var pcMerge = new PAMConsoleCommand( "merge", "小銀河合併入母銀河", "merge <galaxy-id> <dst-dot>" ) ;
                 pcMerge.onExecute += ( string[] asArg ) => {
-                    if ( asArg.Length != 2 ) return false ;
+                    if ( asArg.Length != 3 ) return false ;
                     return true ;
                 } ;
                 m_iddscoAdmin.addCommand( pcMerge ) ;
@@ -314,12 +314,12 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds
                 var pcGC = new PAMConsoleCommand( "gc", "回收垃圾", "gc" ) ;
                 pcGC.onExecute += ( string[] asArg ) => {
                     int nGeneration = -1 ;
-                    if ( asArg.Length >= 3 ) int.TryParse( asArg[ 2 ], out nGeneration ) ;
+                    if ( asArg.Length >= 2 ) int.TryParse( asArg[ 1 ], out nGeneration ) ;
                     if ( nGeneration >= 0 )
                         GC.Collect( nGeneration ) ;
                     else {
                         GC.Collect( ) ;
-                        GC.WaitForFullGCComplete( ) ;
+                        if ( Type.GetType( "Mono.Runtime" ) == null ) GC.WaitForFullGCComplete( ) ;   // not implemented in Mono
                     }
                     return true ;
                 } ;
