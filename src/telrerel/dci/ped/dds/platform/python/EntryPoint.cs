@@ -144,19 +144,26 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds.platform.python
                 // *) watcher for source code changed
                 string sPyHome = Directory.GetCurrentDirectory();
                 char dirSep = System.IO.Path.DirectorySeparatorChar;
-                // The watcher path joins the working directory with the script folder using
-                // backslashes, so it assumes Windows.
-                FileSystemWatcher fsw = new FileSystemWatcher( sPyHome + dirSep.ToString() + sExeDir.Replace( '/', '\\' ), "*.py" );
+                // The watcher path joins the working directory with the script folder in the
+                // platform's separators.
+                FileSystemWatcher fsw = new FileSystemWatcher( sPyHome + dirSep.ToString() + sExeDir.Replace( '/', dirSep ), "*.py" );
                 fsw.Changed += delegate( object sender, FileSystemEventArgs e )
                 {
                     // Events are paused while the script re-runs so that rapid saves do not queue
                     // overlapping runs.
                     fsw.EnableRaisingEvents = false;
-                    runPythonSourceFile( sCodeBase, 
-                                         asLibPath, 
-                                         sExeDir, 
-                                         sSourcePath, 
-                                         sMainClass );
+                    try
+                    {
+                        runPythonSourceFile( sCodeBase, 
+                                             asLibPath, 
+                                             sExeDir, 
+                                             sSourcePath, 
+                                             sMainClass );
+                    }
+                    catch ( Exception expn )
+                    {
+                        Console.WriteLine( "PYTHON-PLATFORM> script EXP: {0}\n{1}", expn.Message, expn.StackTrace );
+                    }
                     fsw.EnableRaisingEvents = true;
                 };
                 fsw.EnableRaisingEvents = true;
