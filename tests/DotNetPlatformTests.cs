@@ -15,7 +15,7 @@ namespace DDSCore.Tests
     /// <summary>The .NET platform runs .ear bundles from bin/bundles/ (the tests' working directory) in AppDomains of their own.</summary>
     public class DotNetPlatformTests : IDisposable
     {
-        class NullLog : IDCILog
+        internal class NullLog : IDCILog
         {
             public DCILogLevel LogLevelMax { get; set; }
             public Common.Logging.ILog ILogCommon { get; set; }
@@ -23,7 +23,7 @@ namespace DDSCore.Tests
         }
 
         /// <summary>The platform's configuration with one module hosted from bundles/&lt;sApp&gt;.ear, as the container hands it over.</summary>
-        static IDCIConfiguration config(string sApp)
+        internal static IDCIConfiguration config(string sApp)
         {
             string sPath = Path.Combine(Path.GetTempPath(), $"dds_core_{Guid.NewGuid():N}.xml");
             File.WriteAllText(sPath, $@"<dds_core><application><name>t_platform</name><rank>1</rank><factory>FAB9</factory>
@@ -45,7 +45,7 @@ namespace DDSCore.Tests
             }
         }
 
-        static void waitFor(Func<bool> IsDone)
+        internal static void waitFor(Func<bool> IsDone)
         {
             var sw = Stopwatch.StartNew();
             while (!IsDone() && sw.Elapsed.TotalSeconds < 60) Thread.Sleep(100);
