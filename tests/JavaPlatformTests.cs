@@ -1,0 +1,76 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Ionic.Zip;
+using vs.com.dalbero.evdalor.telrerel.dci.ped;
+using vs.com.dalbero.evdalor.telrerel.dci.ped.dds;
+using vs.com.dalbero.evdalor.telrerel.dci.ped.util;
+using Xunit;
+using JavaPlatform = vs.com.dalbero.evdalor.telrerel.dci.ped.dds.platform.java.EntryPoint;
+
+namespace DDSCore.Tests
+{
+    /// <summary>The Java platform instantiates the class a bundle's manifest names on Debian's JVM (stubs/JNI.cs).</summary>
+    public class JavaPlatformTests
+    {
+        /// <summary>Writes bin/bundles/&lt;sBundle&gt;.ear: a manifest naming sClass, and sClass (compiled by javac) under
+        /// conf/&lt;sApp&gt;/; its constructor prints sLine and its class path.</summary>
+        static void bundle(string sBundle, string sApp, string sClass, string sLine)
+        {
+            string sDir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(sDir);
+            File.WriteAllText(Path.Combine(sDir, sClass + ".java"),
+                $"public class {sClass} {{ public {sClass}() {{ System.out.println(\"{sLine} from \" + System.getProperty(\"java.class.path\")); }} }}");
+            Process.Start(new ProcessStartInfo("javac", $"-d {sDir}/classes {sDir}/{sClass}.java") { UseShellExecute = false }).WaitForExit();
+            string sBundles = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "bundles");
+            Directory.CreateDirectory(sBundles);
+            using (var zf = new ZipFile()) {
+                zf.AddEntry("META-INF/MANIFEST.MF", $"Manifest-Version: 1.0\nDDS-Assembly-Name: {sClass}\n");
+                zf.AddDirectory($"{sDir}/classes", $"conf/{sApp}");
+                zf.Save(Path.Combine(sBundles, sBundle + ".ear"));
+            }
+        }
+
+        [Fact]
+        public void Demo_instantiates_the_bundled_class_on_a_JVM_and_beats_until_interrupted()
+        {
+            bundle("demo_java", "demo_java", "Hello", "Hello from Java");
+
+            // after the class's line, one more beat, then Ctrl-C
+            string sOut = StartTests.run("-app:demo_java -run-mode:bare", "Hello from Java", stop: p => {
+                Thread.Sleep(3500); p.StandardInput.Write('\x03'); p.StandardInput.Flush(); });
+
+            Match m = Regex.Match(sOut, @"JAVA-PLATFORM> package-module name = demo_java\.ear.*Hello from Java from " +
+                Regex.Escape(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "deploy/")) + @"demo_java\.ear(_\d{17})?/conf/demo_java/\r?\n(.*)", RegexOptions.Singleline);
+            Assert.True(m.Success, sOut);
+            Assert.Contains("NonMonitor.onHeartBeating(demo_java/", m.Groups[2].Value);
+            Assert.Contains("JAVA-PLATFORM> start(): down.", sOut);
+            Assert.Contains("EntryPoint.Main(): done.", sOut);
+        }
+
+        [Fact]
+        public void A_bundle_deployed_again_runs_its_new_classes_from_a_fresh_deploy_folder()
+        {
+            string sPath = Path.Combine(Path.GetTempPath(), $"dds_core_{Guid.NewGuid():N}.xml");
+            File.WriteAllText(sPath, @"<dds_core><application><name>t_java</name><rank>1</rank><factory>FAB9</factory>
+  <module><code_base>./</code_base><launcher><assembly_name>(read-by-app)</assembly_name><arguments>t_java.ear</arguments></launcher></module>
+</application></dds_core>");
+            var sw = new StringWriter();
+            TextWriter twOld = Console.Out, tw = TextWriter.Synchronized(sw);
+            Console.SetOut(tw);
+            Func<string> Output = () => { lock (tw) return sw.ToString(); };
+            try {
+                foreach (string sLine in new[] { "old t_java", "new t_java" }) {
+                    bundle("t_java", "t_java", "TJava", sLine);
+                    new JavaPlatform(new DDSConfiguration(new XMLReaderHelper(sPath, null)), (IDCILog)TestContainer.Context.GetObject("IDCILog"));
+                    var swatch = Stopwatch.StartNew();
+                    while (!Output().Contains(sLine) && swatch.Elapsed.TotalSeconds < 30) Thread.Sleep(100);
+                }
+            }
+            finally { Console.SetOut(twOld); }
+            Assert.Matches(@"new t_java from .*/deploy/t_java\.ear_\d{17}/conf/t_java/", sw.ToString());
+        }
+    }
+}
