@@ -13,7 +13,7 @@ using Platform = vs.com.dalbero.evdalor.telrerel.dci.ped.dds.platform.EntryPoint
 namespace DDSCore.Tests
 {
     /// <summary>The .NET platform runs .ear bundles from bin/bundles/ (the tests' working directory) in AppDomains of their own.</summary>
-    public class DotNetPlatformTests : IDisposable
+    public class DotNetPlatformTests : ConsoleCapture
     {
         internal class NullLog : IDCILog
         {
@@ -50,20 +50,6 @@ namespace DDSCore.Tests
             var sw = Stopwatch.StartNew();
             while (!IsDone() && sw.Elapsed.TotalSeconds < 60) Thread.Sleep(100);
         }
-
-        // the console output of the platform, which runs in this domain
-        readonly StringWriter m_sw = new StringWriter();
-        readonly TextWriter m_twOld = Console.Out, m_tw;
-
-        public DotNetPlatformTests()
-        {
-            m_tw = TextWriter.Synchronized(m_sw);
-            Console.SetOut(m_tw);
-        }
-
-        public void Dispose() => Console.SetOut(m_twOld);
-
-        string Output { get { lock (m_tw) return m_sw.ToString(); } }
 
         [Fact]
         public void Platform_runs_a_DDSCore_bundle_in_its_own_AppDomain_until_stopped()

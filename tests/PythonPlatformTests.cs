@@ -10,21 +10,8 @@ using Platform = vs.com.dalbero.evdalor.telrerel.dci.ped.dds.platform.python.Ent
 namespace DDSCore.Tests
 {
     /// <summary>The Python platform runs the script of a bundle from bin/bundles/ in IronPython, and again when it changes.</summary>
-    public class PythonPlatformTests : IDisposable
+    public class PythonPlatformTests : ConsoleCapture
     {
-        readonly StringWriter m_sw = new StringWriter();
-        readonly TextWriter m_twOld = Console.Out, m_tw;
-
-        public PythonPlatformTests()
-        {
-            m_tw = TextWriter.Synchronized(m_sw);
-            Console.SetOut(m_tw);
-        }
-
-        public void Dispose() => Console.SetOut(m_twOld);
-
-        string Output { get { lock (m_tw) return m_sw.ToString(); } }
-
         int count(string s) => Regex.Matches(Output, Regex.Escape(s)).Count;
 
         /// <summary>Hosts bundles/&lt;sApp&gt;.ear with the script conf/t_platform/main.py (the app of config()) and pylib/greet.py on its library path; returns the deployed script.</summary>
