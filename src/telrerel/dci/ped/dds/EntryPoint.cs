@@ -64,7 +64,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds
                     sDictionary = Directory.GetCurrentDirectory() ;
 
                 string sCompletePathname = Path.Combine( AppDomain.CurrentDomain.BaseDirectory, @"conf\dds_core" ) ;
-                if ( !string.IsNullOrEmpty( this[ "AppName" ].ToString() ) )
+                if ( !string.IsNullOrEmpty( this[ "AppName" ] as string ) )
                     sCompletePathname += "_" + this[ "AppName" ] + ".xml" ;
                 else
                     sCompletePathname += ".xml" ;
@@ -618,6 +618,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds
                             var sFileURI = asPara[ 0 ] ;
                             var sIdentity = DateTime.Now.ToString( "yyyyMMddHHmmssfff" ) ;
                             try {
+                                Directory.CreateDirectory( "./bundles" ) ;
                                 var wc = new WebClient();
                                 wc.DownloadFile( sFileURI, "./bundles/" + sIdentity + ".ear" ) ;
                             }
@@ -729,7 +730,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds
 
                 var sAppName = ConfigInfo.ApplicationName ;
                 var alChildModules = m_ddsc.DCIModuleList ;
-                m_StartingALLTotalCou = 1 /* base module task*/ + alChildModules.Count ;
+                m_StartingALLTotalCou = 1 /* base module task*/ + alChildModules.Count( dci => dci.AssemblyName != "(read-by-app)" ) ;   // read-by-app modules are started by the app itself, before this handler listens
                 if ( m_idcitMain is IDCIApplication ) {
                     ( ( IDCIApplication ) m_idcitMain ).OnChildrenAppStatusChanged +=
                         ( DCIAppEventHandler ) ( ( IDCITask idcitChild, DDSAppStatus ddsasChild ) => {
