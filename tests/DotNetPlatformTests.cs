@@ -34,7 +34,7 @@ namespace DDSCore.Tests
         }
 
         /// <summary>Writes bundles/&lt;sApp&gt;.ear: the manifest, Lib_DDSCommon.dll at the root (the child domain creates its resolver from it), and the given entries.</summary>
-        static void bundle(string sApp, string sLibPath, string sAssembly, Action<ZipFile> fill)
+        internal static void bundle(string sApp, string sLibPath, string sAssembly, Action<ZipFile> fill)
         {
             Directory.CreateDirectory("bundles");
             using (var zf = new ZipFile()) {
