@@ -119,6 +119,20 @@ namespace DDSCore.Tests
         }
 
         [Fact]
+        public void A_second_file_manager_of_one_app_gets_its_own_id_and_stops_alone()
+        {
+            FilesApp app = NewApp(out string d, 1);
+            var idcitFirst = (IDCITask)app.FM;
+            var idcitSecond = (IDCITask)TestContainer.Context.GetObject("IDCIFileManager", new object[] { app, app.ConfigInfo.DriveInfoMap.Values, 1 });
+
+            Assert.Equal(idcitFirst.TaskRegID + "(1)", idcitSecond.TaskRegID);
+            Assert.True(idcitSecond.init() && idcitSecond.start());
+            idcitSecond.stop();
+            Assert.Same(idcitFirst, app.getRegisteredTask(idcitFirst.TaskRegID));
+            Assert.Null(app.getRegisteredTask(idcitSecond.TaskRegID));
+        }
+
+        [Fact]
         public void A_failed_batch_is_copied_to_the_error_folder()
         {
             FilesApp app = NewApp(out string d, 1);

@@ -23,10 +23,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl
     {
         protected DCITaskBase() { }
 
-        protected DCITaskBase(IDCIApplication idciaParent) : this(idciaParent, null, null)
-        {
-            TaskRegID = this.ToString();
-        }
+        protected DCITaskBase(IDCIApplication idciaParent) : this(idciaParent, null, null) { }
        
         protected DCITaskBase(IDCIApplication idciaParent, IDCIConfiguration idcic, IDCILog idcil)            
         {
