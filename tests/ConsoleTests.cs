@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Threading;
 using Xunit;
 
@@ -35,6 +36,32 @@ namespace DDSCore.Tests
             Assert.Contains("\\-.2 task-id=demo(1)", sOut);
             Assert.Contains("MT-2.2, [OK] children APD is unloaded.", sOut);
             Assert.Equal(3, System.Text.RegularExpressions.Regex.Matches(sOut, "EntryPoint.Main\\(\\): done.").Count);   // the root and both children
+        }
+
+        [Fact]
+        public void The_console_opens_and_closes_in_an_app_whose_children_are_tasks()
+        {
+            string sConf = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "conf", "dds_core_t_smc.xml");
+            File.WriteAllText(sConf, File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "conf", "dds_core_demo.xml"))
+                .Replace("<name>demo</name>", "<name>t_smc</name>").Replace("</dds_core>", @"<database><item><id>StatusManager</id><provider>Oracle.ManagedDataAccess.Client</provider>
+<params><param action='add' key='RefreshSec' value='1'/></params></item></database></dds_core>"));
+            string sOut = null;
+            try {
+                StartTests.withAppSetting("AdminConsoleOn", "1", () =>
+                    sOut = StartTests.run("-app:t_smc -run-mode:bare", "NonMonitor.onHeartBeating(t_smc/", stop: p => {
+                        type(p, "whoami", "");
+                        Thread.Sleep(4000);
+                        StartTests.keys(p, "C-c", false);
+                    }));
+            } finally {
+                File.Delete(sConf);
+            }
+
+            Assert.Contains("sProgramTitle = t_smc", sOut);
+            string sAfter = sOut.Substring(sOut.IndexOf("sProgramTitle = t_smc"));   // what whoami printed, and what came after
+            Assert.Contains("DCIStatusManager.runTask(): datetime", sAfter);
+            Assert.Contains("NonMonitor.onHeartBeating(t_smc/", sAfter);
+            Assert.Contains("EntryPoint.Main(): done.", sAfter);
         }
     }
 }

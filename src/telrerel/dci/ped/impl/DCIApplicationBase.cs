@@ -71,9 +71,9 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
                     this.DCIProcessLife.IsBeatingSilent = !value;
                 if (this.ConfigInfo != null)
                     this.ConfigInfo.IsConsoleMessageShown = value;
-                // Like stop(), this requires every child to be an IDCIApplication.
-                foreach (IDCIApplication idcitChild in this.m_dicsaChildren.Values) {
-                    idcitChild.IsAllConsoleMessageShown = value;
+                // Like stop(), a child may be a task (status manager, file manager): only applications take it.
+                foreach (IDCITask idcitChild in this.m_dicsaChildren.Values) {
+                    if (idcitChild is IDCIApplication) ((IDCIApplication)idcitChild).IsAllConsoleMessageShown = value;
                 }
             }
         }
@@ -253,7 +253,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
                 // sometimes try to eat exp here...
                 foreach (IDCITask idcic in aIndenpendedIdcit) {
                     // Kept outside the try so the catch can report which child failed; it stays
-                    // empty if reading ID itself threw.
+                    // empty if reading TaskRegID itself threw.
                     String sChildrenID = "";
                     try {
                         sChildrenID = idcic.TaskRegID;
