@@ -63,5 +63,21 @@ namespace DDSCore.Tests
             Assert.Contains("NonMonitor.onHeartBeating(t_smc/", sAfter);
             Assert.Contains("EntryPoint.Main(): done.", sAfter);
         }
+
+        [Fact]
+        public void A_console_line_that_arrives_at_once_runs_at_once()
+        {
+            string sOut = null;
+            StartTests.withAppSetting("AdminConsoleOn", "1", () =>
+                sOut = StartTests.run("-app:demo -run-mode:bare", "NonMonitor.onHeartBeating(demo/", stop: p => {
+                    StartTests.keys(p, "o");
+                    Thread.Sleep(1500);
+                    StartTests.keys(p, "whoami\r");   // pasted: all keys of the line in one write
+                    Thread.Sleep(2000);
+                    StartTests.keys(p, "C-c", false);
+                }));
+
+            Assert.Contains("sProgramTitle = demo", sOut);
+        }
     }
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace vs.com.galretro.pam.util
 {
@@ -18,6 +19,7 @@ namespace vs.com.galretro.pam.util
         private Thread m_thd;
         private volatile bool m_IsStopped;
         private string[] m_asLast;
+        private Task<ConsoleKeyInfo> m_tkKey;
         private int m_nLoopTimes, m_nLoopDelaySec;
 
         public PAMConsole(object oOwner, ConsoleKey ckHotKey, string sTitle, string sPrompt)
@@ -108,11 +110,17 @@ namespace vs.com.galretro.pam.util
         }
 
         /// <summary>The next key, or null when the console is stopped meanwhile.</summary>
+        /// <remarks>Mono's Console.KeyAvailable misses keys that an earlier ReadKey has already buffered (a pasted
+        /// line), so a ReadKey waits on a pool thread and is polled here; it stays pending for the next call.</remarks>
         private ConsoleKeyInfo? readKey()
         {
             while (!m_IsStopped) {
-                if (Console.KeyAvailable) return Console.ReadKey(true);
-                Thread.Sleep(100);
+                if (m_tkKey == null) m_tkKey = Task.Run(() => Console.ReadKey(true));
+                if (m_tkKey.Wait(100)) {
+                    ConsoleKeyInfo cki = m_tkKey.Result;
+                    m_tkKey = null;
+                    return cki;
+                }
             }
             return null;
         }
