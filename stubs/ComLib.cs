@@ -6,8 +6,6 @@ using System.Data.Common;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Mail;
 using System.Reflection;
 using System.Text;
 using System.Xml;
@@ -18,14 +16,12 @@ namespace ComLib
     public class BoolMessageItem
     {
         public static readonly BoolMessageItem True = new BoolMessageItem(null, true, string.Empty);
-        public static readonly BoolMessageItem False = new BoolMessageItem(null, false, string.Empty);
 
         public BoolMessageItem(object item, bool success, string message) { Item = item; Success = success; Message = message ?? string.Empty; }
 
         public object Item { get; }
         public bool Success { get; }
         public string Message { get; }
-        public override string ToString() => $"{(Success ? "success" : "failure")}: {Message}";
     }
 
     public static class EnumerableExtensions
@@ -205,20 +201,14 @@ namespace ComLib.Logging
 {
     using ComLib.Environments;
 
-    public enum LogLevel { Debug, Info, Warn, Error, Fatal }
+    public enum LogLevel { Debug, Info, Warn, Error }
 
     public interface ILog
     {
         string Name { get; }
-        /// <summary>Messages below this level are dropped.</summary>
-        LogLevel Level { get; set; }
         bool IsEnabled(LogLevel level);
         void Log(LogLevel level, object message, Exception ex = null);
-        void Debug(object message, Exception ex = null);
         void Info(object message, Exception ex = null);
-        void Warn(object message, Exception ex = null);
-        void Error(object message, Exception ex = null);
-        void Fatal(object message, Exception ex = null);
     }
 
     /// <summary>A log that hands every message to each of its targets.</summary>
@@ -226,8 +216,6 @@ namespace ComLib.Logging
     {
         /// <summary>Adds a target; one with the same name is replaced.</summary>
         void Append(ILog log);
-        /// <summary>The target of that name, or null.</summary>
-        ILog this[string name] { get; }
     }
 
     public abstract class LogBase : ILog
@@ -237,11 +225,7 @@ namespace ComLib.Logging
         public LogLevel Level { get; set; } = LogLevel.Info;
         public virtual bool IsEnabled(LogLevel level) => level >= Level;
         public void Log(LogLevel level, object message, Exception ex = null) { if (IsEnabled(level)) Write(level, message, ex); }
-        public void Debug(object message, Exception ex = null) => Log(LogLevel.Debug, message, ex);
         public void Info(object message, Exception ex = null) => Log(LogLevel.Info, message, ex);
-        public void Warn(object message, Exception ex = null) => Log(LogLevel.Warn, message, ex);
-        public void Error(object message, Exception ex = null) => Log(LogLevel.Error, message, ex);
-        public void Fatal(object message, Exception ex = null) => Log(LogLevel.Fatal, message, ex);
         protected abstract void Write(LogLevel level, object message, Exception ex);
     }
 
@@ -278,25 +262,23 @@ namespace ComLib.Logging
     public class LogFile : LogBase
     {
         private static readonly object _lock = new object();
+        private readonly string _filePath;   // the full path of the file written
 
         public LogFile(string name, string path) : base(name)
         {
             if (string.IsNullOrEmpty(path)) throw new ArgumentException("a log file path is required", nameof(path));
             string expanded = path.Replace("{env}", Env.EnvType.ToString().ToLowerInvariant())
                                   .Replace("<YYYYMMDD_HHmmss>", DateTime.Now.ToString("yyyyMMdd_HHmmss", CultureInfo.InvariantCulture));
-            FilePath = Path.GetFullPath(expanded);
-            Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
+            _filePath = Path.GetFullPath(expanded);
+            Directory.CreateDirectory(Path.GetDirectoryName(_filePath));
         }
-
-        /// <summary>The full path of the file written.</summary>
-        public string FilePath { get; }
 
         protected override void Write(LogLevel level, object message, Exception ex)
         {
             string line = $"{DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss,fff", CultureInfo.InvariantCulture)} {level.ToString().ToUpperInvariant(),-5} [{Name}] {message}"
                           + (ex != null ? Environment.NewLine + ex : string.Empty) + Environment.NewLine;
             lock (_lock)
-                using (var fs = new FileStream(FilePath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete))
+                using (var fs = new FileStream(_filePath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete))
                 using (var w = new StreamWriter(fs, new UTF8Encoding(false)))
                     w.Write(line);
         }
@@ -312,11 +294,8 @@ namespace ComLib.Logging
         public static bool IsEnabled(string name, LogLevel level)
             => (string.IsNullOrEmpty(name) || string.Equals(name, _default.Name, StringComparison.OrdinalIgnoreCase) ? _default : _default[name])?.IsEnabled(level) ?? false;
 
-        public static void Debug(object message, Exception ex = null, string text = null) => Write(LogLevel.Debug, message, ex, text);
-        public static void Info(object message, Exception ex = null, string text = null) => Write(LogLevel.Info, message, ex, text);
         public static void Warn(object message, Exception ex = null, string text = null) => Write(LogLevel.Warn, message, ex, text);
         public static void Error(object message, Exception ex = null, string text = null) => Write(LogLevel.Error, message, ex, text);
-        public static void Fatal(object message, Exception ex = null, string text = null) => Write(LogLevel.Fatal, message, ex, text);
 
         private static void Write(LogLevel level, object message, Exception ex, string text)
             => _default.Log(level, text == null ? message : $"{message}: {text}", ex);
@@ -328,23 +307,11 @@ namespace ComLib.Configuration
     /// <summary>Settings by section and key (both case-insensitive), values as text.</summary>
     public interface IConfigSource
     {
-        /// <summary>The files it was read from, comma-separated.</summary>
-        string Name { get; }
-        bool Contains(string section, string key = null);
-        /// <summary>A copy of the section's keys and values, or null when there is no such section.</summary>
-        IDictionary<string, string> GetSection(string section);
-        /// <summary>The value, or null when absent.</summary>
-        string this[string section, string key] { get; }
-        /// <summary>The value converted to T; KeyNotFoundException when absent.</summary>
-        T Get<T>(string section, string key);
-        T GetDefault<T>(string section, string key, T defaultValue);
     }
 
     internal sealed class ConfigSource : IConfigSource
     {
         private readonly Dictionary<string, Dictionary<string, string>> _sections = new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
-        public ConfigSource(string name) { Name = name; }
-        public string Name { get; }
 
         public void Set(string section, string key, string value)
         {
@@ -352,24 +319,6 @@ namespace ComLib.Configuration
                 _sections[section] = keys = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             if (key != null) keys[key] = value;
         }
-
-        public bool Contains(string section, string key = null)
-            => _sections.TryGetValue(section ?? string.Empty, out var keys) && (key == null || keys.ContainsKey(key));
-
-        public IDictionary<string, string> GetSection(string section)
-            => _sections.TryGetValue(section ?? string.Empty, out var keys) ? new Dictionary<string, string>(keys, StringComparer.OrdinalIgnoreCase) : null;
-
-        public string this[string section, string key]
-            => _sections.TryGetValue(section ?? string.Empty, out var keys) && keys.TryGetValue(key ?? string.Empty, out string v) ? v : null;
-
-        public T Get<T>(string section, string key)
-        {
-            if (!Contains(section, key)) throw new KeyNotFoundException($"no key '{key}' in section '{section}' of {Name}");
-            return (T)Conv.To(typeof(T), this[section, key]);
-        }
-
-        public T GetDefault<T>(string section, string key, T defaultValue)
-            => Contains(section, key) && !string.IsNullOrEmpty(this[section, key]) ? Get<T>(section, key) : defaultValue;
     }
 
     public static class Configs
@@ -384,7 +333,7 @@ namespace ComLib.Configuration
         {
             if (string.IsNullOrWhiteSpace(files)) throw new ArgumentException("no configuration file given", nameof(files));
             var paths = files.Split(',').Select(f => f.Trim()).Where(f => f.Length > 0).Select(Path.GetFullPath).ToList();
-            var source = new ConfigSource(string.Join(",", paths));
+            var source = new ConfigSource();
             foreach (string path in paths)
             {
                 if (!File.Exists(path)) throw new FileNotFoundException($"configuration file not found: {path}", path);
@@ -416,65 +365,14 @@ namespace ComLib.EmailSupport
 
     public interface IEmailService
     {
-        string From { get; }
-        /// <summary>Default recipient (e.g. of completion mails); may be empty.</summary>
-        string To { get; }
-        /// <summary>Sends from From to one or more addresses (separated by ',' or ';').</summary>
-        void Send(string to, string subject, string body, bool isHtml = false);
     }
 
-    /// <summary>
-    /// Sends through System.Net.Mail.SmtpClient with the settings of one configuration section:
-    /// from, to, server, port (25), username, password, enablessl (false), and pickupdir (when set,
-    /// mails are written as .eml files into that folder instead of being sent to the server).
-    /// </summary>
+    /// <summary>The e-mail service of one configuration section; it sends nothing, as no caller sends mail.</summary>
     public class EmailService : IEmailService
     {
-        private readonly string _user, _password;
-
         public EmailService(IConfigSource config, string section)
         {
             if (config == null) throw new ArgumentNullException(nameof(config));
-            Section = section;
-            From = config.GetDefault(section, "from", string.Empty);
-            To = config.GetDefault(section, "to", string.Empty);
-            Server = config.GetDefault(section, "server", string.Empty);
-            Port = config.GetDefault(section, "port", 25);
-            EnableSsl = config.GetDefault(section, "enablessl", false);
-            PickupDirectory = config.GetDefault(section, "pickupdir", string.Empty);
-            _user = config.GetDefault(section, "username", string.Empty);
-            _password = config.GetDefault(section, "password", string.Empty);
-        }
-
-        public string Section { get; }
-        public string From { get; }
-        public string To { get; }
-        public string Server { get; }
-        public int Port { get; }
-        public bool EnableSsl { get; }
-        public string PickupDirectory { get; }
-
-        public void Send(string to, string subject, string body, bool isHtml = false)
-        {
-            if (string.IsNullOrEmpty(Server) && string.IsNullOrEmpty(PickupDirectory))
-                throw new InvalidOperationException($"no mail server configured in section '{Section}'");
-            using (var message = new MailMessage { From = new MailAddress(From), Subject = subject ?? "", Body = body ?? "", IsBodyHtml = isHtml })
-            using (var client = new SmtpClient())
-            {
-                foreach (string address in (to ?? "").Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries))
-                    message.To.Add(address.Trim());
-                if (!string.IsNullOrEmpty(PickupDirectory))
-                {
-                    client.DeliveryMethod = SmtpDeliveryMethod.SpecifiedPickupDirectory;
-                    client.PickupDirectoryLocation = Directory.CreateDirectory(Path.GetFullPath(PickupDirectory)).FullName;
-                }
-                else
-                {
-                    client.Host = Server; client.Port = Port; client.EnableSsl = EnableSsl;
-                    if (!string.IsNullOrEmpty(_user)) client.Credentials = new NetworkCredential(_user, _password);
-                }
-                client.Send(message);
-            }
         }
     }
 }
@@ -486,13 +384,13 @@ namespace ComLib.Application
     using ComLib.EmailSupport;
     using ComLib.Logging;
 
-    /// <summary>How App.Run treats the command line and completion.</summary>
+    /// <summary>How App.Run treats the command line.</summary>
     public class AppConfig
     {
         public bool ArgsAppliedToReciever { get; set; }   // fill ArgsReciever's [Arg] properties from the command line
         public bool ArgsRequired { get; set; }            // an empty command line shows the usage and runs nothing
         public object ArgsReciever { get; set; }
-        public bool SendEmailOnCompletion { get; set; }   // mail the result to _emailer.To after ShutDown
+        public bool SendEmailOnCompletion { get; set; }   // no completion mail is sent either way
     }
 
     /// <summary>An application frame: Run parses the arguments, then calls Init, Execute and ShutDown.</summary>
@@ -567,11 +465,6 @@ namespace ComLib.Application
             }
             app._result = result;
 
-            if (settings.SendEmailOnCompletion && app._emailer != null && !string.IsNullOrEmpty(app._emailer.To))
-            {
-                try { app._emailer.Send(app._emailer.To, $"{appName} {(result.Success ? "completed" : "failed")}", result.Message); }
-                catch (Exception ex) { Logger.Error($"{appName}: completion mail failed", ex); }
-            }
             if (decos.Contains("log"))
                 app.Log.Info($"{appName} ended: success={result.Success}, message={result.Message}, elapsed={DateTime.Now - started}");
             return result;
@@ -687,7 +580,6 @@ namespace ComLib.Data
         {
             private readonly Database _db;
             public ConnectionFactory(Database db) { _db = db; }
-            public override DbConnection CreateConnection() => _db.NewConnection();
             public override DbCommand CreateCommand() => _db.Connection.CreateCommand();
             public override DbParameter CreateParameter() { using (DbCommand c = _db.Connection.CreateCommand()) return c.CreateParameter(); }
         }

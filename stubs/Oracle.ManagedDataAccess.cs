@@ -60,7 +60,6 @@ namespace Oracle.ManagedDataAccess.Client
         private string m_sConnectionString = string.Empty;
 
         public OracleConnection() { }
-        public OracleConnection(string sConnectionString) { ConnectionString = sConnectionString; }
 
         internal MySqlConnection Inner { get { return m_conn; } }
 
@@ -171,7 +170,6 @@ namespace Oracle.ManagedDataAccess.Client
         public override int Size { get; set; }
         public override string SourceColumn { get; set; } = string.Empty;
         public override bool SourceColumnNullMapping { get; set; }
-        public override DataRowVersion SourceVersion { get; set; } = DataRowVersion.Current;
         public override object Value { get; set; }
         public override void ResetDbType() { DbType = DbType.String; }
     }
@@ -181,9 +179,6 @@ namespace Oracle.ManagedDataAccess.Client
         private readonly List<DbParameter> m_ldbp = new List<DbParameter>();
 
         public override int Count { get { return m_ldbp.Count; } }
-        public override bool IsFixedSize { get { return false; } }
-        public override bool IsReadOnly { get { return false; } }
-        public override bool IsSynchronized { get { return false; } }
         public override object SyncRoot { get { return m_ldbp; } }
 
         public override int Add(object value) { m_ldbp.Add((DbParameter)value); return m_ldbp.Count - 1; }

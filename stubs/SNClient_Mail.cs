@@ -15,8 +15,6 @@ namespace LumiSoft.Net.MIME
 
     public class MIME_Entity
     {
-        public MIME_Entity() { }
-
         internal MIME_Entity(MimePart mp)
         {
             MemoryStream ms = new MemoryStream();

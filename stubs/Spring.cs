@@ -29,12 +29,6 @@ namespace Spring.Core.IO
     /// <summary>A resource of object definitions; custom protocols implement it (see ResourceHandlersSectionHandler).</summary>
     public interface IResource : IInputStreamSource
     {
-        IResource CreateRelative(string relativePath);
-        string Description { get; }
-        bool Exists { get; }
-        FileInfo File { get; }
-        bool IsOpen { get; }
-        Uri Uri { get; }
     }
 }
 
