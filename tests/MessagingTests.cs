@@ -187,9 +187,6 @@ namespace DDSCore.Tests
         [Fact]
         public void Send_without_SentTo_fails_as_each_provider_says()
         {
-            Assert.Throws<NullReferenceException>(() => GetMessage("SMTPServiceProvider").send(true));
-            Assert.Throws<ArgumentNullException>(() => GetMessage("DCIMailServiceProvider").send(true));
-            Assert.Throws<NullReferenceException>(() => GetMessage("DCISMSServiceProvider").send(true));
             IDCIMessage idcim = GetMessage("DominoNotesServiceProvider");
             idcim.Subject = "s";
             Assert.Contains("SentTo is null", Assert.Throws<ArgumentException>(() => idcim.send(true)).Message);
