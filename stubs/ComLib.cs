@@ -90,14 +90,13 @@ namespace ComLib.Arguments
     /// <summary>
     /// A parsed command line. "-name:value" (or "--name:value") is a named argument, the value being
     /// everything after the first ':'; "-name" alone is a flag (true for bool, 1 for numbers, "true"
-    /// for text). Every other word is positional: kept, but it fills nothing.
+    /// for text). Every other word fills nothing.
     /// </summary>
     public class Args
     {
         public string[] Raw { get; private set; }
         /// <summary>Named arguments, names case-insensitive; the value is null for a bare flag.</summary>
         public IDictionary<string, string> Named { get; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        public IList<string> Positional { get; } = new List<string>();
 
         public static Args Parse(string[] args)
         {
@@ -105,7 +104,7 @@ namespace ComLib.Arguments
             foreach (string word in result.Raw)
             {
                 if (word == null) continue;
-                if (word.Length < 2 || word[0] != '-') { result.Positional.Add(word); continue; }
+                if (word.Length < 2 || word[0] != '-') continue;
                 string body = word.Substring(word.StartsWith("--") ? 2 : 1);
                 int colon = body.IndexOf(':');
                 if (colon < 0) result.Named[body] = null;
@@ -406,7 +405,7 @@ namespace ComLib.Application
         public AppConfig Settings { get; set; } = new AppConfig();
         /// <summary>The app's log: _log, or Logger.Default while _log is unset.</summary>
         public ILog Log => (ILog)_log ?? Logger.Default;
-        /// <summary>The parsed command line (named and positional arguments).</summary>
+        /// <summary>The parsed command line (its named arguments).</summary>
         public Args Args { get; private set; }
 
         public virtual void Init() { }
