@@ -1,9 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Threading;
-using System.Threading.Tasks;
 
 namespace vs.com.galretro.pam.util
 {
@@ -19,7 +20,6 @@ namespace vs.com.galretro.pam.util
         private Thread m_thd;
         private volatile bool m_IsStopped;
         private string[] m_asLast;
-        private Task<ConsoleKeyInfo> m_tkKey;
         private int m_nLoopTimes, m_nLoopDelaySec;
 
         public PAMConsole(object oOwner, ConsoleKey ckHotKey, string sTitle, string sPrompt)
@@ -110,19 +110,23 @@ namespace vs.com.galretro.pam.util
         }
 
         /// <summary>The next key, or null when the console is stopped meanwhile.</summary>
-        /// <remarks>Mono's Console.KeyAvailable misses keys that an earlier ReadKey has already buffered (a pasted
-        /// line), so a ReadKey waits on a pool thread and is polled here; it stays pending for the next call.</remarks>
         private ConsoleKeyInfo? readKey()
         {
             while (!m_IsStopped) {
-                if (m_tkKey == null) m_tkKey = Task.Run(() => Console.ReadKey(true));
-                if (m_tkKey.Wait(100)) {
-                    ConsoleKeyInfo cki = m_tkKey.Result;
-                    m_tkKey = null;
-                    return cki;
-                }
+                if (isKeyAvailable()) return Console.ReadKey(true);
+                Thread.Sleep(100);
             }
             return null;
+        }
+
+        /// <summary>Console.KeyAvailable, also counting the keys that Mono's console driver has already read into its
+        /// reader "stdin" (the rest of a pasted line), which Mono's KeyAvailable misses (a platform mend).</summary>
+        private static bool isKeyAvailable()
+        {
+            if (Console.KeyAvailable) return true;
+            object oDriver = typeof(Console).Assembly.GetType("System.ConsoleDriver")?.GetField("driver", BindingFlags.Static | BindingFlags.NonPublic)?.GetValue(null);
+            var sr = oDriver?.GetType().GetField("stdin", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(oDriver) as StreamReader;
+            return sr != null && (bool)typeof(StreamReader).GetMethod("DataAvailable", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(sr, null);
         }
 
         /// <summary>A line typed after the prompt; null on Esc or stop.</summary>
