@@ -303,50 +303,33 @@ namespace ComLib.Logging
 
 namespace ComLib.Configuration
 {
-    /// <summary>Settings by section and key (both case-insensitive), values as text.</summary>
+    /// <summary>The settings of the configuration files; no caller reads a value.</summary>
     public interface IConfigSource
     {
     }
 
     internal sealed class ConfigSource : IConfigSource
     {
-        private readonly Dictionary<string, Dictionary<string, string>> _sections = new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
-
-        public void Set(string section, string key, string value)
-        {
-            if (!_sections.TryGetValue(section, out var keys))
-                _sections[section] = keys = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            if (key != null) keys[key] = value;
-        }
     }
 
     public static class Configs
     {
         /// <summary>
         /// Reads comma-separated XML files of the form
-        /// &lt;config&gt;&lt;section name="S"&gt;&lt;key name="k" value="v"/&gt;&lt;/section&gt;&lt;/config&gt;
-        /// (a key without value attribute takes its inner text). Relative paths are taken from the
-        /// current directory; later files override earlier keys. A missing file: FileNotFoundException.
+        /// &lt;config&gt;&lt;section name="S"&gt;&lt;key name="k" value="v"/&gt;&lt;/section&gt;&lt;/config&gt;.
+        /// Relative paths are taken from the current directory. A missing file: FileNotFoundException;
+        /// a file that is no XML: XmlException.
         /// </summary>
         public static IConfigSource LoadFiles(string files)
         {
             if (string.IsNullOrWhiteSpace(files)) throw new ArgumentException("no configuration file given", nameof(files));
             var paths = files.Split(',').Select(f => f.Trim()).Where(f => f.Length > 0).Select(Path.GetFullPath).ToList();
-            var source = new ConfigSource();
             foreach (string path in paths)
             {
                 if (!File.Exists(path)) throw new FileNotFoundException($"configuration file not found: {path}", path);
-                var doc = new XmlDocument();
-                doc.Load(path);
-                foreach (XmlElement section in doc.DocumentElement.SelectNodes("section"))
-                {
-                    string sectionName = section.GetAttribute("name");
-                    source.Set(sectionName, null, null);
-                    foreach (XmlElement key in section.SelectNodes("key"))
-                        source.Set(sectionName, key.GetAttribute("name"), key.HasAttribute("value") ? key.GetAttribute("value") : key.InnerText.Trim());
-                }
+                new XmlDocument().Load(path);
             }
-            return source;
+            return new ConfigSource();
         }
     }
 
