@@ -26,11 +26,12 @@ namespace DDSCore.Tests
             tmux(sServer, $"send-keys -t t {(IsLiteral ? "-l " : "")}\"{sText}\"");
         }
 
-        /// <summary>Starts the program; once sUntil is printed (if given) it is stopped, by default with Ctrl-C.</summary>
+        /// <summary>Starts the program; once sUntil is printed (if given) it is stopped, by default with Ctrl-C.
+        /// The window stays a second after the program ends: tmux drops the last output of a window that closes at once.</summary>
         internal static string run(string sArgs, string sUntil, int nTimeoutSec = 60, string sCommand = "mono", Action<string> stop = null)
         {
             string sServer = "ddstest" + Guid.NewGuid().ToString("N"), sOut = Path.GetTempFileName();
-            tmux(sServer, $"new-session -d -s t -x 200 -y 50 -c {AppDomain.CurrentDomain.BaseDirectory} \"sleep 1; MONO_IOMAP=all {sCommand} DDSCore.exe {sArgs}\"");
+            tmux(sServer, $"new-session -d -s t -x 200 -y 50 -c {AppDomain.CurrentDomain.BaseDirectory} \"sleep 1; MONO_IOMAP=all {sCommand} DDSCore.exe {sArgs}; sleep 1\"");
             tmux(sServer, $"pipe-pane -t t -o 'cat >> {sOut}'");
             Func<string> fnOut = () => File.ReadAllText(sOut);
             var swatch = Stopwatch.StartNew();
