@@ -28,7 +28,7 @@ namespace DDSCore.Tests
         {
             string sOut = null;
             StartTests.withAppSetting("PeriodOfMonitorInSec", "2", () =>
-                sOut = StartTests.run("-app:demo", "LiveMonitor.onHeartBeating(demo/", stop: s => { }, nTimeoutSec: 12));
+                sOut = StartTests.run("-app:demo", "LM-3, IsStopped", stop: s => { }, nTimeoutSec: 20));   // runs on 20 s after it, for the restart
 
             Assert.Contains("LM-2.2, [OK] target APD is unloaded.", sOut);
             Assert.Contains("LM-3, IsStopped = False", sOut);
