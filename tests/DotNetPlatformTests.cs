@@ -69,6 +69,7 @@ namespace DDSCore.Tests
             new Thread(() => { ep = new Platform(config("t_child"), new NullLog()); ep.start(); }).Start();
             waitFor(() => ep != null && ep.LoadedChildrenCount == 1);
             Assert.NotNull(ep.getRegisteredTask("t_child"));
+            waitFor(() => Output.Contains("received status change: status = STARTING"));   // printed after the constructor is woken
             Assert.Contains("received status change: status = STARTING", Output);
 
             ep.stop();
@@ -84,6 +85,7 @@ namespace DDSCore.Tests
 
             // .NET throws the BadImageFormatException from the constructor; Mono drops it (a ContextBoundObject)
             Record.Exception(() => new Platform(config("t_bad"), new NullLog()));
+            waitFor(() => Output.Contains("received status change: status = FAILED"));
             Assert.Contains("received status change: status = FAILED", Output);
             waitFor(() => Output.Contains("[OK] children APD is unloaded."));
             Assert.Contains("-app:t_bad)------------> 2.2, [OK] children APD is unloaded.", Output);
