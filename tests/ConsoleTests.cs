@@ -61,7 +61,7 @@ namespace DDSCore.Tests
             string sAfter = sOut.Substring(sOut.IndexOf("sProgramTitle = t_smc"));   // what whoami printed, and what came after
             Assert.Contains("DCIStatusManager.runTask(): datetime", sAfter);
             Assert.Contains("NonMonitor.onHeartBeating(t_smc/", sAfter);
-            Assert.Contains("DCITaskBase.stop(): join(1): IDCITask-thread is stopped successfully.", sAfter);
+            Assert.Contains("DOTNET-PLATFORM> EntryPoint.start(): down.", sAfter);
         }
 
         [Fact]

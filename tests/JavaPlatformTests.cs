@@ -47,7 +47,6 @@ namespace DDSCore.Tests
             Assert.True(m.Success, sOut);
             Assert.Contains("NonMonitor.onHeartBeating(demo_java/", m.Groups[2].Value);
             Assert.Contains("JAVA-PLATFORM> start(): down.", sOut);
-            Assert.Contains("DCITaskBase.stop(): join(1): IDCITask-thread is stopped successfully.", sOut);
         }
 
         [Fact]

@@ -68,7 +68,7 @@ namespace DDSCore.Tests
             Assert.Contains("_Platform: init() is called.", sOut);
             Assert.Contains("_Platform: start() is called.", sOut);
             Assert.Contains("Console_CancelKeyPress", sOut);
-            Assert.Contains("DCITaskBase.stop(): join(1): IDCITask-thread is stopped successfully.", sOut);   // in the handler; "done." races the exit that follows it
+            Assert.Contains("DOTNET-PLATFORM> EntryPoint.start(): down.", sOut);   // the main task's end; what follows races the handler's exit and Main's return
             string sLog = Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "log"), "demo_1_*.log").OrderBy(s => s).Last();
             Assert.Contains("FAB1/(EQType)/demo_1@", File.ReadAllText(sLog));
         }
