@@ -71,8 +71,14 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
                     this.DCIProcessLife.IsBeatingSilent = !value;
                 if (this.ConfigInfo != null)
                     this.ConfigInfo.IsConsoleMessageShown = value;
-                // Like stop(), a child may be a task (status manager, file manager): only applications take it.
-                foreach (IDCITask idcitChild in this.m_dicsaChildren.Values) {
+                // Like stop(), a child may be a task (status manager, file manager): only applications take it; and
+                // the children are copied first, under registerTask()'s lock, as a module starting meanwhile registers here.
+                IDCITask[] aIndenpendedIdcit;
+                lock (this) {
+                    aIndenpendedIdcit = new IDCITask[m_dicsaChildren.Count];
+                    m_dicsaChildren.Values.CopyTo(aIndenpendedIdcit,0);
+                }
+                foreach (IDCITask idcitChild in aIndenpendedIdcit) {
                     if (idcitChild is IDCIApplication) ((IDCIApplication)idcitChild).IsAllConsoleMessageShown = value;
                 }
             }
@@ -88,37 +94,39 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
 
         #region IDCIApplication
         /// <summary>
-        /// Registration and removal are synchronized on this instance; getRegisteredTask and the
-        /// count properties are not.
+        /// Registration and removal are synchronized on this instance (a lock: Mono's MethodImplOptions.Synchronized
+        /// does not lock a ContextBoundObject); getRegisteredTask and the count properties are not.
         /// </summary>
-        [MethodImpl( MethodImplOptions.Synchronized )]
         public void registerTask(IDCITask idcit) {
-            string sTaskRegID = idcit.TaskRegID;
+            lock (this) {
+                string sTaskRegID = idcit.TaskRegID;
 
-            // On a name clash the task is renamed "name(n)" with the smallest free n starting at
-            // 1, e.g. "Reader" taken and "Reader(1)" taken gives "Reader(2)"; the new name is
-            // written back to the task so a later unregisterTask finds it.
-            if (m_dicsaChildren.ContainsKey(sTaskRegID)) {
-                int iSameTaskNo = 0;
-                while (m_dicsaChildren.ContainsKey(string.Format("{0}({1})",sTaskRegID,++iSameTaskNo))) { }
-                sTaskRegID = string.Format("{0}({1})",sTaskRegID,iSameTaskNo);
+                // On a name clash the task is renamed "name(n)" with the smallest free n starting at
+                // 1, e.g. "Reader" taken and "Reader(1)" taken gives "Reader(2)"; the new name is
+                // written back to the task so a later unregisterTask finds it.
+                if (m_dicsaChildren.ContainsKey(sTaskRegID)) {
+                    int iSameTaskNo = 0;
+                    while (m_dicsaChildren.ContainsKey(string.Format("{0}({1})",sTaskRegID,++iSameTaskNo))) { }
+                    sTaskRegID = string.Format("{0}({1})",sTaskRegID,iSameTaskNo);
+                }
+                idcit.TaskRegID = sTaskRegID;
+                this.m_dicsaChildren.Add(sTaskRegID,idcit);
             }
-            idcit.TaskRegID = sTaskRegID;
-            this.m_dicsaChildren.Add(sTaskRegID,idcit);
         }
 
-        [MethodImpl( MethodImplOptions.Synchronized )]
         public IDCITask unregisterTask(IDCITask idcit) {
-            if (idcit == null)
-                return null;
+            lock (this) {
+                if (idcit == null)
+                    return null;
 
-            string sTaskID = idcit.TaskRegID;
-            if (!m_dicsaChildren.ContainsKey(sTaskID))
-                return null;
+                string sTaskID = idcit.TaskRegID;
+                if (!m_dicsaChildren.ContainsKey(sTaskID))
+                    return null;
 
-            IDCITask idcitResult = m_dicsaChildren[sTaskID];
-            bool isOK = m_dicsaChildren.Remove(sTaskID);
-            return idcitResult;
+                IDCITask idcitResult = m_dicsaChildren[sTaskID];
+                bool isOK = m_dicsaChildren.Remove(sTaskID);
+                return idcitResult;
+            }
         }
 
         /// <summary>
