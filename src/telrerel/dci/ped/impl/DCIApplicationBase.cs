@@ -5,7 +5,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System;
 using System.Diagnostics;
-using System.Runtime.CompilerServices;
 
 namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
     
