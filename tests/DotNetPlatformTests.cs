@@ -78,17 +78,19 @@ namespace DDSCore.Tests
             Assert.Equal(0, ep.LoadedChildrenCount);
         }
 
-        [Fact]
-        public void Platform_reports_FAILED_for_a_bundle_whose_assembly_is_no_NET_image()
+        [Theory]
+        [InlineData("t_bad")]    // its assembly is no .NET image
+        [InlineData("t_none")]   // the assembly its manifest names is not in it
+        public void Platform_reports_FAILED_for_a_bundle_whose_assembly_does_not_run(string sApp)
         {
-            bundle("t_bad", "", "t_bad", zf => zf.AddEntry("bin/t_bad.exe", "MZ but no program"));
+            bundle(sApp, "", sApp, zf => { if (sApp == "t_bad") zf.AddEntry("bin/t_bad.exe", "MZ but no program"); });
 
-            // .NET throws the BadImageFormatException from the constructor; Mono drops it (a ContextBoundObject)
-            Record.Exception(() => new Platform(config("t_bad"), new NullLog()));
+            // .NET throws the child's exception from the constructor; Mono drops it (a ContextBoundObject)
+            Record.Exception(() => new Platform(config(sApp), new NullLog()));
             waitFor(() => Output.Contains("received status change: status = FAILED"));
             Assert.Contains("received status change: status = FAILED", Output);
             waitFor(() => Output.Contains("[OK] children APD is unloaded."));
-            Assert.Contains("-app:t_bad)------------> 2.2, [OK] children APD is unloaded.", Output);
+            Assert.Contains($"-app:{sApp})------------> 2.2, [OK] children APD is unloaded.", Output);
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Ionic.Zip;
@@ -49,27 +50,45 @@ namespace DDSCore.Tests
             Assert.Contains("JAVA-PLATFORM> start(): down.", sOut);
         }
 
-        [Fact]
-        public void A_bundle_deployed_again_runs_its_new_classes_from_a_fresh_deploy_folder()
+        /// <summary>Constructs the platform of app sApp with the given bundles as its modules, once for each line of
+        /// asLine after fnBefore(line), and waits up to 30 s each time for the line (each of its '|'-parts); returns the console output.</summary>
+        static string runPlatform(string sApp, string[] asBundle, string[] asLine, Action<string> fnBefore)
         {
             string sPath = Path.Combine(Path.GetTempPath(), $"dds_core_{Guid.NewGuid():N}.xml");
-            File.WriteAllText(sPath, @"<dds_core><application><name>t_java</name><rank>1</rank><factory>FAB9</factory>
-  <module><code_base>./</code_base><launcher><assembly_name>(read-by-app)</assembly_name><arguments>t_java.ear</arguments></launcher></module>
-</application></dds_core>");
+            File.WriteAllText(sPath, $"<dds_core><application><name>{sApp}</name><rank>1</rank><factory>FAB9</factory>" + string.Concat(Array.ConvertAll(asBundle, s =>
+                $"<module><code_base>./</code_base><launcher><assembly_name>(read-by-app)</assembly_name><arguments>{s}.ear</arguments></launcher></module>")) +
+                "</application></dds_core>");
             var sw = new StringWriter();
             TextWriter twOld = Console.Out, tw = TextWriter.Synchronized(sw);
             Console.SetOut(tw);
             Func<string> Output = () => { lock (tw) return sw.ToString(); };
             try {
-                foreach (string sLine in new[] { "old t_java", "new t_java" }) {
-                    bundle("t_java", "t_java", "TJava", sLine);
+                foreach (string sLine in asLine) {
+                    fnBefore(sLine);
                     new JavaPlatform(new DDSConfiguration(new XMLReaderHelper(sPath, null)), (IDCILog)TestContainer.Context.GetObject("IDCILog"));
                     var swatch = Stopwatch.StartNew();
-                    while (!Output().Contains(sLine) && swatch.Elapsed.TotalSeconds < 30) Thread.Sleep(100);
+                    while (!sLine.Split('|').All(Output().Contains) && swatch.Elapsed.TotalSeconds < 30) Thread.Sleep(100);
                 }
             }
             finally { Console.SetOut(twOld); }
-            Assert.Matches(@"new t_java from .*/deploy/t_java\.ear_\d{17}/conf/t_java/", sw.ToString());
+            return sw.ToString();
+        }
+
+        [Fact]
+        public void A_bundle_deployed_again_runs_its_new_classes_from_a_fresh_deploy_folder()
+        {
+            string sOut = runPlatform("t_java", new[] { "t_java" }, new[] { "old t_java", "new t_java" }, s => bundle("t_java", "t_java", "TJava", s));
+            Assert.Matches(@"new t_java from .*/deploy/t_java\.ear_\d{17}/conf/t_java/", sOut);
+        }
+
+        [Fact]
+        public void Each_module_runs_on_a_JVM_with_its_own_class_path()
+        {
+            bundle("t_java1", "t_javam", "TJavaOne", "one");
+            bundle("t_java2", "t_javam", "TJavaTwo", "two");
+            string sOut = runPlatform("t_javam", new[] { "t_java1", "t_java2" }, new[] { "one from|two from" }, s => { });
+            Assert.Matches(@"one from .*/deploy/t_java1\.ear(_\d{17})?/conf/t_javam/", sOut);
+            Assert.Matches(@"two from .*/deploy/t_java2\.ear(_\d{17})?/conf/t_javam/", sOut);
         }
     }
 }

@@ -111,7 +111,9 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds.platform
                 }
 
                 // The worker shares m_sBundleExtractedDir and m_sBundleName, so the next loop
-                // iteration must not start before the wait below returns.
+                // iteration must not start before the wait below returns; a status that an earlier
+                // module reported since its own wait is dropped.
+                m_areSyncMod.Reset();
                 Thread thWorker = new Thread( new ParameterizedThreadStart( runModuleTask ) );
                 thWorker.Start( new object[] { DIR_BUNDLES_DEPLOY + "/" + m_sBundleExtractedDir + "/", 
                                                sMainClassName, 
@@ -122,10 +124,10 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds.platform
 
                 // *) synchronization, or not
                 m_areSyncMod.WaitOne();
-                // m_ddsasEXP is set only for BadImageFormatException; other failure reports leave
-                // it null, and throwing null raises NullReferenceException.
+                // m_ddsasEXP is set when the worker caught the failure; a module that reported
+                // FAILED itself leaves it null.
                 if ( m_ddsasLast == DDSAppStatus.FAILED )
-                    throw m_ddsasEXP;
+                    throw m_ddsasEXP ?? new Exception( "DOTNET-PLATFORM> module " + m_sBundleName + " reported FAILED" );
             }
 
             // *) restore the working directory back
@@ -186,11 +188,11 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds.platform
                 // arguments.
                 adChildModule.ExecuteAssemblyByName( sMainClassName, sArguments.Split( ' ' ) );
             }
-            catch ( BadImageFormatException bife )
+            catch ( Exception expn )
             {
-                m_ddsasEXP = bife;
-                // Only this exception type is reported as FAILED; any other exception ends the
-                // thread unhandled.
+                m_ddsasEXP = expn;
+                // Any exception of the child (a bad image, an assembly not found, a failed run)
+                // is reported as FAILED, and the domain is unloaded below.
                 notifyChildenStatusChanged( this, DDSAppStatus.FAILED );
             }
             // *) unload Plugin via domain so that to release memory
@@ -247,9 +249,10 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds.platform
             Dictionary<string, Object> dicReturned = new Dictionary<string, Object>();
 
             stmMF.Seek( 0, SeekOrigin.Begin );
-            // ASCII decoding turns any non-ASCII manifest byte into '?'.
-            StreamReader stmrMainfest = new StreamReader( stmMF, Encoding.ASCII );
-            while ( !stmrMainfest.EndOfStream )
+            // ASCII decoding turns any non-ASCII manifest byte into '?'; a line that starts with a
+            // space continues the line before it (long values are wrapped).
+            StringReader stmrMainfest = new StringReader( new StreamReader( stmMF, Encoding.ASCII ).ReadToEnd().Replace( "\r\n ", "" ).Replace( "\n ", "" ) );
+            while ( stmrMainfest.Peek() != -1 )
             {
                 string sLine = stmrMainfest.ReadLine().Trim();
                 // *) check out if it is a empty line

@@ -130,9 +130,8 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds.platform.java
             try
             {
                 m_jni = new JavaNativeInterface();
-                // Dictionary.Add throws on a duplicate key, so a second call on the same instance
-                // fails here before any VM is loaded.
-                m_jvm_params.Add("-Djava.class.path", sExeDir);
+                // Each module's VM gets its own class path.
+                m_jvm_params["-Djava.class.path"] = sExeDir;
                 m_jni.LoadVM(m_jvm_params, RegistryView.Default);
 
                 m_jni.InstantiateJavaObject(sSourcePath);
@@ -174,10 +173,11 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds.platform.java
         {
             Dictionary<String, Object> dicRet = new Dictionary<string, object>();
 
-            // The stream was just written to, so it is rewound before reading.
+            // The stream was just written to, so it is rewound before reading; a line that starts
+            // with a space continues the line before it (long values are wrapped).
             stmMF.Seek(0, SeekOrigin.Begin);
-            StreamReader srReader = new StreamReader(stmMF, Encoding.ASCII);
-            while (!srReader.EndOfStream)
+            StringReader srReader = new StringReader(new StreamReader(stmMF, Encoding.ASCII).ReadToEnd().Replace("\r\n ", "").Replace("\n ", ""));
+            while (srReader.Peek() != -1)
             {
                 String sLine = srReader.ReadLine().Trim();
                 if (String.IsNullOrEmpty(sLine)) continue;

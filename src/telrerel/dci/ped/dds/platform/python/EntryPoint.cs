@@ -302,8 +302,9 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds.platform.python
             Dictionary<string, Object> dicReturned = new Dictionary<string, Object>();
 
             stmMF.Seek( 0, SeekOrigin.Begin );
-            StreamReader stmrMainfest = new StreamReader( stmMF, Encoding.ASCII );
-            while ( !stmrMainfest.EndOfStream )
+            // a line that starts with a space continues the line before it (long values are wrapped)
+            StringReader stmrMainfest = new StringReader( new StreamReader( stmMF, Encoding.ASCII ).ReadToEnd().Replace( "\r\n ", "" ).Replace( "\n ", "" ) );
+            while ( stmrMainfest.Peek() != -1 )
             {
                 string sLine = stmrMainfest.ReadLine().Trim();
                 // *) check out if it is a empty line
