@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
 using Xunit;
 
 namespace DDSCore.Tests
@@ -33,6 +34,17 @@ namespace DDSCore.Tests
             Assert.Contains("LM-2.2, [OK] target APD is unloaded.", sOut);
             Assert.Contains("LM-3, IsStopped = False", sOut);
             Assert.True(Regex.Matches(sOut, "_Platform: start\\(\\) is called").Count >= 2, sOut);
+        }
+
+        [Fact]
+        public void A_period_that_is_no_number_keeps_the_default_and_the_task_runs_on()
+        {
+            string sOut = null;
+            StartTests.withAppSetting("PeriodOfMonitorInSec", "x", () =>
+                sOut = StartTests.run("-app:demo", "LiveMonitor.onHeartBeating(demo/", stop: s => { Thread.Sleep(4000); StartTests.keys(s, "C-c", false); }));
+
+            Assert.Contains("Console_CancelKeyPress", sOut);
+            Assert.DoesNotContain("LM-1", sOut.Substring(0, sOut.IndexOf("Console_CancelKeyPress")));   // not failed before Ctrl-C
         }
 
         [Fact]

@@ -74,26 +74,27 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.hb
                 // A log file that cannot be created is ignored; log() then writes to the console
                 // only.
                 FileStream fs = new FileStream(string.Format(".\\log\\{0}.txt", DateTime.Now.ToString("yyyyMMdd_HHmmss")), FileMode.Create);
-                m_tw = new StreamWriter(fs);
+                m_tw = TextWriter.Synchronized(new StreamWriter(fs));
             }
             catch (Exception) { }
 
             uint iPeriod = 60;
-            // If the value is not a valid uint, TryParse sets iPeriod to 0 instead of keeping 60,
-            // which makes the wait return at once.
-            if (DDSConfiguration.ExeConfigParamMap["PeriodOfMonitorInSec"] != null && DDSConfiguration.ExeConfigParamMap["PeriodOfMonitorInSec"].Value != "") uint.TryParse(DDSConfiguration.ExeConfigParamMap["PeriodOfMonitorInSec"].Value, out iPeriod);
+            // A value that is not a valid uint keeps the 60 s.
+            if (DDSConfiguration.ExeConfigParamMap["PeriodOfMonitorInSec"] != null && DDSConfiguration.ExeConfigParamMap["PeriodOfMonitorInSec"].Value != "" && !uint.TryParse(DDSConfiguration.ExeConfigParamMap["PeriodOfMonitorInSec"].Value, out iPeriod)) iPeriod = 60;
 
             //按周期收集健康状态值
             do
             {
+                // Reset before the worker starts, so that a worker which ends at once still
+                // signals this round.
+                m_areMonitor.Reset();
+                m_areTerminated.Reset();
+
                 m_thdDDSCore = new Thread(new ThreadStart(runTask));
                 m_thdDDSCore.Name = "LM_" + m_sAppName;
                 m_thdDDSCore.Start();
 
                 Console.WriteLine("LiveMonitor.start(): thread_info={0}/{2}/{1}", m_thdDDSCore.GetApartmentState(), m_thdDDSCore.ManagedThreadId, m_thdDDSCore.Name);
-
-                m_areMonitor.Reset();
-                m_areTerminated.Reset();
 
                 bool IsSignaled = false;
                 DateTime dt;
@@ -202,10 +203,16 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.hb
                 log(sTag + ")------------> LM-3, IsStopped = " + IsStopped, true);
 
                 //check stopped-flag to see if application is required to run 
-                if (IsStopped) return;
+                if (IsStopped)
+                {
+                    if (m_tw != null) m_tw.Close();
+                    return;
+                }
 
-                // Nulled only on restart, so the next runTask creates a new domain.
+                // Nulled only on restart, so the next runTask creates a new domain and worker, and
+                // does not call into the unloaded one.
                 m_adConsole = null;
+                m_idcitDDSCore = null;
             } while (true);
         }
 
