@@ -26,13 +26,14 @@ namespace DDSCore.Tests
             string sOut = null;
             StartTests.withAppSetting("AdminConsoleOn", "1", () =>
                 sOut = StartTests.run("-app:family -run-mode:bare", "NonMonitor.onHeartBeating(demo/", stop: p => type(p,
-                    "show structure", ".1 IDCITask.GetType().Name#", "nosuch", "split", "load ./ DDSCore -app:demo -run-mode:bare", "show structure", "shutdown")));
+                    "show structure", ".1 IDCITask.GetType().Name#", "nosuch", "split", "load ./ NoSuchModule -app:x", "load ./ DDSCore -app:demo -run-mode:bare", "show structure", "shutdown")));
 
             Assert.Contains("DDS_family console >>", sOut);
             Assert.Contains("\\-.1 task-id=demo, type-id=demo_1_", sOut);
             Assert.Contains("sRet = EntryPoint", sOut);
             Assert.Contains("unknown command: nosuch", sOut);
             Assert.Contains("usage: split <src-dot>", sOut);
+            Assert.Contains("usage: load ./ DDSCore -app:EP", sOut);   // a module not found fails the load, and the console goes on
             Assert.Contains("\\-.2 task-id=demo(1)", sOut);
             Assert.Contains("MT-2.2, [OK] children APD is unloaded.", sOut);
             Assert.Equal(3, System.Text.RegularExpressions.Regex.Matches(sOut, "EntryPoint.Main\\(\\): done.").Count);   // the root and both children

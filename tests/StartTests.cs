@@ -4,10 +4,30 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using vs.com.dalbero.evdalor.telrerel.dci.ped;
+using vs.com.dalbero.evdalor.telrerel.dci.ped.impl;
+using vs.com.dalbero.evdalor.telrerel.dci.ped.itf;
 using Xunit;
 
 namespace DDSCore.Tests
 {
+    /// <summary>A main task that is no application: it prints its code property Url and beats until stopped.</summary>
+    public class TaskOnlyApp : DCITaskBase
+    {
+        public string Url { get; set; }
+
+        public TaskOnlyApp(IDCIConfiguration idcic, IDCILog idcil) : base(null, idcic, idcil) { }
+
+        public override bool init() { return true; }
+
+        public override bool start()
+        {
+            Console.WriteLine("TaskOnlyApp.start(): Url = " + Url);
+            while (!IsStopped) { DCIProcessLife.onHeartBeating(); Thread.Sleep(1000); }
+            return true;
+        }
+    }
+
     /// <summary>Runs DDSCore.exe from bin/ in a terminal (a tmux window) as a user does, and reads what it prints.</summary>
     public class StartTests
     {
@@ -71,6 +91,34 @@ namespace DDSCore.Tests
             Assert.Contains("DOTNET-PLATFORM> EntryPoint.start(): down.", sOut);   // the main task's end; what follows races the handler's exit and Main's return
             string sLog = Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "log"), "demo_1_*.log").OrderBy(s => s).Last();
             Assert.Contains("FAB1/(EQType)/demo_1@", File.ReadAllText(sLog));
+        }
+
+        [Fact]
+        public void A_main_task_that_is_no_application_gets_its_code_properties_and_starts_past_modules_not_found()
+        {
+            string sConf = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "conf", "dds_core_t_task.xml");
+            File.WriteAllText(sConf, @"<dds_core><application><name>t_task</name><rank>1</rank><factory>FAB1</factory>
+  <code type='DDSCore.Tests.TaskOnlyApp, DDSCore.Tests'><property name='Url' value='http://h/?a=1&amp;b=&quot;2&quot;'/></code>
+  <module><code_base>./</code_base><launcher><assembly_name>NoSuchModule</assembly_name><arguments>-app:nomod1</arguments></launcher></module>
+  <module><code_base>./</code_base><launcher><assembly_name>NoSuchModule</assembly_name><arguments>-app:nomod2</arguments></launcher></module>
+</application></dds_core>");
+            string sOut;
+            try { sOut = run("-app:t_task -run-mode:bare", "NonMonitor.onHeartBeating(t_task/", stop: p => { Thread.Sleep(2000); keys(p, "C-c", false); }); }
+            finally { File.Delete(sConf); }
+
+            Assert.Contains("TaskOnlyApp.start(): Url = http://h/?a=1&b=\"2\"", sOut);
+            Assert.Contains("/DDSModuleTask_-app:nomod2/", sOut);   // the start goes on after the first module is not found
+        }
+
+        [Fact]
+        public void The_start_kills_no_other_program_that_now_has_the_previous_instances_id()
+        {
+            using (var prSleep = Process.Start("sleep", "60")) {
+                File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DDSCore.id"), prSleep.Id + "\n");
+                withAppSetting("AutoKillPreInstance", "1", () => run("-app:demo -run-mode:bare", "NonMonitor.onHeartBeating(demo/"));
+                Assert.False(prSleep.HasExited);
+                prSleep.Kill();
+            }
         }
 
         [Fact]

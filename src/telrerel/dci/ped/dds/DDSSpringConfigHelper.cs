@@ -85,18 +85,19 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds
                             // throws here because index 0 does not exist.
                             if ( skey[ 0 ] != '$' )
                             {
-                                // Keys and values are inserted into the XML without escaping, so
-                                // quotes or angle brackets in them change the document.
-                                sb.Append( string.Format( "<property name=\"{0}\" value=\"{1}\"/>", skey, codeProperties[ skey ] ) );
+                                // Values are escaped, so an ampersand, quote or angle bracket in
+                                // them stays part of the value.
+                                sb.Append( string.Format( "<property name=\"{0}\" value=\"{1}\"/>", skey, System.Security.SecurityElement.Escape( codeProperties[ skey ] ) ) );
                             }
                             else
                             {
                                 if ( skey == "$IncludeChildren" )
                                 {
                                     StringBuilder sbDep = new StringBuilder();
-                                    // For example "A,,B" gives entries A, "" and B; empty names
-                                    // are skipped so no object with an empty id is emitted.
-                                    string[] asModName = codeProperties[ skey ].Split( ',' );
+                                    // For example "A, ,B" gives entries A, "" and B: names are
+                                    // trimmed, and empty ones skipped so no object with an empty id
+                                    // is emitted.
+                                    string[] asModName = Array.ConvertAll( codeProperties[ skey ].Split( ',' ), sName => sName.Trim() );
                                     foreach ( string sModName in asModName )
                                     {
                                         if ( string.IsNullOrEmpty( sModName ) )

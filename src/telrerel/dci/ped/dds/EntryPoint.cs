@@ -242,7 +242,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds
                 pcDisconnectParent.onExecute += ( string[] asArg ) => {
                     if ( asArg.Length != 1 ) return false ;
 
-                    ( m_idcitMain as IDCIApplication ).notifyChildenStatusChanged( m_idcitMain, DDSAppStatus.DETACHED ) ;
+                    ( m_idcitMain as IDCIApplication )?.notifyChildenStatusChanged( m_idcitMain, DDSAppStatus.DETACHED ) ;
                     m_idcitMain.ParentApplication = null ;
                     ContextRegistry.ParentForAPD = null ;
                     AppDomain.CurrentDomain.SetData( "SpringParentContext", null ) ;
@@ -465,9 +465,15 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds
                     idciaMain.OnStatusCompleted += pamaehAllStarted ;
 
                     var thdModule = new Thread( runModuleTask ) ;
+                    m_areSyncMod.Reset( ) ;
                     thdModule.Start( new string[] { sCodeBase, sAssemblyName, sModuleArgs } ) ;
                     Console.WriteLine( "Core\\EntryPoint.command(load): DDS module is loading..." ) ;
                     m_areSyncMod.WaitOne( ) ;
+                    if ( m_IsModuleFailed ) {
+                        idciaMain.OnStatusCompleted -= pamaehAllStarted ;
+                        m_StartingALLTotalCou-- ;
+                        return false ;
+                    }
                     Console.WriteLine( "Core\\EntryPoint.command(load): DDS module is starting." ) ;
                     return true ;
                 } ;
@@ -549,6 +555,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds
 
                     var thdModule = new Thread( runModuleTask ) ;
                     thdModule.Name = $"DDSModuleTask_{dci.Arguments}" ;
+                    m_areSyncMod.Reset( ) ;
                     thdModule.Start( new string[] { dci.CodeBase, dci.AssemblyName, dci.Arguments } ) ;
                     Console.WriteLine( $"DDSCore\\EntryPoint.start(): runModuleTask(): thread_info={thdModule.GetApartmentState()}/{thdModule.Name}/{thdModule.ManagedThreadId}" ) ;
 
@@ -619,8 +626,8 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds
                             var sIdentity = DateTime.Now.ToString( "yyyyMMddHHmmssfff" ) ;
                             try {
                                 Directory.CreateDirectory( "./bundles" ) ;
-                                var wc = new WebClient();
-                                wc.DownloadFile( sFileURI, "./bundles/" + sIdentity + ".ear" ) ;
+                                using ( var wc = new WebClient() )
+                                    wc.DownloadFile( sFileURI, "./bundles/" + sIdentity + ".ear" ) ;
                             }
                             catch ( WebException ex ) {
                                 m_iddsss.command( 500, new object[] { ex.ToString( ) } ) ;
@@ -649,7 +656,10 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds
                                 "DDSCore",
                                 $"-app:{sIdentity}"
                             } ;
-                            ConsoleUtil.sendCommand( ( IConsoleNode ) m_idcitMain, ".", asPara ) ;
+                            if ( !ConsoleUtil.sendCommand( ( IConsoleNode ) m_idcitMain, ".", asPara ) ) {
+                                m_iddsss.command( 500, new object[] { $"module {sIdentity} is not started" } ) ;
+                                break ;
+                            }
                             m_areMAEStartCmdFinished.WaitOne( ) ;
 
                             Console.WriteLine( $"Core\\EntryPoint.startMAE(): onDataArrived(): Load command is finished !" ) ;
@@ -703,6 +713,8 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds
             }
             catch ( FileNotFoundException ) {
                 Console.WriteLine( $"DDSCore\\EntryPoint.runModuleTask(): AppName = {ConfigInfo.ApplicationName}: assemblyName is incorrect !" ) ;
+                m_IsModuleFailed = true ;
+                m_areSyncMod.Set( ) ;
             }
             try {
                 Console.WriteLine( $"{asCmdArgs[ 0 ]})------------> MT-2.1, start to unload children APD (waiting...)" ) ;
@@ -746,6 +758,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds
 
                                 case DDSAppStatus.STARTING:
                                 case DDSAppStatus.FAILED: {
+                                        m_IsModuleFailed = ddsasChild == DDSAppStatus.FAILED ;
                                         m_areSyncMod.Set( ) ;
                                     }
                                     break ;
@@ -811,6 +824,10 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds
                     const string sWavFilePathname = @"startup.wav";
                     var sAlias = Guid.NewGuid( ).ToString( "N" ) ;
                     NativeMethods.MciSendString( $@"open ""{sWavFilePathname}"" type waveaudio alias {sAlias}", null, 0, IntPtr.Zero ) ;
+                    ThreadPool.QueueUserWorkItem( o => {
+                        NativeMethods.MciSendString( $"play {sAlias} wait", null, 0, IntPtr.Zero ) ;
+                        NativeMethods.MciSendString( $"close {sAlias}", null, 0, IntPtr.Zero ) ;
+                    } ) ;
                 }
                 m_idcitMain.changeStatus( null ) ; // mandatory: change from "Ctor"
 
@@ -857,7 +874,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds
                             }
                         }
 
-                        ( ( IConsoleNode ) m_idcitMain ).IPAMConsole = m_iddscoAdmin ;
+                        if ( m_idcitMain is IConsoleNode ) ( ( IConsoleNode ) m_idcitMain ).IPAMConsole = m_iddscoAdmin ;
                         m_iddscoAdmin.Owner = m_idcitMain ;
                     }
 
@@ -867,7 +884,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds
                     if ( idciaDDSParentApp != null ) idciaDDSParentApp.notifyChildenStatusChanged( m_idcitMain, DDSAppStatus.STARTING ) ;
 
                     // for AP-component-container to reports task of all STARTING has started (including the self)
-                    ( m_idcitMain as IDCIApplication ).notifyChildenStatusChanged( m_idcitMain, DDSAppStatus.STARTING_ALL ) ;
+                    ( m_idcitMain as IDCIApplication )?.notifyChildenStatusChanged( m_idcitMain, DDSAppStatus.STARTING_ALL ) ;
 
                     m_IsMainTaskReady = m_idcitMain.start( ) ;
                 }
@@ -894,7 +911,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds
                     }
 
                     // for component-container to reports task of all DONE has done (including the self)
-                    ( m_idcitMain as IDCIApplication ).notifyChildenStatusChanged( m_idcitMain, DDSAppStatus.DONE_ALL ) ;
+                    ( m_idcitMain as IDCIApplication )?.notifyChildenStatusChanged( m_idcitMain, DDSAppStatus.DONE_ALL ) ;
 
                     if ( m_idcitMain.CurrentStatus == "Ctor" || m_idcitMain.CurrentStatus == "Wait" || m_idcitMain.CurrentStatus == "Run" )
                         m_idcitMain.changeStatus( "Done" ) ;
@@ -981,6 +998,8 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds
         private volatile int m_StartingALLCou = 0;
         private volatile bool m_IsEPDisposing = false;
         private volatile bool m_IsMainTaskReady = false;
+        // the last module loaded reported FAILED (or was not found) instead of STARTING
+        private volatile bool m_IsModuleFailed = false;
 
         private AutoResetEvent m_arePAMConsoleCommandFinished = new AutoResetEvent(false);
         private AutoResetEvent m_arePAMConsoleCommandStarted = new AutoResetEvent(false);
@@ -1311,7 +1330,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds
                                     int nPID = int.Parse( srIn.ReadLine( ) ) ;
                                     if ( bIsKillPreInstance ) {
                                         Process prProgress = Process.GetProcessById( nPID ) ;
-                                        prProgress.Kill( ) ;
+                                        if ( prProgress.ProcessName == Process.GetCurrentProcess( ).ProcessName ) prProgress.Kill( ) ;
                                     }
                                 }
                                 catch ( Exception ex ) {
