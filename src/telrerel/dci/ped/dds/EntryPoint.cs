@@ -1330,7 +1330,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds
                                     int nPID = int.Parse( srIn.ReadLine( ) ) ;
                                     if ( bIsKillPreInstance ) {
                                         Process prProgress = Process.GetProcessById( nPID ) ;
-                                        if ( prProgress.ProcessName == Process.GetCurrentProcess( ).ProcessName ) prProgress.Kill( ) ;
+                                        if ( prProgress.MainModule.FileName == Process.GetCurrentProcess( ).MainModule.FileName ) prProgress.Kill( ) ;
                                     }
                                 }
                                 catch ( Exception ex ) {
