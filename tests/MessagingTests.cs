@@ -112,6 +112,21 @@ namespace DDSCore.Tests
         }
 
         [Fact]
+        public void SMTP_sends_to_CC_and_BCC_recipients()
+        {
+            foreach (bool IsBCC in new[] { false, true })
+            {
+                string sSubject = "smtp cc " + Guid.NewGuid();
+                IDCIMessage idcim = GetMessage("SMTPServiceProvider");
+                idcim.SentTo = new string[0];
+                if (IsBCC) idcim.BCCTo = new[] { ACCOUNT }; else idcim.CCTo = new[] { ACCOUNT };
+                idcim.Subject = sSubject;
+                Assert.True(idcim.send(true));
+                Assert.Equal(IsBCC ? 0 : 1, WaitForMail(sSubject).Cc.Count);
+            }
+        }
+
+        [Fact]
         public void DCIMail_delivers_through_the_DCIMail_service()
         {
             IDCIMessage idcim = GetMessage("DCIMailServiceProvider");

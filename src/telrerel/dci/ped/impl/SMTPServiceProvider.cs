@@ -92,6 +92,8 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl
                 {
                     message.To.Add(each.Trim());
                 }
+                if (CCTo != null) foreach (string each in CCTo) message.CC.Add(each.Trim());
+                if (BCCTo != null) foreach (string each in BCCTo) message.Bcc.Add(each.Trim());
 
                 message.Subject = Subject;
                 message.SubjectEncoding = Encoding.UTF8;
