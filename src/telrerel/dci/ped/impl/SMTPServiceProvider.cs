@@ -55,6 +55,8 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl
         public bool send(bool IsClosedAfter)
         {
             open(false);
+            MailMessage message = null; // disposed at the end, or by the completion handler of an async send
+            bool IsSendPending = false;
             try
             {
                 // Specify the message sender.
@@ -81,7 +83,6 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl
                 }
 
                 // Create the email message.
-                MailMessage message;
                 message = new MailMessage();
 
                 message.From = sender;
@@ -140,6 +141,8 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl
                     // Set the method that is called back when the send operation ends.
                     m_sc.SendCompleted += (object objSender, AsyncCompletedEventArgs e) =>
                     {
+                        message.Dispose();
+
                         // Get the unique identifier for this asynchronous operation.
                         string token = (string)e.UserState;
 
@@ -159,7 +162,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl
 
                     string userState = "xxx UserState xxx";
                     m_sc.SendAsync(message, userState);//this thread shall go onto sending...
-                    message.Dispose();
+                    IsSendPending = true; // the handler disposes the message
 
                     Console.WriteLine("Message is assigned...");
                 }
@@ -167,7 +170,6 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl
                 {
                     // Send blocks until the server accepts the message or the Timeout expires.
                     m_sc.Send(message);
-                    message.Dispose();
 
                     Console.WriteLine("Message is sent.");
                 }
@@ -175,6 +177,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl
             }
             finally
             {
+                if (message != null && !IsSendPending) message.Dispose();
                 GC.Collect();//关闭所有的socket
 
                 if (IsClosedAfter) close();
