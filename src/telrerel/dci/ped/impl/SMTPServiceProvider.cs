@@ -139,8 +139,10 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl
                 if (m_IsAsync)
                 {
                     // Set the method that is called back when the send operation ends.
-                    m_sc.SendCompleted += (object objSender, AsyncCompletedEventArgs e) =>
+                    SendCompletedEventHandler onSendCompleted = null;
+                    onSendCompleted = (object objSender, AsyncCompletedEventArgs e) =>
                     {
+                        ((SmtpClient)objSender).SendCompleted -= onSendCompleted; // called for this send only
                         message.Dispose();
 
                         // Get the unique identifier for this asynchronous operation.
@@ -159,6 +161,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl
                             Console.WriteLine("SMTP> OK.");
                         }
                     };
+                    m_sc.SendCompleted += onSendCompleted;
 
                     string userState = "xxx UserState xxx";
                     m_sc.SendAsync(message, userState);//this thread shall go onto sending...
