@@ -152,7 +152,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl
                         {
                             Console.WriteLine("SMTP> [{0}] Send canceled.", token);
                         }
-                        if (e.Error != null)
+                        else if (e.Error != null)
                         {
                             Console.WriteLine("SMTP> [{0}] {1}", token, e.Error.ToString());
                         }
