@@ -112,6 +112,17 @@ namespace DDSCore.Tests
         }
 
         [Fact]
+        public void SMTP_async_send_that_closes_after_still_delivers()
+        {
+            string sSubject = "smtp async close " + Guid.NewGuid();
+            IDCIMessage idcim = GetMessage("SMTPServiceProvider", s_ctx.Value.GetObject("IDCIConfiguration"), "", "", "", true);
+            idcim.SentTo = new[] { ACCOUNT };
+            idcim.Subject = sSubject;
+            Assert.True(idcim.send(true));
+            WaitForMail(sSubject);
+        }
+
+        [Fact]
         public void SMTP_sends_to_CC_and_BCC_recipients()
         {
             foreach (bool IsBCC in new[] { false, true })

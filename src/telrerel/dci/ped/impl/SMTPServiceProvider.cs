@@ -160,12 +160,14 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl
                         {
                             Console.WriteLine("SMTP> OK.");
                         }
+
+                        if (IsClosedAfter) close();
                     };
                     m_sc.SendCompleted += onSendCompleted;
 
                     string userState = "xxx UserState xxx";
                     m_sc.SendAsync(message, userState);//this thread shall go onto sending...
-                    IsSendPending = true; // the handler disposes the message
+                    IsSendPending = true; // the handler disposes the message and closes
 
                     Console.WriteLine("Message is assigned...");
                 }
@@ -183,7 +185,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl
                 if (message != null && !IsSendPending) message.Dispose();
                 GC.Collect();//关闭所有的socket
 
-                if (IsClosedAfter) close();
+                if (IsClosedAfter && !IsSendPending) close();
             }
 
             bool IsSuccess = true;
