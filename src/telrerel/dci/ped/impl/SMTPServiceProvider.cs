@@ -195,6 +195,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl
         public void open(bool IsForced)
         {
             if (!IsForced && m_sc != null) return;
+            close();
 
             m_sc = new SmtpClient(m_sServerIP, m_ServerPort);
             // SyncConnectionTimeout is in seconds and SmtpClient.Timeout is in milliseconds.
@@ -211,6 +212,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl
                 //close pending request & all in connection pool
                 // Mono throws when no SendAsync is in progress, where .NET does nothing.
                 try { m_sc.SendAsyncCancel(); } catch (InvalidOperationException) { }
+                m_sc.Dispose();
 
                 m_sc = null;
             }
