@@ -211,6 +211,13 @@ namespace DDSCore.Tests
         }
 
         [Fact]
+        public void SuperNotes_open_fails_on_a_rejected_logon()
+        {
+            IDCIMessage idcim = GetMessage("SuperNotesServiceProvider", s_ctx.Value.GetObject("IDCIConfiguration"), "", ACCOUNT, "wrong-pw");
+            Assert.Contains("CmdLogOn() is failed", Record.Exception(() => idcim.open(false))?.Message);
+        }
+
+        [Fact]
         public void Send_without_SentTo_fails_as_each_provider_says()
         {
             IDCIMessage idcim = GetMessage("DominoNotesServiceProvider");

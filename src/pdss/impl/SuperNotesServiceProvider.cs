@@ -176,11 +176,13 @@ namespace vs.com.dalbero.evdalor.pdss.impl
 
             m_ic.CmdConnect(m_sServerIP, m_ServerPort);
 
-            // A failed logon is only printed; m_ic stays set, so later calls run on a connection
-            // that is not logged in.
+            // A failed logon closes the connection and throws, so no later call runs on a
+            // connection that is not logged in.
             if (!m_ic.CmdLogOn(m_sAccount, m_sPassword))
             {
                 Console.WriteLine("登入SN郵箱失敗: value = {0}", m_sAccount);
+                close();
+                throw new Exception("SuperNotesServiceProvider: open(): CmdLogOn() is failed: account = " + m_sAccount);
             }
         }
 
