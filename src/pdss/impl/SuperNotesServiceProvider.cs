@@ -109,7 +109,7 @@ namespace vs.com.dalbero.evdalor.pdss.impl
             // connection is closed.
             if (IsClosedAfter) close();
 
-            return aiMatchedMailIds.Select(x => x.ToString()).ToArray();
+            return aiMatchedMailIds == null ? new string[0] : aiMatchedMailIds.Select(x => x.ToString()).ToArray();
         }
 
         public string[] getAttachments(string sMailID, string[] asMIMEMatch)
