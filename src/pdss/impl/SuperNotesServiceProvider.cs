@@ -172,6 +172,7 @@ namespace vs.com.dalbero.evdalor.pdss.impl
             Console.WriteLine("登入郵件服務器");
 
 
+            if (m_ic != null) m_ic.IMAP_Client.Dispose(); // a forced open drops the previous connection
             m_ic = new SNClient_Mail.Core.NetWork.ImapCommand();
 
             m_ic.CmdConnect(m_sServerIP, m_ServerPort);
