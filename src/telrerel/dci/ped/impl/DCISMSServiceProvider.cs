@@ -52,8 +52,9 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl
                 case vs.com.dalbero.evdalor.telrerel.dci.ped.itf.DCIMessageSendResult.ERR_UNKNOWN:
                 case vs.com.dalbero.evdalor.telrerel.dci.ped.itf.DCIMessageSendResult.ERR_FORMAT:
                 case vs.com.dalbero.evdalor.telrerel.dci.ped.itf.DCIMessageSendResult.ERR_NA:
-                    // The first failing recipient aborts the loop, so later recipients get nothing
-                    // and the session stays open even when IsClosedAfter is true.
+                    // The first failing recipient aborts the loop, so later recipients get nothing;
+                    // the session is closed first when IsClosedAfter is true.
+                    if (IsClosedAfter) close();
                     throw new Exception("DCISMSServiceProvider: send(): SendSMS() is failed: result = " + dcimsr.ToString());
                 }
             }
