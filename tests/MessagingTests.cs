@@ -112,6 +112,32 @@ namespace DDSCore.Tests
         }
 
         [Fact]
+        public void SMTP_async_send_that_closes_after_still_delivers()
+        {
+            string sSubject = "smtp async close " + Guid.NewGuid();
+            IDCIMessage idcim = GetMessage("SMTPServiceProvider", s_ctx.Value.GetObject("IDCIConfiguration"), "", "", "", true);
+            idcim.SentTo = new[] { ACCOUNT };
+            idcim.Subject = sSubject;
+            Assert.True(idcim.send(true));
+            WaitForMail(sSubject);
+        }
+
+        [Fact]
+        public void SMTP_sends_to_CC_and_BCC_recipients()
+        {
+            foreach (bool IsBCC in new[] { false, true })
+            {
+                string sSubject = "smtp cc " + Guid.NewGuid();
+                IDCIMessage idcim = GetMessage("SMTPServiceProvider");
+                idcim.SentTo = new string[0];
+                if (IsBCC) idcim.BCCTo = new[] { ACCOUNT }; else idcim.CCTo = new[] { ACCOUNT };
+                idcim.Subject = sSubject;
+                Assert.True(idcim.send(true));
+                Assert.Equal(IsBCC ? 0 : 1, WaitForMail(sSubject).Cc.Count);
+            }
+        }
+
+        [Fact]
         public void DCIMail_delivers_through_the_DCIMail_service()
         {
             IDCIMessage idcim = GetMessage("DCIMailServiceProvider");
@@ -182,6 +208,13 @@ namespace DDSCore.Tests
             Assert.Equal(sSubject, idcim.Subject);
             Assert.Equal("see attached", idcim.Body.TrimEnd());
             idcim.close();
+        }
+
+        [Fact]
+        public void SuperNotes_open_fails_on_a_rejected_logon()
+        {
+            IDCIMessage idcim = GetMessage("SuperNotesServiceProvider", s_ctx.Value.GetObject("IDCIConfiguration"), "", ACCOUNT, "wrong-pw");
+            Assert.Contains("CmdLogOn() is failed", Record.Exception(() => idcim.open(false))?.Message);
         }
 
         [Fact]

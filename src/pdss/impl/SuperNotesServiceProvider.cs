@@ -109,7 +109,7 @@ namespace vs.com.dalbero.evdalor.pdss.impl
             // connection is closed.
             if (IsClosedAfter) close();
 
-            return aiMatchedMailIds.Select(x => x.ToString()).ToArray();
+            return aiMatchedMailIds == null ? new string[0] : aiMatchedMailIds.Select(x => x.ToString()).ToArray();
         }
 
         public string[] getAttachments(string sMailID, string[] asMIMEMatch)
@@ -172,15 +172,18 @@ namespace vs.com.dalbero.evdalor.pdss.impl
             Console.WriteLine("登入郵件服務器");
 
 
+            if (m_ic != null) m_ic.IMAP_Client.Dispose(); // a forced open drops the previous connection
             m_ic = new SNClient_Mail.Core.NetWork.ImapCommand();
 
             m_ic.CmdConnect(m_sServerIP, m_ServerPort);
 
-            // A failed logon is only printed; m_ic stays set, so later calls run on a connection
-            // that is not logged in.
+            // A failed logon closes the connection and throws, so no later call runs on a
+            // connection that is not logged in.
             if (!m_ic.CmdLogOn(m_sAccount, m_sPassword))
             {
                 Console.WriteLine("登入SN郵箱失敗: value = {0}", m_sAccount);
+                close();
+                throw new Exception("SuperNotesServiceProvider: open(): CmdLogOn() is failed: account = " + m_sAccount);
             }
         }
 

@@ -55,6 +55,8 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl
         public bool send(bool IsClosedAfter)
         {
             open(false);
+            MailMessage message = null; // disposed at the end, or by the completion handler of an async send
+            bool IsSendPending = false;
             try
             {
                 // Specify the message sender.
@@ -81,7 +83,6 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl
                 }
 
                 // Create the email message.
-                MailMessage message;
                 message = new MailMessage();
 
                 message.From = sender;
@@ -92,6 +93,8 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl
                 {
                     message.To.Add(each.Trim());
                 }
+                if (CCTo != null) foreach (string each in CCTo) message.CC.Add(each.Trim());
+                if (BCCTo != null) foreach (string each in BCCTo) message.Bcc.Add(each.Trim());
 
                 message.Subject = Subject;
                 message.SubjectEncoding = Encoding.UTF8;
@@ -136,8 +139,12 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl
                 if (m_IsAsync)
                 {
                     // Set the method that is called back when the send operation ends.
-                    m_sc.SendCompleted += (object objSender, AsyncCompletedEventArgs e) =>
+                    SendCompletedEventHandler onSendCompleted = null;
+                    onSendCompleted = (object objSender, AsyncCompletedEventArgs e) =>
                     {
+                        ((SmtpClient)objSender).SendCompleted -= onSendCompleted; // called for this send only
+                        message.Dispose();
+
                         // Get the unique identifier for this asynchronous operation.
                         string token = (string)e.UserState;
 
@@ -145,7 +152,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl
                         {
                             Console.WriteLine("SMTP> [{0}] Send canceled.", token);
                         }
-                        if (e.Error != null)
+                        else if (e.Error != null)
                         {
                             Console.WriteLine("SMTP> [{0}] {1}", token, e.Error.ToString());
                         }
@@ -153,11 +160,14 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl
                         {
                             Console.WriteLine("SMTP> OK.");
                         }
+
+                        if (IsClosedAfter) close();
                     };
+                    m_sc.SendCompleted += onSendCompleted;
 
                     string userState = "xxx UserState xxx";
                     m_sc.SendAsync(message, userState);//this thread shall go onto sending...
-                    message.Dispose();
+                    IsSendPending = true; // the handler disposes the message and closes
 
                     Console.WriteLine("Message is assigned...");
                 }
@@ -165,7 +175,6 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl
                 {
                     // Send blocks until the server accepts the message or the Timeout expires.
                     m_sc.Send(message);
-                    message.Dispose();
 
                     Console.WriteLine("Message is sent.");
                 }
@@ -173,9 +182,10 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl
             }
             finally
             {
+                if (message != null && !IsSendPending) message.Dispose();
                 GC.Collect();//关闭所有的socket
 
-                if (IsClosedAfter) close();
+                if (IsClosedAfter && !IsSendPending) close();
             }
 
             bool IsSuccess = true;
@@ -185,6 +195,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl
         public void open(bool IsForced)
         {
             if (!IsForced && m_sc != null) return;
+            close();
 
             m_sc = new SmtpClient(m_sServerIP, m_ServerPort);
             // SyncConnectionTimeout is in seconds and SmtpClient.Timeout is in milliseconds.
@@ -201,6 +212,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl
                 //close pending request & all in connection pool
                 // Mono throws when no SendAsync is in progress, where .NET does nothing.
                 try { m_sc.SendAsyncCancel(); } catch (InvalidOperationException) { }
+                m_sc.Dispose();
 
                 m_sc = null;
             }
