@@ -42,6 +42,14 @@ namespace DDSCore.Tests
         }
     }
 
+    /// <summary>A task of an app that does nothing.</summary>
+    public class LoneTask : DCITaskBase
+    {
+        public LoneTask(IDCIApplication idcia) : base(idcia) { }
+        public override bool init() => true;
+        public override bool start() => true;
+    }
+
     public class FileManagerTests
     {
         static readonly string TODAY = DateTime.Now.ToString("yyyyMMdd");
@@ -162,6 +170,18 @@ namespace DDSCore.Tests
             Assert.Empty(Names(d + "put/"));
             Assert.False(app.FM.put("D9", new Lot { Id = "L3" }));
             Assert.Single(Names(d + "put2/"));
+        }
+
+        [Fact]
+        public void A_task_stops_on_the_thread_that_made_it_and_without_a_parent()
+        {
+            FilesApp app = NewApp(out string d, 1);
+            var idcit = (IDCITask)app.FM;   // made on this thread and not started
+            var sw = Stopwatch.StartNew();
+            idcit.stop();
+            Assert.True(sw.Elapsed < TimeSpan.FromSeconds(5), "stop() took " + sw.Elapsed);
+            Assert.Null(app.getRegisteredTask(idcit.TaskRegID));
+            new LoneTask(null).stop();
         }
     }
 }

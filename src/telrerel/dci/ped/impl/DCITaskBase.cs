@@ -28,7 +28,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl
         protected DCITaskBase(IDCIApplication idciaParent, IDCIConfiguration idcic, IDCILog idcil)            
         {
             // Defaults to the constructing thread. Subclasses that start their own worker replace
-            // it, so stop() joins the right thread.
+            // it, so stop() joins the right thread; stop() called on this thread itself joins none.
             m_thdRun = Thread.CurrentThread;
             m_idcic = idcic;
             m_idcil = idcil;
@@ -284,15 +284,15 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl
 
             IDCIApplication idcia = this as IDCIApplication;
             if (idcia == null) idcia = ParentApplication;
-            if (idcia == null) throw new NullReferenceException("DCITaskBase.stop(): parent-task is NULL ??");
+            // A task without a parent (nor an application itself) stops without logging there.
 
             // 0. parent-task is stopped to terminate while-loop in runTask
             IsStopped = true;
 
             // check thread continuing to execute
-            if (m_thdRun != null && m_thdRun.IsAlive)
+            if (m_thdRun != null && m_thdRun.IsAlive && m_thdRun != Thread.CurrentThread)
             {
-                idcia.log(5, "DCITaskBase.stop(): join(0): waiting for IDCITask-thread to be stopped...");
+                if (idcia != null) idcia.log(5, "DCITaskBase.stop(): join(0): waiting for IDCITask-thread to be stopped...");
                 Console.WriteLine("DCITaskBase.stop(): join(0): waiting for IDCITask-thread to be stopped...");
 
                 // 檢查 thread 是否操作正常 (可能會 hang 住) -- every 10 secs wait thread, try 3 times
@@ -306,7 +306,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl
                 }
 
                 // message level = 5: trivial
-                idcia.log(5, "DCITaskBase.stop(): join(1): IDCITask-thread is stopped successfully.");
+                if (idcia != null) idcia.log(5, "DCITaskBase.stop(): join(1): IDCITask-thread is stopped successfully.");
                 Console.WriteLine("DCITaskBase.stop(): join(1): IDCITask-thread is stopped successfully.");
 
                 // 如果仍然沒有停止 thread, 就採用強制暫停
@@ -315,15 +315,15 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl
                     // Thread.Abort raises ThreadAbortException inside the worker. The unbounded
                     // Join that follows can block if the worker's finally blocks hang.
                     m_thdRun.Abort();
-                    idcia.log(5, "DCITaskBase.stop(): join(2): the IDCITask-thread is aborted.");
+                    if (idcia != null) idcia.log(5, "DCITaskBase.stop(): join(2): the IDCITask-thread is aborted.");
                     Console.WriteLine("DCITaskBase.stop(): join(2): the IDCITask-thread is aborted.");
 
                     // wait until the aborted thread has terminated
                     if (m_thdRun != null) m_thdRun.Join();
-                    idcia.log(5, "DCITaskBase.stop(): join(3): joined successfully after the IDCITask-thread is aborted.");
+                    if (idcia != null) idcia.log(5, "DCITaskBase.stop(): join(3): joined successfully after the IDCITask-thread is aborted.");
                     Console.WriteLine("DCITaskBase.stop(): join(3): joined successfully after the IDCITask-thread is aborted.");
                 }
-                // Down is set here only when a worker thread was still alive. Otherwise the
+                // Down is set here only when another thread was still alive. Otherwise the
                 // worker's own exit path must set it, or waitFor blocks.
                 Down = true;
             }
