@@ -73,7 +73,8 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl
 
                 // DCITask 納管於 App Domain, 一旦進入 App Domain 就延長壽命至無限
                 // DCITask 脫離於 App Domain, 一旦脫離 App Domain 就準備死亡
-                LifetimeServices.LeaseTime = TimeSpan.Zero;
+                // The process-wide lease time may be set only once: a later task finds it set.
+                if (LifetimeServices.LeaseTime != TimeSpan.Zero) LifetimeServices.LeaseTime = TimeSpan.Zero;
 
                 if (m_idciaParent == null)
                 {
