@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.Remoting;
 using System.Threading;
 using Spring.Context.Support;
 using vs.com.dalbero.evdalor.telrerel.dci.ped;
@@ -42,12 +43,18 @@ namespace DDSCore.Tests
         }
     }
 
-    /// <summary>A task of an app that does nothing.</summary>
+    /// <summary>A task of an app that does nothing; a BadChild's stop() fails as that of a child whose domain is gone.</summary>
     public class LoneTask : DCITaskBase
     {
         public LoneTask(IDCIApplication idcia) : base(idcia) { }
         public override bool init() => true;
         public override bool start() => true;
+    }
+
+    public class BadChild : LoneTask
+    {
+        public BadChild(IDCIApplication idcia) : base(idcia) { }
+        public override void stop() => throw new RemotingException("Request for the permanent object failed.");
     }
 
     public class FileManagerTests
@@ -182,6 +189,16 @@ namespace DDSCore.Tests
             Assert.True(sw.Elapsed < TimeSpan.FromSeconds(5), "stop() took " + sw.Elapsed);
             Assert.Null(app.getRegisteredTask(idcit.TaskRegID));
             new LoneTask(null).stop();
+        }
+
+        [Fact]
+        public void An_app_stops_its_other_children_past_one_whose_stop_fails()
+        {
+            FilesApp app = NewApp(out string d, 1);
+            new BadChild(app);
+            var idcit = new LoneTask(app);
+            app.stop();
+            Assert.Null(app.getRegisteredTask(idcit.TaskRegID));
         }
     }
 }

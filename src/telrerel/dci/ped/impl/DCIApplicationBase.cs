@@ -266,7 +266,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
                         sChildrenID = idcic.TaskRegID;
                         idcic.stop();
                     }
-                    catch (AppDomainUnloadedException oEAX) {
+                    catch (Exception oEAX) {
                         Console.WriteLine("DCIApplicationBase.stop(): unexpected EXP (ignored): sChildrenID = {0}\n{1}",sChildrenID,oEAX);
                     }
                 }
