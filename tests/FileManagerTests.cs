@@ -23,9 +23,11 @@ namespace DDSCore.Tests
     }
 
     /// <summary>A small DDS app that takes its file manager from the container, as it does its status manager.</summary>
-    public class FilesApp : DCIApplicationBase
+    public class FilesApp : DCIApplicationBase, IDCIApplication
     {
         public IDCIFileManager FM;
+        public volatile bool Inactive;   // as when its status manager finds a peer of lower rank
+        public new bool IsActive => !Inactive;
 
         public FilesApp(IDCIConfiguration idcic, IDCILog idcil) : base(idcic, idcil) { }
 
@@ -199,6 +201,20 @@ namespace DDSCore.Tests
             var idcit = new LoneTask(app);
             app.stop();
             Assert.Null(app.getRegisteredTask(idcit.TaskRegID));
+        }
+
+        [Fact]
+        public void Files_wait_while_the_app_is_inactive_and_are_processed_once_it_is_active()
+        {
+            FilesApp app = NewApp(out string d, 1);
+            app.FM.OnProcessing += (oSender, dicArg) => true;
+            app.Inactive = true;
+            Drop(d + "get/", "a.xml");
+            app.start();
+            Thread.Sleep(1000);
+            Assert.Equal(new[] { "a.xml" }, Names(d + "get/"));
+            app.Inactive = false;
+            WaitUntil(() => Names(d + "backup/" + TODAY).Length == 1);
         }
     }
 }

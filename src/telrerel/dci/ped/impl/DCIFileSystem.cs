@@ -372,9 +372,8 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
                     if (Interlocked.CompareExchange(ref m_IsFileListChanged, 1, 0) == 1) continue; // the file list is being updated.
 
                     if (IsStopped) { ParentApplication.log(3, "runFileProcessing() is stopped."); break; } // processing was completed.
-                    // This path leaves m_IsFileListChanged at 1, so both timer scans and later
-                    // cycles skip until the flag is cleared elsewhere.
-                    if (0 == m_queSourceFilename.Count) continue; // callback에서 queue에 다 몰아넣어서 queue 개수가 0개이다.
+                    // An empty queue releases the flag again, so that the next scan can fill it.
+                    if (0 == m_queSourceFilename.Count) { m_IsFileListChanged = 0; continue; } // callback에서 queue에 다 몰아넣어서 queue 개수가 0개이다.
 
                     bool IsInactive = false;
                     DateTime dtTarget = DateTime.MinValue;
@@ -387,8 +386,8 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
 
                         // to prevent any mis-deletion in case of fatal update change at dci-settings.
                         if (!ParentApplication.IsActive) {
-                            // The dequeued item is dropped. The loop falls back to waiting without
-                            // clearing m_IsFileListChanged.
+                            // The dequeued item is dropped; its file stays in place for a later
+                            // scan. The flag is cleared below before the loop falls back to waiting.
                             IsInactive = true;
                             break;
                         }
@@ -501,7 +500,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
 
                         break;
                     }	// end loop -------------- 
-                    if (IsInactive) continue;
+                    if (IsInactive) { m_IsFileListChanged = 0; continue; }
 
                     // Releases the scan guard so the timer can rebuild the queue while this batch
                     // runs.
