@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.Remoting;
 using System.Threading;
+using System.Threading.Tasks;
 using Spring.Context.Support;
 using vs.com.dalbero.evdalor.telrerel.dci.ped;
 using vs.com.dalbero.evdalor.telrerel.dci.ped.dds;
@@ -215,6 +216,19 @@ namespace DDSCore.Tests
             Assert.Equal(new[] { "a.xml" }, Names(d + "get/"));
             app.Inactive = false;
             WaitUntil(() => Names(d + "backup/" + TODAY).Length == 1);
+        }
+
+        [Fact]
+        public void Put_fails_on_a_value_it_cannot_write_and_on_a_target_it_cannot_reach()
+        {
+            FilesApp app = NewApp(out string d, 1);
+            Task<bool> t = Task.Run(() => app.FM.put(new Dictionary<string, int>(), "LOT"));
+            Assert.True(((IAsyncResult)t).AsyncWaitHandle.WaitOne(10000), "put() did not return");
+            Assert.NotNull(t.Exception);
+
+            Directory.Delete(d + "put2");
+            File.WriteAllText(d + "put2", "");   // a file where drive D2's folder should be
+            Assert.False(app.FM.put(new Lot { Id = "L4" }, "LOT"));
         }
     }
 }

@@ -214,8 +214,8 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
             m_SerialNo %= 100;
             string sFilenameXML_RAW = sFilenameXML + "." + m_sRawExtension; // for network atomicity (original filename cncl "00").
 
-            // Retries every 5 s with no limit. A permanent failure, such as an unserializable type
-            // or a null oValue, keeps this thread looping.
+            // Retries every 5 s with no limit while the folder cannot be written. A permanent
+            // failure, such as an unserializable type or a null oValue, goes to the caller.
             while (true) {
                 TextWriter tw = null;
                 try {
@@ -230,7 +230,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
                     xs.Serialize(xw, oValue, xsn); // oValue must be serialized content.
                     //-----
 
-                } catch (Exception) {
+                } catch (Exception expObj) when (expObj is IOException || expObj.InnerException is IOException) {
                     Thread.Sleep(5000); // thread-safe.
                     continue; // for network failure.
                 } // try~catch.
@@ -240,11 +240,12 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
             } // while.
 
             // copy to another network-nodes.
+            bool IsCopied = true;
 
             foreach (DCIDriveInfo dcidi in m_adcidiPut) {
                 // Uses the same box filter as the selection above, so with a null box name the
-                // file goes to every target folder. A failed copy is silently skipped and put
-                // still returns true.
+                // file goes to every target folder. A failed copy is skipped and put returns
+                // false.
                 if ((null != sBoxName && sBoxName != dcidi.ID) || string.IsNullOrEmpty(dcidi.NDI_Target.FolderPath)) continue;
                 string sTargetPath = dcidi.NDI_Target.FolderPath;
                 try {
@@ -255,12 +256,13 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
 
                 } catch (Exception) {
                     // network-failure.
+                    IsCopied = false;
                 }
             } // foreach.
             // delete the original file.
             File.Delete(sSourcePath + sFilenameXML_RAW);
 
-            return true; // means success.
+            return IsCopied; // means success.
         }
 
         public object get(string sFilepath, Type typObj) {
