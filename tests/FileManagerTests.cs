@@ -230,5 +230,15 @@ namespace DDSCore.Tests
             File.WriteAllText(d + "put2", "");   // a file where drive D2's folder should be
             Assert.False(app.FM.put(new Lot { Id = "L4" }, "LOT"));
         }
+
+        [Fact]
+        public void Every_file_of_a_failed_batch_is_copied_to_the_error_folder()
+        {
+            FilesApp app = NewApp(out string d, 2);
+            app.FM.OnProcessing += (oSender, dicArg) => false;
+            Drop(d + "get/", "a.xml", "b.xml");
+            app.start();
+            WaitUntil(() => Names(d + "error/" + TODAY).Length == 2);
+        }
     }
 }

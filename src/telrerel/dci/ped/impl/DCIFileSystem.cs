@@ -576,13 +576,10 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
                                     // then copy files to NDI_Error.FolderPath
                                     FileInfo[] aFiles = diTemp_loc.GetFiles(GetRealPattern(dcidiLoc.NDI_Source.FilePattern), SearchOption.TopDirectoryOnly);
 
-                                    // More than one file is never copied to the error folder. It
-                                    // is deleted with the temp folder below.
+                                    // Every file of a failed batch is copied to the error folder.
                                     if (1 < aFiles.Length) {
-                                        // 이상한 경우: 한번의 배치에서 다수의 파일이 Error 디렉토리로 이동되면 안되는 경우임.
-                                        // something wrong...for safety :: just delete the files...most probably input folder specification error!!
+                                        foreach (FileInfo fi in aFiles) File.Copy(fi.FullName, dcidiLoc.NDI_Error.FolderPath + sDir + Path.DirectorySeparatorChar + fi.Name, true);
                                     } else if (1 == aFiles.Length) { // count의 경우: Error directory 이동의 경우는 반드시 directory add가 있었을 경우에만 시도함 ( =>_= 무조건 있었음. )
-                                        // Directory 옮기기 때문에 한파일이 아닌경우 불가능함 判定手法 #Dec.18# to be verified...
                                         iLoc = 76;
                                         File.Copy(aFiles[0].FullName, dcidiLoc.NDI_Error.FolderPath + sDir + Path.DirectorySeparatorChar + aFiles[0].Name, true);
                                         iLoc = 77;
@@ -595,8 +592,8 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
                     if (diTemp_loc != null) {
                         for (int retryTimes = 3; ; ) {
                             try {
-                                // Deleting the temp folder discards the batch in every outcome.
-                                // Files survive only through the backup or error copies above.
+                                // Deleting the temp folder discards the batch: its files survive
+                                // through the backup or error copies above.
                                 diTemp_loc.Delete(true);
                                 break;
                             } catch (IOException) {
