@@ -240,5 +240,20 @@ namespace DDSCore.Tests
             app.start();
             WaitUntil(() => Names(d + "error/" + TODAY).Length == 2);
         }
+
+        [Fact]
+        public void A_batch_that_the_handler_asks_to_retry_is_processed_again()
+        {
+            FilesApp app = NewApp(out string d, 1);
+            int n = 0;
+            app.FM.OnProcessing += (oSender, dicArg) => {
+                if (n++ > 0) return true;
+                dicArg["NeedRetry"] = true;
+                throw new TimeoutException();
+            };
+            Drop(d + "get/", "r.xml");
+            app.start();
+            WaitUntil(() => Names(d + "backup/" + TODAY).Length == 1);
+        }
     }
 }

@@ -566,7 +566,8 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
                             } // if ( backup path is valid );
                         } else {
                             iLoc = 71;
-                            if (IsToRetryNoMatch) {	// USER-logic canceled this processing, (and from now on, temp-dir will garbage-collected)
+                            if (IsToRetryNoMatch) {	// USER-logic asked to retry: the files go back beside the temp-dir for the next scan.
+                                foreach (FileInfo fi in diTemp_loc.GetFiles()) fi.MoveTo(diTemp_loc.Parent.FullName + Path.DirectorySeparatorChar + fi.Name);
                             } else { // if ( IsOK ), else ...
                                 if (!string.IsNullOrEmpty(dcidiLoc.NDI_Error.FolderPath)) {
                                     string sDir = dtTarget.ToString("yyyyMMdd");
@@ -593,7 +594,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
                         for (int retryTimes = 3; ; ) {
                             try {
                                 // Deleting the temp folder discards the batch: its files survive
-                                // through the backup or error copies above.
+                                // through the backup or error copies, or the retry's move, above.
                                 diTemp_loc.Delete(true);
                                 break;
                             } catch (IOException) {
