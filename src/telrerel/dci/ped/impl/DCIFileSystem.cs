@@ -325,7 +325,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
                             m_queSourceFilename.Enqueue(new KeyValuePair<string, DCIDriveInfo>(fileinfo.FullName, dcidi));
                         }
                     }
-                } catch (IOException) {
+                } catch (Exception expObj) when (expObj is IOException || expObj is UnauthorizedAccessException) {
                     // forced refresh 를 하면, CPU 사용률이 50% 완전히 점유하게 되기 때문에,
                     // 아주 안전한 방법으로 Scanning 을 하지만, 필요에 따라, 호출부의 소스를 수정하여 timeout 넣어도 됨.
                     Thread.Sleep(m_DelaySecOfSourceFailedRetry * 1000);
@@ -460,12 +460,17 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
                                 diTemp_loc = null;
                                 break;
 
+                            } catch (UnauthorizedAccessException expObj) {
+                                // A file this process may not move stays in place; the next scan lists it again.
+                                ParentApplication.log(3, string.Format("EXP: UnauthorizedAccessException (skip): filename = {0}, LOC = {1}", sPathname, iLoc), expObj);
+                                break;
+
                             } catch (Exception expObj) {
                                 // EXCLUSIVE ACCESS ISSUE #March.18th#.
                                 // invalid on network env.. it's only fatally needed for experimental block measuring FTE (and does not garantee again).
                                 ParentApplication.log(3, "EXP: " + expObj.ToString() + " (try again), LOC = " + iLoc, expObj);
 
-                                // Any other failure retries the same file after 3 s with no limit.
+                                // Any other failure, such as a file still in use, retries the same file after 3 s with no limit.
                                 Thread.Sleep(3000); // exception for os-level "another process is using this file" problem.
 
                                 // processing request after the problem to be in good order.
