@@ -1,6 +1,9 @@
 using System;
+using System.Collections;
 using System.IO;
 using System.Threading;
+using vs.com.dalbero.evdalor.telrerel.dci.ped.util;
+using vs.com.galretro.pam.util;
 using Xunit;
 
 namespace DDSCore.Tests
@@ -78,6 +81,25 @@ namespace DDSCore.Tests
                 }));
 
             Assert.Contains("sProgramTitle = demo", sOut);
+        }
+
+        /// <summary>A module with two loaded children (itself twice).</summary>
+        class Node : IConsoleNode
+        {
+            public IEnumerable ConfigedChildren => null;
+            public int ConfigedChildrenCount => 0;
+            public IEnumerable LoadedChildren => new[] { this, this };
+            public int LoadedChildrenCount => 2;
+            public IPAMConsole IPAMConsole { get; set; }
+            public string ShortID => "n";
+            public string ID => "n";
+        }
+
+        [Fact]
+        public void A_path_past_the_loaded_children_is_invalid()
+        {
+            Assert.Equal(false, ConsoleUtil.findIConsoleNode(new Node(), ".5"));
+            Assert.Equal(false, ConsoleUtil.findIConsoleNode(new Node(), ".1.0"));
         }
     }
 }

@@ -29,6 +29,8 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.util {
 					IConsoleNode icnTask_id = null;
 					foreach (IConsoleNode value in icn.LoadedChildren)
 						if (--iTask_id == 0) { icnTask_id = value; break; }
+					// An index past the loaded children (or 0) finds no node: the path is invalid.
+					if (icnTask_id == null) return false;
 					return findIConsoleNode(icnTask_id, null);
 				}
 			} catch (FormatException) {
