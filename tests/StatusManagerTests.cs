@@ -26,6 +26,9 @@ namespace DDSCore.Tests
             m_sEQType = sEQType;
             m_thdRun = null;   // no worker thread of its own for stop() to join
         }
+
+        public string Logged = "";
+        public override void log(int Level, string sMsg) { Logged += sMsg + "\n"; base.log(Level, sMsg); }
     }
 
     /// <summary>The MariaDB of connection string "StatusManager" (conf/App.config), which .ci/run starts.</summary>
@@ -218,6 +221,17 @@ namespace DDSCore.Tests
             Assert.Equal(0, dba.executeUpdate("DELETE FROM NO_SUCH_TABLE"));
             Assert.False(dba.isExisted("SELECT 1 FROM DUAL"));
             Assert.Null(dba.prepareExecution("SELECT 1 FROM DUAL"));
+        }
+
+        [Fact]
+        public void StatusManager_logs_database_errors()
+        {
+            StatusApp app = StartApp("T_SM3", 1, new string('E', 21));   // longer than AP_EQTYPE: its row is never found again
+            try {
+                Assert.True(WaitFor(() => app.Logged.Contains("connecting to DB is failed"), 5));
+            } finally {
+                app.stop();
+            }
         }
     }
 }

@@ -95,9 +95,9 @@ ORDER BY AP_RANK", m_PoolDelaySec + m_TolerenceDelaySec), null);
             }
             catch (Exception)
             {
-                // Database errors are swallowed here and the method still returns true, so the
-                // caller's catch-and-log path is never reached by them.
+                // Database errors go on to the caller, which logs them; IsActive keeps its value.
                 m_idcidba.rollback();
+                throw;
             }
             finally
             {
