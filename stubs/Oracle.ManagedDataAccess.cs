@@ -10,7 +10,7 @@ using MySqlConnector;
 
 namespace Oracle.ManagedDataAccess.Client
 {
-    /// <summary>A database error; ErrorCode is the database's error number.</summary>
+    /// <summary>A database error; Number (and here ErrorCode too) is the database's error number.</summary>
     [Serializable]
     public class OracleException : Exception
     {
@@ -33,6 +33,7 @@ namespace Oracle.ManagedDataAccess.Client
         }
 
         public int ErrorCode { get { return m_nErrorCode; } }
+        public int Number { get { return m_nErrorCode; } }
 
         /// <summary>Runs f; a MariaDB error comes out as an OracleException with the database's error number.</summary>
         internal static T Raise<T>(Func<T> f)

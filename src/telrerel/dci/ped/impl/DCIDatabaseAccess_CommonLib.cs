@@ -20,7 +20,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
         private DCIDBConnInfo m_dbci;
         private ComLib.Data.Database m_cldb;
         /// <summary>
-        /// Retries happen only for these provider error codes, and only when IsRetrySuccess is true
+        /// Retries happen only for these Oracle error numbers, and only when IsRetrySuccess is true
         /// and IsStopped is false.
         /// </summary>
         private int[] isOraExpRetryList = new int[] { 12545, 12560, 12537, 12571 };
@@ -118,9 +118,9 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
                         // null, so a call with no arguments sends no parameters.
                         return m_cldb.ExecuteScalarProc(sSQL, adbp == null ? m_ldbpKeep.ToArray() : adbp);
                     } catch (OracleException oe) {
-                        Console.WriteLine(string.Format("DB_EXP: executeFunction(): DSN = {0}, Code = {1}", SafeDSN, oe.ErrorCode));
+                        Console.WriteLine(string.Format("DB_EXP: executeFunction(): DSN = {0}, Code = {1}", SafeDSN, oe.Number));
                         // This method retries only when IsRetrySuccess is true.
-                        if (!m_IsStopped && Array.IndexOf(isOraExpRetryList, oe.ErrorCode) != -1 && m_IsRetrySuccess) {
+                        if (!m_IsStopped && Array.IndexOf(isOraExpRetryList, oe.Number) != -1 && m_IsRetrySuccess) {
                             iRetry = waitBeforeRetry(iRetry);
                             continue;
                         }
@@ -147,14 +147,14 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
                     try {
                         return m_cldb.ExecuteScalarText(sSQL, adbp == null ? m_ldbpKeep.ToArray() : adbp);
                     } catch (OracleException oe) {
-                        if (!m_IsStopped && Array.IndexOf(isOraExpRetryList, oe.ErrorCode) != -1) {
-                            Console.WriteLine(string.Format("DB_EXP: executeScalar(): DSN = {0}, Code = {1}", SafeDSN, oe.ErrorCode));
+                        if (!m_IsStopped && Array.IndexOf(isOraExpRetryList, oe.Number) != -1) {
+                            Console.WriteLine(string.Format("DB_EXP: executeScalar(): DSN = {0}, Code = {1}", SafeDSN, oe.Number));
                             if (m_IsRetrySuccess) {
                                 iRetry = waitBeforeRetry(iRetry);
                                 continue;
                             }
                         }
-                        Console.WriteLine(string.Format("DB_EXP: executeScalar(): DSN = {0}, Code = {1}", SafeDSN, oe.ErrorCode));
+                        Console.WriteLine(string.Format("DB_EXP: executeScalar(): DSN = {0}, Code = {1}", SafeDSN, oe.Number));
                         throw;
                     }
                 }
@@ -178,14 +178,14 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
                                                  adbp == null ? m_ldbpKeep.ToArray() : adbp);
                         return idrRet;
                     } catch (OracleException oe) {
-                        if (!m_IsStopped && Array.IndexOf(isOraExpRetryList, oe.ErrorCode) != -1) {
-                            Console.WriteLine(string.Format("DB_EXP: executeQuery(): DSN = {0}, Code = {1}", SafeDSN, oe.ErrorCode));
+                        if (!m_IsStopped && Array.IndexOf(isOraExpRetryList, oe.Number) != -1) {
+                            Console.WriteLine(string.Format("DB_EXP: executeQuery(): DSN = {0}, Code = {1}", SafeDSN, oe.Number));
                             if (m_IsRetrySuccess) {
                                 iRetry = waitBeforeRetry(iRetry);
                                 continue;
                             }
                         }
-                        Console.WriteLine(string.Format("DB_EXP: executeQuery(): DSN = {0}, Code = {1}", SafeDSN, oe.ErrorCode));
+                        Console.WriteLine(string.Format("DB_EXP: executeQuery(): DSN = {0}, Code = {1}", SafeDSN, oe.Number));
                         throw;
                     }
                 }
@@ -203,14 +203,14 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
                     try {
                         return m_cldb.ExecuteDataSetText(sSQL, adbp == null ? m_ldbpKeep.ToArray() : adbp);
                     } catch (OracleException oe) {
-                        if (!m_IsStopped && Array.IndexOf(isOraExpRetryList, oe.ErrorCode) != -1) {
-                            Console.WriteLine(string.Format("DB_EXP: executeQuery(): DSN = {0}, Code = {1}", SafeDSN, oe.ErrorCode));
+                        if (!m_IsStopped && Array.IndexOf(isOraExpRetryList, oe.Number) != -1) {
+                            Console.WriteLine(string.Format("DB_EXP: executeQuery(): DSN = {0}, Code = {1}", SafeDSN, oe.Number));
                             if (m_IsRetrySuccess) {
                                 iRetry = waitBeforeRetry(iRetry);
                                 continue;
                             }
                         }
-                        Console.WriteLine(string.Format("DB_EXP: executeQuery(): DSN = {0}, Code = {1}", SafeDSN, oe.ErrorCode));
+                        Console.WriteLine(string.Format("DB_EXP: executeQuery(): DSN = {0}, Code = {1}", SafeDSN, oe.Number));
                         throw;
                     }
                 }
@@ -228,8 +228,8 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
                     try {
                         return m_cldb.ExecuteNonQueryText(sSQL, adbp == null ? m_ldbpKeep.ToArray() : adbp);
                     } catch (OracleException oe) {
-                        if (!m_IsStopped && Array.IndexOf(isOraExpRetryList, oe.ErrorCode) != -1) {
-                            Console.WriteLine(string.Format("DB_EXP: executeUpdate(): DSN = {0}, Code = {1}", SafeDSN, oe.ErrorCode));
+                        if (!m_IsStopped && Array.IndexOf(isOraExpRetryList, oe.Number) != -1) {
+                            Console.WriteLine(string.Format("DB_EXP: executeUpdate(): DSN = {0}, Code = {1}", SafeDSN, oe.Number));
                             if (m_IsRetrySuccess) {
                                 iRetry = waitBeforeRetry(iRetry);
                                 continue;
@@ -242,7 +242,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
                 // With IsTest set, an Oracle or format error returns 0 instead of throwing.
                 if (m_IsTest)
                     return 0;
-                Console.WriteLine(string.Format("DB_EXP: executeUpdate(): DSN = {0}, Code = {1}", SafeDSN, oe.ErrorCode));
+                Console.WriteLine(string.Format("DB_EXP: executeUpdate(): DSN = {0}, Code = {1}", SafeDSN, oe.Number));
                 throw;
             } catch (FormatException) {
                 if (m_IsTest)
