@@ -171,10 +171,9 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
                 while (true) {
                     try {
                         IDataReader idrRet = null;
-                        // The reader is captured inside the callback and returned after
-                        // ExecuteReaderText has finished with it. Whether it is still usable then
-                        // depends on ComLib.
-                        m_cldb.ExecuteReaderText(sSQL, idr => { idrRet = idr; }, 
+                        // The rows are copied inside the callback, as ComLib may close its reader
+                        // and connection once ExecuteReaderText returns; a reader over the copy is returned.
+                        m_cldb.ExecuteReaderText(sSQL, idr => { DataTable dt = new DataTable(); dt.Load(idr); idrRet = dt.CreateDataReader(); }, 
                                                  adbp == null ? m_ldbpKeep.ToArray() : adbp);
                         return idrRet;
                     } catch (OracleException oe) {
