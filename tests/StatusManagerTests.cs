@@ -191,7 +191,7 @@ namespace DDSCore.Tests
             dba.addParameter("P_IN", DbType.Int32, 21);
             dba.executeFunction("F_DDS_TEST", 0, 0, null);
             Assert.Equal(42, Convert.ToInt32(dba.getParameter(":RET").Value));
-            Assert.Null(dba.executeFunction("F_NO_SUCH", 0, 0, null));
+            Assert.Throws<OracleException>(() => dba.executeFunction("F_NO_SUCH", 0, 0, null));
         }
 
         [Fact]

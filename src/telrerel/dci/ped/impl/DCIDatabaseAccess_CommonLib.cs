@@ -127,10 +127,6 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
                         throw;
                     }
                 }
-            } catch (Exception) {
-                // Every failure, Oracle or otherwise, ends up here and becomes null, so callers
-                // cannot tell a failure from a null result.
-                return null;
             } finally {
                 // IsTest lasts for one call only. Every execute method clears it on exit, whether
                 // the call succeeds or fails.
