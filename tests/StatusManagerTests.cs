@@ -192,6 +192,7 @@ namespace DDSCore.Tests
             dba.executeFunction("F_DDS_TEST", 0, 0, null);
             Assert.Equal(42, Convert.ToInt32(dba.getParameter(":RET").Value));
             Assert.Throws<OracleException>(() => dba.executeFunction("F_NO_SUCH", 0, 0, null));
+            Assert.Equal(42, Convert.ToInt32(dba.executeFunction("F_DDS_TEST", (int)DbType.Int32, 0, Param(":P_IN", 21))));
         }
 
         [Fact]

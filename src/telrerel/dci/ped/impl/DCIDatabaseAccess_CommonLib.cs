@@ -110,13 +110,26 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
         public object executeFunction(string sSQL, int RetType, int SizeRet, params DbParameter[] adbp) {
             if (!m_IsEnabled)
                 return null;
+            // A RetType (DbType) or SizeRet other than 0 binds the function's return value in front
+            // of its arguments, and that value is returned.
+            List<DbParameter> ldbp = new List<DbParameter>(adbp == null ? m_ldbpKeep.ToArray() : adbp);
+            DbParameter dbpRet = null;
+            if (0 != RetType || 0 != SizeRet) {
+                dbpRet = m_cldb.GetFactory().CreateParameter();
+                dbpRet.ParameterName = m_cldb.Settings.ParamPrefix + "RET";
+                dbpRet.DbType = (DbType)RetType;
+                dbpRet.Size = SizeRet;
+                dbpRet.Direction = ParameterDirection.ReturnValue;
+                ldbp.Insert(0, dbpRet);
+            }
             try {
                 int iRetry = 0;
                 while (true) {
                     try {
                         // Passing null for adbp uses the kept list. An empty params array is not
                         // null, so a call with no arguments sends no parameters.
-                        return m_cldb.ExecuteScalarProc(sSQL, adbp == null ? m_ldbpKeep.ToArray() : adbp);
+                        object oRet = m_cldb.ExecuteScalarProc(sSQL, ldbp.ToArray());
+                        return dbpRet == null ? oRet : dbpRet.Value;
                     } catch (OracleException oe) {
                         Console.WriteLine(string.Format("DB_EXP: executeFunction(): DSN = {0}, Code = {1}", SafeDSN, oe.Number));
                         // This method retries only when IsRetrySuccess is true.
