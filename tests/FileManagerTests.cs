@@ -4,7 +4,9 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.Remoting;
 using System.Threading;
+using System.Threading.Tasks;
 using Spring.Context.Support;
 using vs.com.dalbero.evdalor.telrerel.dci.ped;
 using vs.com.dalbero.evdalor.telrerel.dci.ped.dds;
@@ -22,9 +24,11 @@ namespace DDSCore.Tests
     }
 
     /// <summary>A small DDS app that takes its file manager from the container, as it does its status manager.</summary>
-    public class FilesApp : DCIApplicationBase
+    public class FilesApp : DCIApplicationBase, IDCIApplication
     {
         public IDCIFileManager FM;
+        public volatile bool Inactive;   // as when its status manager finds a peer of lower rank
+        public new bool IsActive => !Inactive;
 
         public FilesApp(IDCIConfiguration idcic, IDCILog idcil) : base(idcic, idcil) { }
 
@@ -40,6 +44,20 @@ namespace DDSCore.Tests
             base.start();
             return ((IDCITask)FM).start();
         }
+    }
+
+    /// <summary>A task of an app that does nothing; a BadChild's stop() fails as that of a child whose domain is gone.</summary>
+    public class LoneTask : DCITaskBase
+    {
+        public LoneTask(IDCIApplication idcia) : base(idcia) { }
+        public override bool init() => true;
+        public override bool start() => true;
+    }
+
+    public class BadChild : LoneTask
+    {
+        public BadChild(IDCIApplication idcia) : base(idcia) { }
+        public override void stop() => throw new RemotingException("Request for the permanent object failed.");
     }
 
     public class FileManagerTests
@@ -162,6 +180,80 @@ namespace DDSCore.Tests
             Assert.Empty(Names(d + "put/"));
             Assert.False(app.FM.put("D9", new Lot { Id = "L3" }));
             Assert.Single(Names(d + "put2/"));
+        }
+
+        [Fact]
+        public void A_task_stops_on_the_thread_that_made_it_and_without_a_parent()
+        {
+            FilesApp app = NewApp(out string d, 1);
+            var idcit = (IDCITask)app.FM;   // made on this thread and not started
+            var sw = Stopwatch.StartNew();
+            idcit.stop();
+            Assert.True(sw.Elapsed < TimeSpan.FromSeconds(5), "stop() took " + sw.Elapsed);
+            Assert.Null(app.getRegisteredTask(idcit.TaskRegID));
+            new LoneTask(null).stop();
+        }
+
+        [Fact]
+        public void An_app_stops_its_other_children_past_one_whose_stop_fails()
+        {
+            FilesApp app = NewApp(out string d, 1);
+            new BadChild(app);
+            var idcit = new LoneTask(app);
+            app.stop();
+            Assert.Null(app.getRegisteredTask(idcit.TaskRegID));
+        }
+
+        [Fact]
+        public void Files_wait_while_the_app_is_inactive_and_are_processed_once_it_is_active()
+        {
+            FilesApp app = NewApp(out string d, 1);
+            app.FM.OnProcessing += (oSender, dicArg) => true;
+            app.Inactive = true;
+            Drop(d + "get/", "a.xml");
+            app.start();
+            Thread.Sleep(1000);
+            Assert.Equal(new[] { "a.xml" }, Names(d + "get/"));
+            app.Inactive = false;
+            WaitUntil(() => Names(d + "backup/" + TODAY).Length == 1);
+        }
+
+        [Fact]
+        public void Put_fails_on_a_value_it_cannot_write_and_on_a_target_it_cannot_reach()
+        {
+            FilesApp app = NewApp(out string d, 1);
+            Task<bool> t = Task.Run(() => app.FM.put(new Dictionary<string, int>(), "LOT"));
+            Assert.True(((IAsyncResult)t).AsyncWaitHandle.WaitOne(10000), "put() did not return");
+            Assert.NotNull(t.Exception);
+
+            Directory.Delete(d + "put2");
+            File.WriteAllText(d + "put2", "");   // a file where drive D2's folder should be
+            Assert.False(app.FM.put(new Lot { Id = "L4" }, "LOT"));
+        }
+
+        [Fact]
+        public void Every_file_of_a_failed_batch_is_copied_to_the_error_folder()
+        {
+            FilesApp app = NewApp(out string d, 2);
+            app.FM.OnProcessing += (oSender, dicArg) => false;
+            Drop(d + "get/", "a.xml", "b.xml");
+            app.start();
+            WaitUntil(() => Names(d + "error/" + TODAY).Length == 2);
+        }
+
+        [Fact]
+        public void A_batch_that_the_handler_asks_to_retry_is_processed_again()
+        {
+            FilesApp app = NewApp(out string d, 1);
+            int n = 0;
+            app.FM.OnProcessing += (oSender, dicArg) => {
+                if (n++ > 0) return true;
+                dicArg["NeedRetry"] = true;
+                throw new TimeoutException();
+            };
+            Drop(d + "get/", "r.xml");
+            app.start();
+            WaitUntil(() => Names(d + "backup/" + TODAY).Length == 1);
         }
     }
 }

@@ -20,7 +20,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
         private DCIDBConnInfo m_dbci;
         private ComLib.Data.Database m_cldb;
         /// <summary>
-        /// Retries happen only for these provider error codes, and only when IsRetrySuccess is true
+        /// Retries happen only for these Oracle error numbers, and only when IsRetrySuccess is true
         /// and IsStopped is false.
         /// </summary>
         private int[] isOraExpRetryList = new int[] { 12545, 12560, 12537, 12571 };
@@ -110,27 +110,36 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
         public object executeFunction(string sSQL, int RetType, int SizeRet, params DbParameter[] adbp) {
             if (!m_IsEnabled)
                 return null;
+            // A RetType (DbType) or SizeRet other than 0 binds the function's return value in front
+            // of its arguments, and that value is returned.
+            List<DbParameter> ldbp = new List<DbParameter>(adbp == null ? m_ldbpKeep.ToArray() : adbp);
+            DbParameter dbpRet = null;
+            if (0 != RetType || 0 != SizeRet) {
+                dbpRet = m_cldb.GetFactory().CreateParameter();
+                dbpRet.ParameterName = m_cldb.Settings.ParamPrefix + "RET";
+                dbpRet.DbType = (DbType)RetType;
+                dbpRet.Size = SizeRet;
+                dbpRet.Direction = ParameterDirection.ReturnValue;
+                ldbp.Insert(0, dbpRet);
+            }
             try {
                 int iRetry = 0;
                 while (true) {
                     try {
                         // Passing null for adbp uses the kept list. An empty params array is not
                         // null, so a call with no arguments sends no parameters.
-                        return m_cldb.ExecuteScalarProc(sSQL, adbp == null ? m_ldbpKeep.ToArray() : adbp);
+                        object oRet = m_cldb.ExecuteScalarProc(sSQL, ldbp.ToArray());
+                        return dbpRet == null ? oRet : dbpRet.Value;
                     } catch (OracleException oe) {
-                        Console.WriteLine(string.Format("DB_EXP: executeFunction(): DSN = {0}, Code = {1}", SafeDSN, oe.ErrorCode));
+                        Console.WriteLine(string.Format("DB_EXP: executeFunction(): DSN = {0}, Code = {1}", SafeDSN, oe.Number));
                         // This method retries only when IsRetrySuccess is true.
-                        if (!m_IsStopped && Array.IndexOf(isOraExpRetryList, oe.ErrorCode) != -1 && m_IsRetrySuccess) {
+                        if (!m_IsStopped && Array.IndexOf(isOraExpRetryList, oe.Number) != -1 && m_IsRetrySuccess) {
                             iRetry = waitBeforeRetry(iRetry);
                             continue;
                         }
                         throw;
                     }
                 }
-            } catch (Exception) {
-                // Every failure, Oracle or otherwise, ends up here and becomes null, so callers
-                // cannot tell a failure from a null result.
-                return null;
             } finally {
                 // IsTest lasts for one call only. Every execute method clears it on exit, whether
                 // the call succeeds or fails.
@@ -147,14 +156,14 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
                     try {
                         return m_cldb.ExecuteScalarText(sSQL, adbp == null ? m_ldbpKeep.ToArray() : adbp);
                     } catch (OracleException oe) {
-                        if (!m_IsStopped && Array.IndexOf(isOraExpRetryList, oe.ErrorCode) != -1) {
-                            Console.WriteLine(string.Format("DB_EXP: executeScalar(): DSN = {0}, Code = {1}", SafeDSN, oe.ErrorCode));
+                        if (!m_IsStopped && Array.IndexOf(isOraExpRetryList, oe.Number) != -1) {
+                            Console.WriteLine(string.Format("DB_EXP: executeScalar(): DSN = {0}, Code = {1}", SafeDSN, oe.Number));
                             if (m_IsRetrySuccess) {
                                 iRetry = waitBeforeRetry(iRetry);
                                 continue;
                             }
                         }
-                        Console.WriteLine(string.Format("DB_EXP: executeScalar(): DSN = {0}, Code = {1}", SafeDSN, oe.ErrorCode));
+                        Console.WriteLine(string.Format("DB_EXP: executeScalar(): DSN = {0}, Code = {1}", SafeDSN, oe.Number));
                         throw;
                     }
                 }
@@ -171,21 +180,20 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
                 while (true) {
                     try {
                         IDataReader idrRet = null;
-                        // The reader is captured inside the callback and returned after
-                        // ExecuteReaderText has finished with it. Whether it is still usable then
-                        // depends on ComLib.
-                        m_cldb.ExecuteReaderText(sSQL, idr => { idrRet = idr; }, 
+                        // The rows are copied inside the callback, as ComLib may close its reader
+                        // and connection once ExecuteReaderText returns; a reader over the copy is returned.
+                        m_cldb.ExecuteReaderText(sSQL, idr => { DataTable dt = new DataTable(); dt.Load(idr); idrRet = dt.CreateDataReader(); }, 
                                                  adbp == null ? m_ldbpKeep.ToArray() : adbp);
                         return idrRet;
                     } catch (OracleException oe) {
-                        if (!m_IsStopped && Array.IndexOf(isOraExpRetryList, oe.ErrorCode) != -1) {
-                            Console.WriteLine(string.Format("DB_EXP: executeQuery(): DSN = {0}, Code = {1}", SafeDSN, oe.ErrorCode));
+                        if (!m_IsStopped && Array.IndexOf(isOraExpRetryList, oe.Number) != -1) {
+                            Console.WriteLine(string.Format("DB_EXP: executeQuery(): DSN = {0}, Code = {1}", SafeDSN, oe.Number));
                             if (m_IsRetrySuccess) {
                                 iRetry = waitBeforeRetry(iRetry);
                                 continue;
                             }
                         }
-                        Console.WriteLine(string.Format("DB_EXP: executeQuery(): DSN = {0}, Code = {1}", SafeDSN, oe.ErrorCode));
+                        Console.WriteLine(string.Format("DB_EXP: executeQuery(): DSN = {0}, Code = {1}", SafeDSN, oe.Number));
                         throw;
                     }
                 }
@@ -203,14 +211,14 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
                     try {
                         return m_cldb.ExecuteDataSetText(sSQL, adbp == null ? m_ldbpKeep.ToArray() : adbp);
                     } catch (OracleException oe) {
-                        if (!m_IsStopped && Array.IndexOf(isOraExpRetryList, oe.ErrorCode) != -1) {
-                            Console.WriteLine(string.Format("DB_EXP: executeQuery(): DSN = {0}, Code = {1}", SafeDSN, oe.ErrorCode));
+                        if (!m_IsStopped && Array.IndexOf(isOraExpRetryList, oe.Number) != -1) {
+                            Console.WriteLine(string.Format("DB_EXP: executeQuery(): DSN = {0}, Code = {1}", SafeDSN, oe.Number));
                             if (m_IsRetrySuccess) {
                                 iRetry = waitBeforeRetry(iRetry);
                                 continue;
                             }
                         }
-                        Console.WriteLine(string.Format("DB_EXP: executeQuery(): DSN = {0}, Code = {1}", SafeDSN, oe.ErrorCode));
+                        Console.WriteLine(string.Format("DB_EXP: executeQuery(): DSN = {0}, Code = {1}", SafeDSN, oe.Number));
                         throw;
                     }
                 }
@@ -228,8 +236,8 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
                     try {
                         return m_cldb.ExecuteNonQueryText(sSQL, adbp == null ? m_ldbpKeep.ToArray() : adbp);
                     } catch (OracleException oe) {
-                        if (!m_IsStopped && Array.IndexOf(isOraExpRetryList, oe.ErrorCode) != -1) {
-                            Console.WriteLine(string.Format("DB_EXP: executeUpdate(): DSN = {0}, Code = {1}", SafeDSN, oe.ErrorCode));
+                        if (!m_IsStopped && Array.IndexOf(isOraExpRetryList, oe.Number) != -1) {
+                            Console.WriteLine(string.Format("DB_EXP: executeUpdate(): DSN = {0}, Code = {1}", SafeDSN, oe.Number));
                             if (m_IsRetrySuccess) {
                                 iRetry = waitBeforeRetry(iRetry);
                                 continue;
@@ -242,7 +250,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
                 // With IsTest set, an Oracle or format error returns 0 instead of throwing.
                 if (m_IsTest)
                     return 0;
-                Console.WriteLine(string.Format("DB_EXP: executeUpdate(): DSN = {0}, Code = {1}", SafeDSN, oe.ErrorCode));
+                Console.WriteLine(string.Format("DB_EXP: executeUpdate(): DSN = {0}, Code = {1}", SafeDSN, oe.Number));
                 throw;
             } catch (FormatException) {
                 if (m_IsTest)

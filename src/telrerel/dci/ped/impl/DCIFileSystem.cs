@@ -214,8 +214,8 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
             m_SerialNo %= 100;
             string sFilenameXML_RAW = sFilenameXML + "." + m_sRawExtension; // for network atomicity (original filename cncl "00").
 
-            // Retries every 5 s with no limit. A permanent failure, such as an unserializable type
-            // or a null oValue, keeps this thread looping.
+            // Retries every 5 s with no limit while the folder cannot be written. A permanent
+            // failure, such as an unserializable type or a null oValue, goes to the caller.
             while (true) {
                 TextWriter tw = null;
                 try {
@@ -230,7 +230,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
                     xs.Serialize(xw, oValue, xsn); // oValue must be serialized content.
                     //-----
 
-                } catch (Exception) {
+                } catch (Exception expObj) when (expObj is IOException || expObj.InnerException is IOException) {
                     Thread.Sleep(5000); // thread-safe.
                     continue; // for network failure.
                 } // try~catch.
@@ -240,11 +240,12 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
             } // while.
 
             // copy to another network-nodes.
+            bool IsCopied = true;
 
             foreach (DCIDriveInfo dcidi in m_adcidiPut) {
                 // Uses the same box filter as the selection above, so with a null box name the
-                // file goes to every target folder. A failed copy is silently skipped and put
-                // still returns true.
+                // file goes to every target folder. A failed copy is skipped and put returns
+                // false.
                 if ((null != sBoxName && sBoxName != dcidi.ID) || string.IsNullOrEmpty(dcidi.NDI_Target.FolderPath)) continue;
                 string sTargetPath = dcidi.NDI_Target.FolderPath;
                 try {
@@ -255,12 +256,13 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
 
                 } catch (Exception) {
                     // network-failure.
+                    IsCopied = false;
                 }
             } // foreach.
             // delete the original file.
             File.Delete(sSourcePath + sFilenameXML_RAW);
 
-            return true; // means success.
+            return IsCopied; // means success.
         }
 
         public object get(string sFilepath, Type typObj) {
@@ -323,7 +325,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
                             m_queSourceFilename.Enqueue(new KeyValuePair<string, DCIDriveInfo>(fileinfo.FullName, dcidi));
                         }
                     }
-                } catch (IOException) {
+                } catch (Exception expObj) when (expObj is IOException || expObj is UnauthorizedAccessException) {
                     // forced refresh 를 하면, CPU 사용률이 50% 완전히 점유하게 되기 때문에,
                     // 아주 안전한 방법으로 Scanning 을 하지만, 필요에 따라, 호출부의 소스를 수정하여 timeout 넣어도 됨.
                     Thread.Sleep(m_DelaySecOfSourceFailedRetry * 1000);
@@ -372,9 +374,8 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
                     if (Interlocked.CompareExchange(ref m_IsFileListChanged, 1, 0) == 1) continue; // the file list is being updated.
 
                     if (IsStopped) { ParentApplication.log(3, "runFileProcessing() is stopped."); break; } // processing was completed.
-                    // This path leaves m_IsFileListChanged at 1, so both timer scans and later
-                    // cycles skip until the flag is cleared elsewhere.
-                    if (0 == m_queSourceFilename.Count) continue; // callback에서 queue에 다 몰아넣어서 queue 개수가 0개이다.
+                    // An empty queue releases the flag again, so that the next scan can fill it.
+                    if (0 == m_queSourceFilename.Count) { m_IsFileListChanged = 0; continue; } // callback에서 queue에 다 몰아넣어서 queue 개수가 0개이다.
 
                     bool IsInactive = false;
                     DateTime dtTarget = DateTime.MinValue;
@@ -387,8 +388,8 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
 
                         // to prevent any mis-deletion in case of fatal update change at dci-settings.
                         if (!ParentApplication.IsActive) {
-                            // The dequeued item is dropped. The loop falls back to waiting without
-                            // clearing m_IsFileListChanged.
+                            // The dequeued item is dropped; its file stays in place for a later
+                            // scan. The flag is cleared below before the loop falls back to waiting.
                             IsInactive = true;
                             break;
                         }
@@ -459,12 +460,17 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
                                 diTemp_loc = null;
                                 break;
 
+                            } catch (UnauthorizedAccessException expObj) {
+                                // A file this process may not move stays in place; the next scan lists it again.
+                                ParentApplication.log(3, string.Format("EXP: UnauthorizedAccessException (skip): filename = {0}, LOC = {1}", sPathname, iLoc), expObj);
+                                break;
+
                             } catch (Exception expObj) {
                                 // EXCLUSIVE ACCESS ISSUE #March.18th#.
                                 // invalid on network env.. it's only fatally needed for experimental block measuring FTE (and does not garantee again).
                                 ParentApplication.log(3, "EXP: " + expObj.ToString() + " (try again), LOC = " + iLoc, expObj);
 
-                                // Any other failure retries the same file after 3 s with no limit.
+                                // Any other failure, such as a file still in use, retries the same file after 3 s with no limit.
                                 Thread.Sleep(3000); // exception for os-level "another process is using this file" problem.
 
                                 // processing request after the problem to be in good order.
@@ -501,7 +507,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
 
                         break;
                     }	// end loop -------------- 
-                    if (IsInactive) continue;
+                    if (IsInactive) { m_IsFileListChanged = 0; continue; }
 
                     // Releases the scan guard so the timer can rebuild the queue while this batch
                     // runs.
@@ -565,7 +571,8 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
                             } // if ( backup path is valid );
                         } else {
                             iLoc = 71;
-                            if (IsToRetryNoMatch) {	// USER-logic canceled this processing, (and from now on, temp-dir will garbage-collected)
+                            if (IsToRetryNoMatch) {	// USER-logic asked to retry: the files go back beside the temp-dir for the next scan.
+                                foreach (FileInfo fi in diTemp_loc.GetFiles()) fi.MoveTo(diTemp_loc.Parent.FullName + Path.DirectorySeparatorChar + fi.Name);
                             } else { // if ( IsOK ), else ...
                                 if (!string.IsNullOrEmpty(dcidiLoc.NDI_Error.FolderPath)) {
                                     string sDir = dtTarget.ToString("yyyyMMdd");
@@ -575,13 +582,10 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
                                     // then copy files to NDI_Error.FolderPath
                                     FileInfo[] aFiles = diTemp_loc.GetFiles(GetRealPattern(dcidiLoc.NDI_Source.FilePattern), SearchOption.TopDirectoryOnly);
 
-                                    // More than one file is never copied to the error folder. It
-                                    // is deleted with the temp folder below.
+                                    // Every file of a failed batch is copied to the error folder.
                                     if (1 < aFiles.Length) {
-                                        // 이상한 경우: 한번의 배치에서 다수의 파일이 Error 디렉토리로 이동되면 안되는 경우임.
-                                        // something wrong...for safety :: just delete the files...most probably input folder specification error!!
+                                        foreach (FileInfo fi in aFiles) File.Copy(fi.FullName, dcidiLoc.NDI_Error.FolderPath + sDir + Path.DirectorySeparatorChar + fi.Name, true);
                                     } else if (1 == aFiles.Length) { // count의 경우: Error directory 이동의 경우는 반드시 directory add가 있었을 경우에만 시도함 ( =>_= 무조건 있었음. )
-                                        // Directory 옮기기 때문에 한파일이 아닌경우 불가능함 判定手法 #Dec.18# to be verified...
                                         iLoc = 76;
                                         File.Copy(aFiles[0].FullName, dcidiLoc.NDI_Error.FolderPath + sDir + Path.DirectorySeparatorChar + aFiles[0].Name, true);
                                         iLoc = 77;
@@ -594,8 +598,8 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
                     if (diTemp_loc != null) {
                         for (int retryTimes = 3; ; ) {
                             try {
-                                // Deleting the temp folder discards the batch in every outcome.
-                                // Files survive only through the backup or error copies above.
+                                // Deleting the temp folder discards the batch: its files survive
+                                // through the backup or error copies, or the retry's move, above.
                                 diTemp_loc.Delete(true);
                                 break;
                             } catch (IOException) {
