@@ -14,7 +14,6 @@ using System.Threading;
 using Microsoft.Diagnostics.Runtime;
 using Spring.Context;
 using Spring.Context.Support;
-using Spring.Objects.Events;
 using Spring.Objects.Factory;
 using Spring.Objects.Factory.Support;
 using Spring.Objects.Factory.Xml;
@@ -56,12 +55,12 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds
                 }
 
                 string sConfigPathname = null ;     // default: no command-line for specifying configuration file
-                string sDictionary = null ;      // default is the current directory
+                string sDirectory = null ;      // default is the current directory
 
-                if ( !string.IsNullOrEmpty( sDictionary ) )
-                    Directory.SetCurrentDirectory( sDictionary ) ;
+                if ( !string.IsNullOrEmpty( sDirectory ) )
+                    Directory.SetCurrentDirectory( sDirectory ) ;
                 else
-                    sDictionary = Directory.GetCurrentDirectory() ;
+                    sDirectory = Directory.GetCurrentDirectory() ;
 
                 string sCompletePathname = Path.Combine( AppDomain.CurrentDomain.BaseDirectory, @"conf\dds_core" ) ;
                 if ( !string.IsNullOrEmpty( this[ "AppName" ] as string ) )
@@ -137,11 +136,11 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds
                 var sParentAppName = (m_idciaDDSParentApp != null) ? m_idciaDDSParentApp.ConfigInfo.ApplicationName : "" ;
 
                 IApplicationContext ctx = ContextRegistry.GetContext() ;
-                m_idcil = ((IObjectFactory) ctx).GetObject( "IDCILog" ) as IDCILog ;
+                m_idcil = ctx.GetObject( "IDCILog" ) as IDCILog ;
                 m_idcil.ILogCommon = Common.Logging.LogManager.GetLogger( "default" ) ;
                 m_idcil.write(5,$"StartAsService = {this["StartMode"]}, RunMode = {this["RunMode"]}",null);
                 m_idcil.write( 3, $"Configuration pathname = {sCompletePathname}", null ) ;
-                m_idcil.write( 3, $"Current Working Directory = {sDictionary}", null ) ;
+                m_idcil.write( 3, $"Current Working Directory = {sDirectory}", null ) ;
                 objXmlReaderHelper.Logger = m_idcil ;
 
                 // load the spring-config-file embedded in the DDSApp module, if any
@@ -535,8 +534,8 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds
                                     sv.OnUpdateTick += delegate (object sender, EventArgs e2) {
                                         sv.addModuleInfo("",-1);
                                         ConsoleUtil.visitPAMModuleTree((IConsoleNode) m_idcitMain,1,true,".",
-                                            (sName,Ident) => {
-                                                sv.addModuleInfo(sName == null ? "." : sName,Ident);
+                                            (sName,nIndent) => {
+                                                sv.addModuleInfo(sName == null ? "." : sName,nIndent);
                                             }
                                         );
                                     };
@@ -602,15 +601,15 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds
 
             DDSSocketFactory.init( "./conf/socket_factory_for_MAE.xml", true ) ;
             m_iddssMAE = DDSServerFactory.getServer( true, DDSEncapsulationMethod.Dot, new object[] { ceMappingID.Value, ceEndpoint.Value } ) ;
-            m_iddssMAE.onAccepted += ( DDSSocketNetworkStatusHandler ) ( ( object oValue ) => {
+            m_iddssMAE.onAccepted += ( object oValue ) => {
 
                 var iddss = oValue as IDDSSocket ;
 
-                iddss.onDataArrived += ( DDSSocketDataArrivedHandler ) ( ( IDDSSocketService m_iddsss, byte[] abData ) => {
+                iddss.onDataArrived += ( IDDSSocketService iddsss, byte[] abData ) => {
 
                     int nCommand = 0 ;
                     object[] aoArgs = null ;
-                    m_iddsss.command( abData, out nCommand, out aoArgs ) ;
+                    iddsss.command( abData, out nCommand, out aoArgs ) ;
                     Console.Write( $"Core\\EntryPoint.startMAE()\\onDataArrived(): 接收到命令: Code = {nCommand}, Arguments = " ) ;
                     foreach ( var o in aoArgs ) {
                         Console.Write( $", {o}" ) ;
@@ -630,12 +629,12 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds
                                     wc.DownloadFile( sFileURI, "./bundles/" + sIdentity + ".ear" ) ;
                             }
                             catch ( WebException ex ) {
-                                m_iddsss.command( 500, new object[] { ex.ToString( ) } ) ;
+                                iddsss.command( 500, new object[] { ex.ToString( ) } ) ;
                                 break ;
                             }
 
                             try {
-                                var sParsedConfContent = null as string ;
+                                string sParsedConfContent = null ;
                                 using ( StreamReader sr = new StreamReader( File.OpenRead( "./conf/TEMPLATE_dds_core.xml" ) ) ) {
                                     sParsedConfContent = string.Format( sr.ReadToEnd( ), sIdentity, sIdentity + ".ear" ) ;
                                 }
@@ -645,7 +644,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds
                                 }
                             }
                             catch ( FileNotFoundException ex ) {
-                                m_iddsss.command( 500, new object[] { ex.ToString( ) } ) ;
+                                iddsss.command( 500, new object[] { ex.ToString( ) } ) ;
                                 break ;
                             }
 
@@ -657,14 +656,14 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds
                                 $"-app:{sIdentity}"
                             } ;
                             if ( !ConsoleUtil.sendCommand( ( IConsoleNode ) m_idcitMain, ".", asPara ) ) {
-                                m_iddsss.command( 500, new object[] { $"module {sIdentity} is not started" } ) ;
+                                iddsss.command( 500, new object[] { $"module {sIdentity} is not started" } ) ;
                                 break ;
                             }
                             m_areMAEStartCmdFinished.WaitOne( ) ;
 
                             Console.WriteLine( $"Core\\EntryPoint.startMAE(): onDataArrived(): Load command is finished !" ) ;
 
-                            m_iddsss.command( 200, new object[] { "MAEClientStub.COMMAND.LOAD is executed" } ) ;
+                            iddsss.command( 200, new object[] { "MAEClientStub.COMMAND.LOAD is executed" } ) ;
                         }
                         break ;
                         case MAEClientStub.COMMAND.SEND: {
@@ -676,7 +675,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds
 
                             Console.WriteLine( $"Core\\EntryPoint.startMAE()\\onDataArrived(): command is executed." ) ;
 
-                            m_iddsss.command( 200, new object[] { "MAEClientStub.COMMAND.SEND is executed" } ) ;
+                            iddsss.command( 200, new object[] { "MAEClientStub.COMMAND.SEND is executed" } ) ;
                         }
                         break ;
                         case MAEClientStub.COMMAND.CLOSE: {
@@ -684,8 +683,8 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds
                         }
                         break ;
                     }
-                } ) ;
-            } ) ;
+                } ;
+            } ;
             m_iddssMAE.start( ) ;
 
             return true ;
@@ -737,7 +736,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds
                 m_idcil.write( 5, "Core\\EntryPoint.runDDSAppTask(): ContextRegistry.GetContext()", null ) ;
 
                 m_IsMainTaskReady = false ;
-                m_idcitMain = ((IObjectFactory) ctx).GetObject( m_ddsc.ApplicationName ) as IDCITask ;
+                m_idcitMain = ctx.GetObject( m_ddsc.ApplicationName ) as IDCITask ;
                 if ( m_idcitMain == null ) throw new InvalidCastException( "DDSApp object in spring is not IDCITask!" ) ;
 
                 var sAppName = ConfigInfo.ApplicationName ;
@@ -745,7 +744,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds
                 m_StartingALLTotalCou = 1 /* base module task*/ + alChildModules.Count( dci => dci.AssemblyName != "(read-by-app)" ) ;   // read-by-app modules are started by the app itself, before this handler listens
                 if ( m_idcitMain is IDCIApplication ) {
                     ( ( IDCIApplication ) m_idcitMain ).OnChildrenAppStatusChanged +=
-                        ( DCIAppEventHandler ) ( ( IDCITask idcitChild, DDSAppStatus ddsasChild ) => {
+                        ( IDCITask idcitChild, DDSAppStatus ddsasChild ) => {
                             switch ( ddsasChild ) {
                                 case DDSAppStatus.DETACHED: {
                                         m_StartingALLCou-- ;
@@ -795,7 +794,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds
                                     }
                                     break ;
                             }
-                        } ) ;
+                        } ;
                 }
 
                 // run init, start, run ....
@@ -809,7 +808,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds
 
                 // ApplicationEventListener support for the root context
                 if ( ctx.ParentContext == null ) {
-                    ((IEventRegistry) ctx).Subscribe( this ) ;
+                    ctx.Subscribe( this ) ;
                 }
 
                 m_idcil.write( 5, "Core\\EntryPoint.runDDSAppTask(): after ctx.GetObject(m_ddsc.ApplicationName)", null ) ;
@@ -962,8 +961,8 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds
                 }
             }
 
-            var olMsg = new EntryPoint.MyCommonProgram();
-            var o = App.Run( olMsg, asArg.Length > 0 ? asArg : new string[]{ "monitored" }, "log,diagnostics" ).Item ;
+            var app = new EntryPoint.MyCommonProgram();
+            var o = App.Run( app, asArg.Length > 0 ? asArg : new string[]{ "monitored" }, "log,diagnostics" ).Item ;
             Console.WriteLine("EntryPoint.Main(): done.\n\n");
         }
 
@@ -1329,8 +1328,8 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds
                                 try {
                                     int nPID = int.Parse( srIn.ReadLine( ) ) ;
                                     if ( bIsKillPreInstance ) {
-                                        Process prProgress = Process.GetProcessById( nPID ) ;
-                                        if ( prProgress.MainModule.FileName == Process.GetCurrentProcess( ).MainModule.FileName ) prProgress.Kill( ) ;
+                                        Process prPreInstance = Process.GetProcessById( nPID ) ;
+                                        if ( prPreInstance.MainModule.FileName == Process.GetCurrentProcess( ).MainModule.FileName ) prPreInstance.Kill( ) ;
                                     }
                                 }
                                 catch ( Exception ex ) {
@@ -1381,16 +1380,16 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds
                     ServiceBase.Run( ServicesToRun ) ;
                 }
                 else {
-                    bool bOpenConsole = false;
-                    if (DDSConfiguration.compareExeConfigParam("ConsoleWindowOff",1,-1) == 0) bOpenConsole = true;
+                    bool bConsoleWindowOff = false;
+                    if (DDSConfiguration.compareExeConfigParam("ConsoleWindowOff",1,-1) == 0) bConsoleWindowOff = true;
 
-                    bool bOpenSystemTray = false;
-                    if (DDSConfiguration.compareExeConfigParam("SystemTrayOff",1,-1) == 0) bOpenSystemTray = true;
+                    bool bSystemTrayOff = false;
+                    if (DDSConfiguration.compareExeConfigParam("SystemTrayOff",1,-1) == 0) bSystemTrayOff = true;
 
                     Console.CancelKeyPress += new ConsoleCancelEventHandler( EntryPoint.Console_CancelKeyPress ) ;
 
                     if ( IsRootDDSModule && !bStartAsService ) {
-                        m_st = new SystemTray( !bOpenConsole, !bOpenSystemTray, exitProgram, "http://wiki.example/mediawiki/index.php/", null ) ;
+                        m_st = new SystemTray( !bConsoleWindowOff, !bSystemTrayOff, exitProgram, "http://wiki.example/mediawiki/index.php/", null ) ;
                     }
 
                     if ( "bare" == m_RunMode ) {
@@ -1427,7 +1426,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds
 
             public override void ShutDown()
             {
-                ( ( ILog ) Log ).Info( "Shutting down" ) ;
+                Log.Info( "Shutting down" ) ;
             }
         }
     }
