@@ -82,13 +82,13 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds
                     XmlNode xnItem;
                     xnItem = m_xmlrh.getXmlNode("//dds_core/global_params/item", idx);
 
-                    String sFactory = xnItem.Attributes["key"].InnerText;
-                    if (!m_GlobalParamMap.ContainsKey(sFactory))
+                    String sKey = xnItem.Attributes["key"].InnerText;
+                    if (!m_GlobalParamMap.ContainsKey(sKey))
                         continue;
 
                     // Non-string values (such as deserialized JSON objects) keep their text in
                     // the XML.
-                    String sValue = m_GlobalParamMap[sFactory] as String;
+                    String sValue = m_GlobalParamMap[sKey] as String;
                     if (sValue == null)
                         continue;
                     xnItem.Attributes["value"].InnerText = sValue;
@@ -188,7 +188,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds
                         else
                             Console.WriteLine("DDSConfiguration.doDSNInsertion(): update password for existed dbci-entry in exe.config.");
 
-                        String sConn = (String)dcidb.URL;
+                        String sConn = dcidb.URL;
 
                         //強制更新
                         if (configSettings != null) cfgExeConfig.ConnectionStrings.ConnectionStrings.Remove(dcidb.ID);
@@ -276,8 +276,8 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds
         /// <summary>LogLevel</summary>
         public DCILogLevel LogLevel
         {
-            // A missing log level defaults to 2, cast directly to DCILogLevel.
-            get { return (DCILogLevel)m_xmlrh.getSingleIntegerValue("//dds_core/application/log_level", null, 2); }
+            // A missing log level defaults to WARN; any number is cast directly to DCILogLevel.
+            get { return (DCILogLevel)m_xmlrh.getSingleIntegerValue("//dds_core/application/log_level", null, (int)DCILogLevel.WARN); }
         }   // end of LogLevel
 
         /// <summary>code-type</summary>
@@ -411,9 +411,9 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds
                     {
                         // Passing no default configuration means id_ref items return null here and
                         // are left out of the map.
-                        DCIDBConnInfo xmlNode = createDBInfo(m_xmlrh.getXmlNode("//dds_core/database/item", idx), null);
-                        if (xmlNode != null)
-                            m_DBConnInfoMap.Add(xmlNode.ID, xmlNode);
+                        DCIDBConnInfo dcidb = createDBInfo(m_xmlrh.getXmlNode("//dds_core/database/item", idx), null);
+                        if (dcidb != null)
+                            m_DBConnInfoMap.Add(dcidb.ID, dcidb);
                     }
                     catch (System.ArgumentException)
                     {

@@ -271,10 +271,10 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.hb
             //initial config/init objects for AppDomain
             try
             {
-                AppDomainSetup args = new AppDomainSetup();
-                args.ApplicationBase = AppDomain.CurrentDomain.BaseDirectory;
-                args.ConfigurationFile = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
-                m_adConsole = AppDomain.CreateDomain("LM_" + m_sAppName, null, args);
+                AppDomainSetup ads = new AppDomainSetup();
+                ads.ApplicationBase = AppDomain.CurrentDomain.BaseDirectory;
+                ads.ConfigurationFile = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
+                m_adConsole = AppDomain.CreateDomain("LM_" + m_sAppName, null, ads);
 
                 m_adConsole.AssemblyResolve += new ResolveEventHandler(m_adConsole_AssemblyResolve);
 
@@ -350,9 +350,8 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.hb
 
         static Assembly m_adConsole_AssemblyResolve(object sender, ResolveEventArgs args)
         {
-            Assembly assem = null;
             // Always returns null, so this handler never resolves an assembly itself.
-            return assem;
+            return null;
 
         }
 
