@@ -51,8 +51,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.util {
 		public static bool sendCommand(IConsoleNode icn, String sIndexPath, String[] asInput) {
 			if (String.IsNullOrEmpty(sIndexPath) || sIndexPath == ".") {
 				PAMConsoleCommand pamcc = null;
-				IPAMConsole ipamConsole = icn.IPAMConsole;
-				return ipamConsole.execute(asInput, out pamcc);
+				return icn.IPAMConsole.execute(asInput, out pamcc);
 			} else {
 				try {
 					int i = sIndexPath.IndexOf('.', 1);
@@ -94,8 +93,8 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.util {
 			// print as ".1", not "..1".
 			if (sIndexBase != ".") sIndexBase += ".";
 			int i = 0;
-			foreach (IConsoleNode x in icn.LoadedChildren)
-				printPAMModuleTree(x, sNextIndent, (++i) == iChildrenCount, sIndexBase + i, IsVerbose);
+			foreach (IConsoleNode icnChild in icn.LoadedChildren)
+				printPAMModuleTree(icnChild, sNextIndent, (++i) == iChildrenCount, sIndexBase + i, IsVerbose);
 		}
 
 		public static void visitPAMModuleTree(IConsoleNode icn, int Indent, bool IsLastNode, String sIndexBase, System.Action<String, int> actsiAddEach) {
@@ -104,8 +103,8 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.util {
 			if (actsiAddEach != null) actsiAddEach(icn.ShortID, Indent);
 			if (sIndexBase != ".") sIndexBase += ".";
 			int i = 0;
-			foreach (IConsoleNode x in icn.LoadedChildren)
-				visitPAMModuleTree(x, iNextIndent, (++i) == iChildrenCount, sIndexBase + i, actsiAddEach);
+			foreach (IConsoleNode icnChild in icn.LoadedChildren)
+				visitPAMModuleTree(icnChild, iNextIndent, (++i) == iChildrenCount, sIndexBase + i, actsiAddEach);
 		}
 	}
 }

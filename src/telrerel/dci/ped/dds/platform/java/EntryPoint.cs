@@ -107,17 +107,17 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds.platform.java
             String sBaseDir = (String)aoParam[0];
             // Index 1 carries the assembly name from the manifest, which is passed on as the class
             // to instantiate.
-            String sRuntimeDir = (String)aoParam[1];
-            String sBundleName = (String)aoParam[2];
+            String sAssemblyName = (String)aoParam[1];
+            String sChildConfig = (String)aoParam[2];
             String sArguments = (String)aoParam[3];
             String sPackagePath = (String)aoParam[4];
-            String[] sArgument = (String[])aoParam[5];
+            String[] asChildArguments = (String[])aoParam[5];
 
             String[] asArguments = sArguments.Split(' ');
 
             // ready to run the binary
             String sExeDir = String.Format("{0}/{1}conf/{2}/", Directory.GetCurrentDirectory(), sBaseDir, ConfigInfo.ApplicationName);
-            runJavaExecutable(sBaseDir, sExeDir, sRuntimeDir);
+            runJavaExecutable(sBaseDir, sExeDir, sAssemblyName);
         }
 
         /// <summary>
@@ -125,7 +125,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds.platform.java
         /// replaces m_jni and adds to the shared m_jvm_params.
         /// </summary>
         [MethodImpl(MethodImplOptions.Synchronized)]
-        void runJavaExecutable(String sCodeBase, String sExeDir, String sSourcePath)
+        void runJavaExecutable(String sCodeBase, String sExeDir, String sClassName)
         {
             try
             {
@@ -134,7 +134,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds.platform.java
                 m_jvm_params["-Djava.class.path"] = sExeDir;
                 m_jni.LoadVM(m_jvm_params, RegistryView.Default);
 
-                m_jni.InstantiateJavaObject(sSourcePath);
+                m_jni.InstantiateJavaObject(sClassName);
             }
             finally { }
         }

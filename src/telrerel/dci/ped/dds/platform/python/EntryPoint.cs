@@ -233,7 +233,6 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.dds.platform.python
 
                 // 查詢模組搜尋
                 ICollection<String> searchPaths = engine.GetSearchPaths();
-                searchPaths = engine.GetSearchPaths();
                 foreach ( string sSearchDir in searchPaths )
                     Console.WriteLine( "PYTHON-PLATFORM> sSearchDir = {0}", sSearchDir );
 
