@@ -87,8 +87,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
             if (!this.m_dicsaChildren.ContainsKey(sTaskName))
                 return null;
 
-            IDCITask oTask = m_dicsaChildren[sTaskName];
-            return oTask;
+            return m_dicsaChildren[sTaskName];
         }
 
         #region IDCIApplication
@@ -123,7 +122,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
                     return null;
 
                 IDCITask idcitResult = m_dicsaChildren[sTaskID];
-                bool isOK = m_dicsaChildren.Remove(sTaskID);
+                m_dicsaChildren.Remove(sTaskID);
                 return idcitResult;
             }
         }
@@ -220,7 +219,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
                 // null type is passed as an empty string.
                 Spring.Context.IApplicationContext objFactory = Spring.Context.Support.ContextRegistry.GetContext();
                 try {
-                    idcitSM = ((Spring.Objects.Factory.IObjectFactory)(objFactory)).GetObject("IDCIStatusManager", new Object[] 
+                    idcitSM = objFactory.GetObject("IDCIStatusManager", new Object[] 
                 { this, m_sEQType == null ? String.Empty : m_sEQType }
                ) as IDCITask;
                     idcitSM.init();
@@ -258,13 +257,13 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
                 // for some unknown cause (may be caused by Remoting), 
                 // System.Runtime.Remoting.RemotingException: Request for the permanent (SingleCall or Singleton) object failed.
                 // sometimes try to eat exp here...
-                foreach (IDCITask idcic in aIndenpendedIdcit) {
+                foreach (IDCITask idcitChild in aIndenpendedIdcit) {
                     // Kept outside the try so the catch can report which child failed; it stays
                     // empty if reading TaskRegID itself threw.
                     String sChildrenID = "";
                     try {
-                        sChildrenID = idcic.TaskRegID;
-                        idcic.stop();
+                        sChildrenID = idcitChild.TaskRegID;
+                        idcitChild.stop();
                     }
                     catch (Exception oEAX) {
                         Console.WriteLine("DCIApplicationBase.stop(): unexpected EXP (ignored): sChildrenID = {0}\n{1}",sChildrenID,oEAX);

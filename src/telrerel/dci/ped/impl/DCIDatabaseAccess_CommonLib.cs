@@ -13,7 +13,7 @@ using vs.com.dalbero.evdalor.telrerel.dci.ped.util;
 namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
     /// <summary>
     /// Wraps a ComLib.Data.Database and retries statements after the Oracle errors in
-    /// isOraExpRetryList. A parameter list kept between calls is used whenever null is passed
+    /// m_aiOraExpRetryList. A parameter list kept between calls is used whenever null is passed
     /// instead of parameters.
     /// </summary>
     public class DCIDatabaseAccess_CommonLib : IDCIDBAccess {
@@ -23,7 +23,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
         /// Retries happen only for these Oracle error numbers, and only when IsRetrySuccess is true
         /// and IsStopped is false.
         /// </summary>
-        private int[] isOraExpRetryList = new int[] { 12545, 12560, 12537, 12571 };
+        private int[] m_aiOraExpRetryList = new int[] { 12545, 12560, 12537, 12571 };
         private bool m_IsInTransaction = false;
         private bool m_IsConsoleMessageShown = true;
         private CommandType m_CommandType = CommandType.Text;
@@ -133,7 +133,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
                     } catch (OracleException oe) {
                         Console.WriteLine(string.Format("DB_EXP: executeFunction(): DSN = {0}, Code = {1}", SafeDSN, oe.Number));
                         // This method retries only when IsRetrySuccess is true.
-                        if (!m_IsStopped && Array.IndexOf(isOraExpRetryList, oe.Number) != -1 && m_IsRetrySuccess) {
+                        if (!m_IsStopped && Array.IndexOf(m_aiOraExpRetryList, oe.Number) != -1 && m_IsRetrySuccess) {
                             iRetry = waitBeforeRetry(iRetry);
                             continue;
                         }
@@ -156,7 +156,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
                     try {
                         return m_cldb.ExecuteScalarText(sSQL, adbp == null ? m_ldbpKeep.ToArray() : adbp);
                     } catch (OracleException oe) {
-                        if (!m_IsStopped && Array.IndexOf(isOraExpRetryList, oe.Number) != -1) {
+                        if (!m_IsStopped && Array.IndexOf(m_aiOraExpRetryList, oe.Number) != -1) {
                             Console.WriteLine(string.Format("DB_EXP: executeScalar(): DSN = {0}, Code = {1}", SafeDSN, oe.Number));
                             if (m_IsRetrySuccess) {
                                 iRetry = waitBeforeRetry(iRetry);
@@ -186,7 +186,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
                                                  adbp == null ? m_ldbpKeep.ToArray() : adbp);
                         return idrRet;
                     } catch (OracleException oe) {
-                        if (!m_IsStopped && Array.IndexOf(isOraExpRetryList, oe.Number) != -1) {
+                        if (!m_IsStopped && Array.IndexOf(m_aiOraExpRetryList, oe.Number) != -1) {
                             Console.WriteLine(string.Format("DB_EXP: executeQuery(): DSN = {0}, Code = {1}", SafeDSN, oe.Number));
                             if (m_IsRetrySuccess) {
                                 iRetry = waitBeforeRetry(iRetry);
@@ -211,7 +211,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
                     try {
                         return m_cldb.ExecuteDataSetText(sSQL, adbp == null ? m_ldbpKeep.ToArray() : adbp);
                     } catch (OracleException oe) {
-                        if (!m_IsStopped && Array.IndexOf(isOraExpRetryList, oe.Number) != -1) {
+                        if (!m_IsStopped && Array.IndexOf(m_aiOraExpRetryList, oe.Number) != -1) {
                             Console.WriteLine(string.Format("DB_EXP: executeQuery(): DSN = {0}, Code = {1}", SafeDSN, oe.Number));
                             if (m_IsRetrySuccess) {
                                 iRetry = waitBeforeRetry(iRetry);
@@ -236,7 +236,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
                     try {
                         return m_cldb.ExecuteNonQueryText(sSQL, adbp == null ? m_ldbpKeep.ToArray() : adbp);
                     } catch (OracleException oe) {
-                        if (!m_IsStopped && Array.IndexOf(isOraExpRetryList, oe.Number) != -1) {
+                        if (!m_IsStopped && Array.IndexOf(m_aiOraExpRetryList, oe.Number) != -1) {
                             Console.WriteLine(string.Format("DB_EXP: executeUpdate(): DSN = {0}, Code = {1}", SafeDSN, oe.Number));
                             if (m_IsRetrySuccess) {
                                 iRetry = waitBeforeRetry(iRetry);

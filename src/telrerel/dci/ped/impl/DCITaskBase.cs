@@ -140,13 +140,13 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl
             // D11 captures each entry up to its "(", and D12 captures the wait seconds up to ")".
             // Both sit in the same repetition, so index i pairs them.
             string sAllRegexPattern = @"(((?<D11>.*?\()(?<D12>.*?\))?,)|((?<D11>.*?\()(?<D12>.*?\))))*";
-            Regex x = new Regex(sAllRegexPattern, RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.IgnorePatternWhitespace | RegexOptions.CultureInvariant);
-            Match y = x.Match(ExecutionFlow);
+            Regex regFlow = new Regex(sAllRegexPattern, RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.IgnorePatternWhitespace | RegexOptions.CultureInvariant);
+            Match matchFlow = regFlow.Match(ExecutionFlow);
             // The scan runs from the last entry backwards, so a later entry with the same prefix
             // takes precedence over an earlier one.
-            for (int i = y.Groups["D11"].Captures.Count - 1; i >= 0; --i)
+            for (int i = matchFlow.Groups["D11"].Captures.Count - 1; i >= 0; --i)
             {
-                string sVerb = y.Groups["D11"].Captures[i].Value;
+                string sVerb = matchFlow.Groups["D11"].Captures[i].Value;
                 // Matching is by prefix, so the source state "Run" would also match an entry
                 // written "RunDone…" when the event is "Done"; state and event names must not form
                 // ambiguous concatenations.
@@ -156,7 +156,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl
                 dcisfsNEW = (DDSAppSelfStatus)Enum.Parse(typeof(DDSAppSelfStatus), sTemp);
                 CurrentStatus = sTemp;
 
-                string[] asWaitSecsProp = y.Groups["D12"].Captures[i].Value.Split(new char[] { ',', ')' }, StringSplitOptions.RemoveEmptyEntries);
+                string[] asWaitSecsProp = matchFlow.Groups["D12"].Captures[i].Value.Split(new char[] { ',', ')' }, StringSplitOptions.RemoveEmptyEntries);
                 if (asWaitSecsProp.Length >= 1)
                 {
                     int nWaitSecs = 0;
