@@ -239,7 +239,7 @@ namespace vs.com.dalbero.evdalor.pdss.flnet.impl
                 KeepAlive = m_KeepAliveInSec,
             };
 
-            // Connect throws if the server cannot be reached, and m_m_IsResetRequired then stays
+            // Connect throws if the server cannot be reached, and m_IsResetRequired then stays
             // set, so the next call tries again.
             m_cm = ConnectionMultiplexer.Connect(cfgOpt);
 

@@ -70,8 +70,8 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl {
             // If the service never starts, this call never returns.
             while (true) {
                 try {
-                    Spring.Context.IApplicationContext item = Spring.Context.Support.ContextRegistry.GetContext();
-                    m_idcim = item.GetObject(m_sDCIMailAppID) as vs.com.dalbero.quabenex.telrerel.dci.mail.itf.IDCIMail;
+                    Spring.Context.IApplicationContext ctx = Spring.Context.Support.ContextRegistry.GetContext();
+                    m_idcim = ctx.GetObject(m_sDCIMailAppID) as vs.com.dalbero.quabenex.telrerel.dci.mail.itf.IDCIMail;
                     while (((IDCITask)m_idcim).CurrentStatus != "Run") {
                         System.Threading.Thread.Sleep(1000);
                     }

@@ -66,7 +66,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl
 
         public string[] receive(bool IsClosedAfter, params object[] aoFilterParam)
         {
-            throw new Exception("The method or operation is not implemented."); ;
+            throw new Exception("The method or operation is not implemented.");
         }
 
         public string[] getAttachments(string sMailID, string[] sMIMEMatch)

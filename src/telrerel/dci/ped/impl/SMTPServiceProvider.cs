@@ -188,8 +188,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.impl
                 if (IsClosedAfter && !IsSendPending) close();
             }
 
-            bool IsSuccess = true;
-            return IsSuccess;
+            return true;
         }
 
         public void open(bool IsForced)

@@ -11,7 +11,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.itf
         bool IsAllConsoleMessageShown { set; }
 
         IDCITask getRegisteredTask(String sTaskName);
-        void registerTask(IDCITask idcia);
+        void registerTask(IDCITask idcit);
         IDCITask unregisterTask(IDCITask idcit);
 
         event PAMAppEventHandler OnStatusCompleted;

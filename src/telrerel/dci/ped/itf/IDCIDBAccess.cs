@@ -38,17 +38,17 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.ped.itf
 
         DCIDBConnInfo DBCI { set; get; }
 
-        bool isExisted(String sSQL, params DbParameter[] asqlp);
+        bool isExisted(String sSQL, params DbParameter[] adbp);
 
         DbCommand prepareExecution(String sSQL, params DbParameter[] adbp);
         /// <summary>
         /// RetType and SizeRet describe the return value of the function being called.
         /// </summary>
-        Object executeFunction(String sSQL, int RetType, int SizeRet, params DbParameter[] asqlp);
+        Object executeFunction(String sSQL, int RetType, int SizeRet, params DbParameter[] adbp);
 
-        Object executeScalar(String sSQL, params DbParameter[] asqlp);
+        Object executeScalar(String sSQL, params DbParameter[] adbp);
         IDataReader executeReader(String sSQL, params DbParameter[] adbp);
-        DataSet executeQuery(String sSQL, params DbParameter[] asqlp);
-        Int32 executeUpdate(String sSQL, params DbParameter[] asqlp);
+        DataSet executeQuery(String sSQL, params DbParameter[] adbp);
+        Int32 executeUpdate(String sSQL, params DbParameter[] adbp);
     }
 }
