@@ -120,7 +120,7 @@ namespace vs.com.galretro.pam.util
         }
 
         /// <summary>Console.KeyAvailable, also counting the keys that Mono's console driver has already read into its
-        /// reader "stdin" (the rest of a pasted line), which Mono's KeyAvailable misses (a platform mend).</summary>
+        /// reader "stdin" (the rest of a pasted line), which Mono's KeyAvailable misses.</summary>
         private static bool isKeyAvailable()
         {
             if (Console.KeyAvailable) return true;
